@@ -1,0 +1,9 @@
+namespace PELRAVEL.CentralServer
+{
+    static class C_ExFeatures
+    {
+        internal static void DetectUWPApp()
+        {
+        }
+    }
+}
