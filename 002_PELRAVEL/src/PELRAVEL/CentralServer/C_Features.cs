@@ -404,7 +404,7 @@ namespace PELRAVEL.CentralServer
                                 {
                                     if ((DataCenter.DynamicLoading.List_IPlugin_SDK[i].Permission & 1) > 0) // Power_Event_Arrived
                                     {
-                                        DataCenter.DynamicLoading.List_IPlugin_SDK[i]._IPlugin.Power_Event_Arrived(PowerEventType.PBT_APMRESUMEAUTOMATIC);
+                                        DataCenter.DynamicLoading.List_IPlugin_SDK[i]._IPlugin.Power_Event_Arrived(PowerEventType.ResumeAutomatic);
                                     }
                                 }
                             }

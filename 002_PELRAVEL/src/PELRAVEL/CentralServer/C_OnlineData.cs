@@ -96,7 +96,7 @@ namespace PELRAVEL.CentralServer
                 {
                     DataCenter.NetworkAvailable = true;
                     
-                    if (CS_CommonAPI.DataCenter.Platform_Type == Enum_Platform.Notebook)
+                    if (CS_CommonAPI.DataCenter.Platform_Type == Enum_Platform.NB)
                     {
                         IsOnlineBaseAvailable = C_Web.Download(CS_CommonAPI.DataCenter.WebSiteTargetUrl + "/DefineData/NB/Define_Base.dat", DataCenter.PlatformInfo.Path_DC_Data, "Define_Base_Online.dat");
                         IsOnlineDataAvailable = C_Web.Download(DataCenter.PlatformInfo.WebSiteTargetUrl + "/NB/Define_Data_v4.dat", DataCenter.PlatformInfo.Path_DC_Data, "Define_Data_Online.dat");
@@ -166,7 +166,7 @@ namespace PELRAVEL.CentralServer
                         File.Delete(DataCenter.PlatformInfo.Path_DC_Data + "Define_Base.dat");
                         File.Move(DataCenter.PlatformInfo.Path_DC_Data + "Define_Base_Online.dat", DataCenter.PlatformInfo.Path_DC_Data + "Define_Base.dat");
 
-                        if (CS_CommonAPI.DataCenter.Platform_Type == Enum_Platform.Notebook)
+                        if (CS_CommonAPI.DataCenter.Platform_Type == Enum_Platform.NB)
                         {
                             File.Copy(DataCenter.PlatformInfo.Path_DC_Data + "Define_Base.dat", DataCenter.PlatformInfo.Path_DC_Data + "Define_Base.N", true);
                         }
@@ -200,7 +200,7 @@ namespace PELRAVEL.CentralServer
                 {
                     try
                     {
-                        if (CS_CommonAPI.DataCenter.Platform_Type == Enum_Platform.Notebook)
+                        if (CS_CommonAPI.DataCenter.Platform_Type == Enum_Platform.NB)
                         {
                             if (File.Exists(DataCenter.PlatformInfo.Path_DC_Data + "Define_Base.N"))
                             {

@@ -26,7 +26,7 @@ namespace PELRAVEL.CentralServer
                 /* Download */
                 for (int j = 1; j < 4; j++)
                 {
-                    if (CS_CommonAPI.DataCenter.Platform_Type == Enum_Platform.IntelUWP)
+                    if (CS_CommonAPI.DataCenter.Platform_Type == Enum_Platform.NB)
                     {
                         rDownloadStatus = C_Web.Download(DataCenter.PlatformInfo.WebSiteTargetUrl + "/NB/Define_PreInstall_" + DatVer + ".dat", Path_PreInstall, "Define_PreInstall.dat");
                     }

@@ -16,8 +16,6 @@ using System.ServiceProcess;
 using Microsoft.Win32;
 
 using CS_CommonAPI;
-using CS_CommonAPI.Manager;
-using CS_CommonAPI.ExtensionMethod;
 
 namespace PELRAVEL.CentralServer
 {

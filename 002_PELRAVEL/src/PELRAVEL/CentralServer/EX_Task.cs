@@ -15,6 +15,7 @@ using System.Security.Principal;
 using System.Threading;
 
 using TaskScheduler;
+using Marshal = TaskScheduler.TaskService;
 
 namespace PELRAVEL.CentralServer
 {
@@ -91,7 +92,7 @@ namespace PELRAVEL.CentralServer
             IRegisteredTask _RegisteredTask = null;
             try
             {
-                _TaskService = (ITaskService)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("0F87369F-A4E5-4CFC-BD3E-73E6154572DD")));
+                _TaskService = TaskService.Create();
                 _TaskService.Connect();
                 if (_TaskService.Connected)
                 {
@@ -129,7 +130,7 @@ namespace PELRAVEL.CentralServer
             ITaskFolder _TaskFolder = null;
             try
             {
-                _TaskService = (ITaskService)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("0F87369F-A4E5-4CFC-BD3E-73E6154572DD")));
+                _TaskService = TaskService.Create();
                 _TaskService.Connect();
                 if (_TaskService.Connected)
                 {
@@ -185,7 +186,7 @@ namespace PELRAVEL.CentralServer
 
             try
             {
-                _TaskService = (ITaskService)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("0F87369F-A4E5-4CFC-BD3E-73E6154572DD")));
+                _TaskService = TaskService.Create();
                 _TaskService.Connect();
                 if (_TaskService.Connected)
                 {
@@ -217,7 +218,7 @@ namespace PELRAVEL.CentralServer
 
             try
             {
-                _TaskService = (ITaskService)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("0F87369F-A4E5-4CFC-BD3E-73E6154572DD")));
+                _TaskService = TaskService.Create();
                 _TaskService.Connect();
                 if (_TaskService.Connected)
                 {
@@ -289,7 +290,7 @@ namespace PELRAVEL.CentralServer
                 CS_CommonAPI.C_Log.Print(string.Format("Execute : {0} ({1})", RunExePath, SetupType));
                 // Outer try: a failure to create or connect the service ends as -9001. The inner
                 // try below covers everything after the connection and ends as -9003.
-                _TaskService = (ITaskService)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("0F87369F-A4E5-4CFC-BD3E-73E6154572DD")));
+                _TaskService = TaskService.Create();
                 _TaskService.Connect();
                 if (_TaskService.Connected)
                 {

@@ -3,7 +3,6 @@ using System.ServiceProcess;
 using System.Management;
 using Microsoft.Win32;
 using System.Runtime.InteropServices;
-using QueryInterface;
 
 namespace PELRAVEL.CentralServer
 {

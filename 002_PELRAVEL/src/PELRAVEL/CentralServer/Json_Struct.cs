@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using CS_CommonAPI;
-using CS_CommonAPI.ExtensionMethod;
 
 namespace PELRAVEL.CentralServer
 {

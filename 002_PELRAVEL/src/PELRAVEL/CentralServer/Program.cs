@@ -253,7 +253,7 @@ namespace PELRAVEL.CentralServer
             C_Log.Print("Parse BIOS RAWData.");
             // If the raw firmware query fails, Init_SMBIOSData is skipped and GetPlatformInfo
             // still runs.
-            if (C_WMI.QueryRAWBIOSData(ref _RAWBIOSData))
+            if (EX_WMI_V1.QueryRAWBIOSData(out _RAWBIOSData))
             {
                 Define_Dll.Init_SMBIOSData(_RAWBIOSData.MajorVer, _RAWBIOSData.MinorVer, _RAWBIOSData.RAWData, _RAWBIOSData.DataLen);
             }
@@ -341,10 +341,10 @@ namespace PELRAVEL.CentralServer
 
             // Only the first row returned by WMI is used. If the query returns no rows, Processor,
             // IsIntel and CoreAndThread stay as they were.
-            List<Struct_WMIData> list_0 = C_WMI.QueryCIMV2("Select Name, NumberOfLogicalProcessors FROM Win32_Processor");
+            List<Struct_WMIData> list_0 = EX_WMI_V1.QueryCIMV2("Select Name, NumberOfLogicalProcessors FROM Win32_Processor");
             if (list_0.Count > 0)
             {
-                if (((Dictionary<string, object>)list_0[0].DictionaryData).TryGetValue("Name", out object Name) == true)
+                if (((Dictionary<string, object>)list_0[0].DictData).TryGetValue("Name", out object Name) == true)
                 {
                     DataCenter.PlatformInfo.CPU_Information.Processor = Convert.ToString(Name);
                     // IsIntel is set when the upper-cased processor name contains "INTEL", and is
@@ -358,7 +358,7 @@ namespace PELRAVEL.CentralServer
                 }
                 C_Log.Print("CPU Processor : " + DataCenter.PlatformInfo.CPU_Information.Processor);
 
-                if (((Dictionary<string, object>)list_0[0].DictionaryData).TryGetValue("NumberOfLogicalProcessors", out object logical) == true)
+                if (((Dictionary<string, object>)list_0[0].DictData).TryGetValue("NumberOfLogicalProcessors", out object logical) == true)
                 {
                     DataCenter.PlatformInfo.CPU_Information.CoreAndThread = Convert.ToInt32(logical);
                 }
@@ -381,14 +381,14 @@ namespace PELRAVEL.CentralServer
 
                     intelgen = C_NB_Features.GetIntelProcessorGeneration("", "", "");
                     C_Log.Print("CPU Generation : " + intelgen.ToString() + ".");
-                    List<Struct_WMIData> list_1 = C_WMI.QueryCIMV2("SELECT * FROM Win32_ComputerSystemProduct");
+                    List<Struct_WMIData> list_1 = EX_WMI_V1.QueryCIMV2("SELECT * FROM Win32_ComputerSystemProduct");
                     if (list_1.Count > 0)
                     {
-                        if (((Dictionary<string, object>)list_1[0].DictionaryData).TryGetValue("Name", out object mobile) == true)
+                        if (((Dictionary<string, object>)list_1[0].DictData).TryGetValue("Name", out object mobile) == true)
                         {
                             DataCenter.PlatformInfo.MKT = mobile.ToString();
                         }
-                        if (((Dictionary<string, object>)list_1[0].DictionaryData).TryGetValue("IdentifyingNumber", out object serialnumber) == true)
+                        if (((Dictionary<string, object>)list_1[0].DictData).TryGetValue("IdentifyingNumber", out object serialnumber) == true)
                         {
                             DataCenter.PlatformInfo.SN = serialnumber.ToString();
                         }

@@ -9,12 +9,6 @@
  * FeedBackHandler forwards to the delegate that Init stores.
  */
 using CS_CommonAPI;
-using CS_CommonAPI.BaseClass;
-using CS_CommonAPI.ComboData;
-using CS_CommonAPI.Manager;
-using CS_CommonAPI.UIComponent;
-using CS_CommonAPI.Util;
-using PELRAVEL.CentralServer.Component;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -183,7 +177,7 @@ namespace PELRAVEL.CentralServer
                         // The cast to ulong makes UI_Platform 0 become a huge value, so
                         // out-of-range platforms fall back to DisplayStr[0] instead of indexing at
                         // -1.
-                        if (((ulong)(DataCenter.PlatformInfo.UI_Platform - 1)) < Define_API_Data.DisplayStr.Length)
+                        if (((ulong)(DataCenter.PlatformInfo.UI_Platform - 1)) < (ulong)Define_API_Data.DisplayStr.Length)
                             Buffer.DisplayStr = Define_API_Data.DisplayStr[DataCenter.PlatformInfo.UI_Platform - 1];
                         else
                             Buffer.DisplayStr = Define_API_Data.DisplayStr[0];

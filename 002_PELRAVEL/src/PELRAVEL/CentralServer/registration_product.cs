@@ -5,7 +5,6 @@
  */
 using System.Runtime.Serialization;
 using CS_CommonAPI;
-using CS_CommonAPI.ExtensionMethod;
 
 namespace PELRAVEL.CentralServer
 {
