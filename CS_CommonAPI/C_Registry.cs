@@ -13,6 +13,11 @@ namespace CS_CommonAPI
     {
         public const string Root = @"SOFTWARE\WOW6432Node\PELRAVEL\One Dragon Center";
 
+        // Mono keeps registry keys as lower-case folders. Off Windows each key written here also
+        // holds its own name under this value, so that key names are listed as they were written.
+        private const string NameValue = "(Key Name)";
+        private static readonly bool KeepsNames = System.IO.Path.DirectorySeparatorChar == '/';
+
         private static string Full(string SubKey)
         {
             return string.IsNullOrEmpty(SubKey) ? Root : Root + "\\" + SubKey;
@@ -44,6 +49,7 @@ namespace CS_CommonAPI
                     if (Kind == RegistryValueKind.DWord) Value = Convert.ToInt32(Value);
                     else if (Kind == RegistryValueKind.QWord) Value = Convert.ToInt64(Value);
                     else if (Kind == RegistryValueKind.Unknown && !(Value is int || Value is string || Value is byte[])) Value = Value.ToString();
+                    if (KeepsNames) key.SetValue(NameValue, Path.Substring(Path.LastIndexOf('\\') + 1));
                     if (Kind == RegistryValueKind.Unknown) key.SetValue(Name, Value);
                     else key.SetValue(Name, Value, Kind);
                 }
@@ -92,7 +98,16 @@ namespace CS_CommonAPI
             {
                 using (RegistryKey key = Registry.LocalMachine.OpenSubKey(Path))
                 {
-                    return key == null ? new string[0] : key.GetSubKeyNames();
+                    if (key == null) return new string[0];
+                    string[] names = key.GetSubKeyNames();
+                    for (int i = 0; KeepsNames && i < names.Length; i++)
+                    {
+                        using (RegistryKey sub = key.OpenSubKey(names[i]))
+                        {
+                            names[i] = (sub == null ? null : sub.GetValue(NameValue) as string) ?? names[i];
+                        }
+                    }
+                    return names;
                 }
             }
             catch { return new string[0]; }
@@ -104,7 +119,8 @@ namespace CS_CommonAPI
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(Full(SubKey)))
             {
                 if (key != null)
-                    foreach (string name in key.GetValueNames()) values[name] = key.GetValue(name);
+                    foreach (string name in key.GetValueNames())
+                        if (name != NameValue) values[name] = key.GetValue(name);
             }
             return values;
         }

@@ -1,13 +1,23 @@
 #!/bin/sh
 # Starts the host as this machine runs it: the stand-ins it needs, then the host itself in the
 # foreground. Settings may be given beforehand: PELRAVEL_DEVICE (device description),
-# PELRAVEL_PORT (command port), MONO_REGISTRY_PATH (registry folder).
+# PELRAVEL_PORT (command port), MONO_REGISTRY_PATH (registry folder), PELRAVEL_WEBSITE (update
+# site; unset, the update server stand-in is started on PELRAVEL_WEB_PORT, default 8765).
 here=$(cd "$(dirname "$0")/.." && pwd)
 export MONO_IOMAP=all
 export MONO_REGISTRY_PATH="${MONO_REGISTRY_PATH:-$here/run/registry}"
 export PELRAVEL_DEVICE="${PELRAVEL_DEVICE:-$here/stubs/device.ini}"
 export PELRAVEL_TASK_SERVICE="TaskSchedulerStandIn.TaskService, TaskSchedulerStandIn"
 mkdir -p "$MONO_REGISTRY_PATH"
+if [ $# -eq 0 ]; then
+    # The update server stand-in, unless PELRAVEL_WEBSITE points elsewhere, and the installers'.
+    if [ -z "$PELRAVEL_WEBSITE" ]; then
+        port=${PELRAVEL_WEB_PORT:-8765}
+        python3 "$here/stubs/update-server/server.py" "$port" "$here/run/posts" &
+        export PELRAVEL_WEBSITE="http://127.0.0.1:$port/liveupdate.example"
+    fi
+    mono "$here/out/Install.exe"
+fi
 pgrep -x explorer >/dev/null || { "$here/out/explorer" & }
 # mono names a process after its runtime binary, and the host finds its running instance by the
 # process name PELRAVEL.CentralServer: run it from a copy of the runtime under that name.

@@ -1,6 +1,6 @@
 /*
- * Runs the host as the start command does, in a folder of its own: its registry, device
- * description, command port and stand-ins, and sends it commands through C_Client.
+ * Runs the host as the start command does, from a copy of the run folder of its own: its registry,
+ * device description, command port and stand-ins, and sends it commands through C_Client.
  */
 using System;
 using System.Diagnostics;
@@ -20,21 +20,37 @@ namespace Tests
     public sealed class Host : IDisposable
     {
         public static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", ".."));
-        public static readonly string Out = Path.Combine(Root, "out");
         public static readonly byte[] AliveStatus = { 5, 3, 1, 8, 0, 0, 0, 1 };
 
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "pelravel-test-" + Guid.NewGuid().ToString("N"));
+        public readonly string App;
         public readonly int Port = FreePort();
+        public readonly StringBuilder Output = new StringBuilder();
         public Process Process;
+        private Process Server;
 
-        public Host(string Device = "device-desktop.ini")
+        /// <summary>A run folder with the device description; the update server stand-in unless WithServer is false.</summary>
+        public Host(string Device = "device-desktop.ini", bool WithServer = true)
         {
+            App = Path.Combine(Folder, "app");
+            Copy(Path.Combine(Root, "out"), App);
             Directory.CreateDirectory(Path.Combine(Folder, "registry"));
+            Directory.CreateDirectory(Path.Combine(Folder, "events"));
             File.Copy(Path.Combine(Root, "stubs", Device), Path.Combine(Folder, "device.ini"));
             Environment.SetEnvironmentVariable("PELRAVEL_PORT", Port.ToString());
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Folder, "registry"));
             if (System.Diagnostics.Process.GetProcessesByName("explorer").Length == 0)
-                System.Diagnostics.Process.Start(Path.Combine(Out, "explorer"));
+                System.Diagnostics.Process.Start(Path.Combine(App, "explorer"));
+            if (WithServer) StartServer();
+            Run("", "Install.exe").WaitForExit();
+        }
+
+        private static void Copy(string From, string To)
+        {
+            Directory.CreateDirectory(To);
+            foreach (string file in Directory.GetFiles(From)) File.Copy(file, Path.Combine(To, Path.GetFileName(file)));
+            foreach (string dir in Directory.GetDirectories(From))
+                if (!new[] { "Data", "Log", "Download" }.Contains(Path.GetFileName(dir))) Copy(dir, Path.Combine(To, Path.GetFileName(dir)));
         }
 
         private static int FreePort()
@@ -46,12 +62,28 @@ namespace Tests
             return port;
         }
 
-        /// <summary>Runs PELRAVEL.CentralServer with the arguments, under the settings the start command gives.</summary>
-        public Process Run(string Arguments = "")
+        public string Website = "http://127.0.0.1:9/liveupdate.example";
+
+        public void StartServer()
         {
-            string launcher = Path.Combine(Out, "PELRAVEL.CentralServer");
+            int port = FreePort();
+            Server = System.Diagnostics.Process.Start(new ProcessStartInfo("python3", string.Format("\"{0}\" {1} \"{2}\"", Path.Combine(Root, "stubs", "update-server", "server.py"), port, Path.Combine(Folder, "posts"))) { UseShellExecute = false });
+            Website = "http://127.0.0.1:" + port + "/liveupdate.example";
+            Assert.True(Wait(() => { try { new TcpClient("127.0.0.1", port).Close(); return true; } catch { return false; } }, 10));
+        }
+
+        public void StopServer()
+        {
+            if (Server != null && !Server.HasExited) Server.Kill();
+            Server = null;
+        }
+
+        /// <summary>Runs PELRAVEL.CentralServer (or another program of the run folder) with the arguments, under the settings the start command gives.</summary>
+        public Process Run(string Arguments = "", string Program = "PELRAVEL.CentralServer.exe")
+        {
+            string launcher = Path.Combine(App, "PELRAVEL.CentralServer");
             if (!File.Exists(launcher)) File.Copy("/usr/bin/mono-sgen", launcher);
-            ProcessStartInfo start = new ProcessStartInfo(launcher, "\"" + Path.Combine(Out, "PELRAVEL.CentralServer.exe") + "\" " + Arguments);
+            ProcessStartInfo start = new ProcessStartInfo(launcher, "\"" + Path.Combine(App, Program) + "\" " + Arguments);
             start.UseShellExecute = false;
             start.RedirectStandardOutput = true;
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
@@ -59,17 +91,19 @@ namespace Tests
             start.EnvironmentVariables["PELRAVEL_DEVICE"] = Path.Combine(Folder, "device.ini");
             start.EnvironmentVariables["PELRAVEL_PORT"] = Port.ToString();
             start.EnvironmentVariables["PELRAVEL_TASK_SERVICE"] = "TaskSchedulerStandIn.TaskService, TaskSchedulerStandIn";
-            start.EnvironmentVariables["PELRAVEL_WEBSITE"] = Environment.GetEnvironmentVariable("PELRAVEL_WEBSITE") ?? "http://127.0.0.1:9/ODC";
+            start.EnvironmentVariables["PELRAVEL_WEBSITE"] = Website;
+            start.EnvironmentVariables["PELRAVEL_WMI_EVENTS"] = Path.Combine(Folder, "events");
             Process process = System.Diagnostics.Process.Start(start);
-            process.OutputDataReceived += (s, e) => { };
+            process.OutputDataReceived += (s, e) => { lock (Output) Output.AppendLine(e.Data); };
             process.BeginOutputReadLine();
             return process;
         }
 
-        public Host Start()
+        /// <summary>Starts the host and waits until it answers; Ready: until AliveStatus gives the ready echo.</summary>
+        public Host Start(bool Ready = true)
         {
             Process = Run();
-            if (!Wait(() => Send(9999, AliveStatus).Length > 1, 60))
+            if (!Wait(() => Ready ? Send(9999, AliveStatus).SequenceEqual(AliveStatus) : Send(9999, AliveStatus).Length > 1, 60))
             {
                 Dispose();
                 Assert.Fail("the host did not answer");
@@ -87,6 +121,11 @@ namespace Tests
             return Encoding.UTF8.GetString(Send(ID, Command, Text));
         }
 
+        public string Log
+        {
+            get { return string.Concat(Directory.GetFiles(Path.Combine(App, "Log", "One Dragon Center")).Select(File.ReadAllText)); }
+        }
+
         public static bool Wait(Func<bool> Condition, int Seconds)
         {
             return SpinWait.SpinUntil(Condition, Seconds * 1000);
@@ -95,6 +134,7 @@ namespace Tests
         public void Dispose()
         {
             if (Process != null && !Process.HasExited) Process.Kill();
+            StopServer();
             try { Directory.Delete(Folder, true); } catch { }
         }
     }

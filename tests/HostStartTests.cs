@@ -1,3 +1,5 @@
+using System.IO;
+using System.Linq;
 using System.Text;
 using Xunit;
 
@@ -5,13 +7,46 @@ namespace Tests
 {
     public class HostStartTests
     {
+        private static readonly byte[] PlatformInfo = { 5, 3, 1, 8, 0, 0, 0, 2 };
+        private static readonly byte[] ComponentInfo = { 5, 3, 1, 8, 0, 0, 0, 3 };
+        private static readonly byte[] OnlineData = { 5, 3, 1, 8, 0, 0, 1, 1 };
+
         [Fact]
-        public void AliveStatus_without_update_server_answers_the_status_of_the_failed_stage()
+        public void Without_update_server_or_cached_definitions_startup_stops_at_9001()
         {
-            using (Host host = new Host().Start())
+            using (Host host = new Host(WithServer: false).Start(Ready: false))
             {
                 Assert.True(Host.Wait(() => host.SendText(9999, Host.AliveStatus).StartsWith("9001"), 30));
                 Assert.Equal("9001,Parse online data fails.", host.SendText(9999, Host.AliveStatus));
+                Assert.Equal(new byte[1], host.Send(9999, PlatformInfo));
+            }
+        }
+
+        [Fact]
+        public void Notebook_reaches_ready_with_the_server_definitions_and_its_device()
+        {
+            using (Host host = new Host("device.ini").Start())
+            {
+                string platform = host.SendText(9999, PlatformInfo);
+                Assert.Contains("\"Platform_Manufacturer\":\"PELRAVEL Co., Ltd.\"", platform);
+                Assert.Contains("\"Model\":\"Stealth 16 A13V\"", platform);
+                Assert.Contains("\"UI_Platform\":2", platform);
+                Assert.Contains("\"Name\":\"Burn Recovery\"", host.SendText(9999, OnlineData));
+                Assert.StartsWith("[", host.SendText(9999, ComponentInfo));
+            }
+        }
+
+        [Fact]
+        public void Without_update_server_the_cached_definitions_still_bring_the_host_to_ready()
+        {
+            using (Host host = new Host().Start())
+            {
+                host.Send(9999, new byte[] { 5, 3, 1, 8, 255, 255, 255, 255 });
+                Assert.True(host.Process.WaitForExit(30000));
+                host.StopServer();
+                host.Start();
+                Assert.Contains("No network available.", host.Log);
+                Assert.Contains("\"Name\":\"System Restore\"", host.SendText(9999, OnlineData));
             }
         }
 
@@ -21,8 +56,8 @@ namespace Tests
             using (Host host = new Host().Start())
             {
                 var helper = host.Run("Release");
-                Assert.True(helper.WaitForExit(30000));
-                Assert.True(host.Process.WaitForExit(30000));
+                Assert.True(helper.WaitForExit(30000), "helper " + host.Output + host.Log);
+                Assert.True(host.Process.WaitForExit(30000), "host " + host.Output + host.Log);
                 Assert.Empty(host.Send(9999, Host.AliveStatus));
             }
         }

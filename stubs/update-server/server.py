@@ -1,0 +1,57 @@
+#!/usr/bin/env python3
+"""Stand-in for the product's update web server, on 127.0.0.1 only.
+
+GET /<site>/<path> serves www/<path>, where <site> is liveupdate.example or liveupdate-cn.example
+(the host's regional swap); any other path is served from www/ as it is. In the definition files
+(*.dat under www/, not downloads) {{SERVER}} stands for this server's own address. Each POST body
+is kept as a numbered file in the posts folder, with its path in a .path file beside it.
+
+usage: server.py PORT POSTS_FOLDER
+"""
+import http.server
+import os
+import sys
+
+WWW = os.path.join(os.path.dirname(os.path.abspath(__file__)), "www")
+SITES = ("liveupdate.example", "liveupdate-cn.example")
+
+
+class Handler(http.server.BaseHTTPRequestHandler):
+    def do_GET(self):
+        parts = self.path.split("?")[0].lstrip("/").split("/")
+        if parts and parts[0] in SITES:
+            parts = parts[1:]
+        path = os.path.normpath(os.path.join(WWW, *parts))
+        if not path.startswith(WWW) or not os.path.isfile(path):
+            self.send_error(404)
+            return
+        with open(path, "rb") as f:
+            body = f.read()
+        if path.endswith(".dat") and os.path.basename(os.path.dirname(path)) != "files":
+            body = body.replace(b"{{SERVER}}", ("http://127.0.0.1:%d" % self.server.server_port).encode())
+        self.send_response(200)
+        self.send_header("Content-Length", str(len(body)))
+        self.end_headers()
+        self.wfile.write(body)
+
+    def do_POST(self):
+        body = self.rfile.read(int(self.headers.get("Content-Length", 0)))
+        posts = self.server.posts
+        n = len([x for x in os.listdir(posts) if x.endswith(".body")])
+        with open(os.path.join(posts, "%04d.body" % n), "wb") as f:
+            f.write(body)
+        with open(os.path.join(posts, "%04d.path" % n), "w") as f:
+            f.write(self.path)
+        self.send_response(200)
+        self.send_header("Content-Length", "0")
+        self.end_headers()
+
+    def log_message(self, *args):
+        pass
+
+
+if __name__ == "__main__":
+    server = http.server.ThreadingHTTPServer(("127.0.0.1", int(sys.argv[1])), Handler)
+    server.posts = sys.argv[2]
+    os.makedirs(server.posts, exist_ok=True)
+    server.serve_forever()
