@@ -112,11 +112,11 @@ namespace CS_CommonAPI
         [DataMember] public int IsProcessed;
     }
 
-    /// <summary>Platform type that the kernel library reports (PlatformInfo.Platform_Type).</summary>
+    /// <summary>Platform type that the kernel library reports (PlatformInfo.Platform_Type): 1 notebook, 2 board, 3 all-in-one.</summary>
     public enum Enum_Platform
     {
         Non_Support = 0,
-        NB = 2,
+        NB = 1,
         AION = 3,
         NBR7 = 4,
         NBR8 = 5,

@@ -2,13 +2,16 @@
 # Starts the host as this machine runs it: the stand-ins it needs, then the host itself in the
 # foreground. Settings may be given beforehand: PELRAVEL_DEVICE (device description),
 # PELRAVEL_PORT (command port), MONO_REGISTRY_PATH (registry folder), PELRAVEL_WEBSITE (update
-# site; unset, the update server stand-in is started on PELRAVEL_WEB_PORT, default 8765).
+# site; unset, the update server stand-in is started on PELRAVEL_WEB_PORT, default 8765),
+# PELRAVEL_RESTORE_STORE (restore point store), PELRAVEL_WMI_EVENTS (folder of told WMI events).
 here=$(cd "$(dirname "$0")/.." && pwd)
 export MONO_IOMAP=all
 export MONO_REGISTRY_PATH="${MONO_REGISTRY_PATH:-$here/run/registry}"
 export PELRAVEL_DEVICE="${PELRAVEL_DEVICE:-$here/stubs/device.ini}"
 export PELRAVEL_TASK_SERVICE="TaskSchedulerStandIn.TaskService, TaskSchedulerStandIn"
-mkdir -p "$MONO_REGISTRY_PATH"
+export PELRAVEL_RESTORE_STORE="${PELRAVEL_RESTORE_STORE:-$here/run/restore-points.txt}"
+export PELRAVEL_WMI_EVENTS="${PELRAVEL_WMI_EVENTS:-$here/run/events}"
+mkdir -p "$MONO_REGISTRY_PATH" "$PELRAVEL_WMI_EVENTS"
 if [ $# -eq 0 ]; then
     # The update server stand-in, unless PELRAVEL_WEBSITE points elsewhere, and the installers'.
     if [ -z "$PELRAVEL_WEBSITE" ]; then
@@ -17,6 +20,8 @@ if [ $# -eq 0 ]; then
         export PELRAVEL_WEBSITE="http://127.0.0.1:$port/liveupdate.example"
     fi
     mono "$here/out/Install.exe"
+    # The product's privileged service.
+    mono "$here/out/PipeService.exe" &
 fi
 pgrep -x explorer >/dev/null || { "$here/out/explorer" & }
 # mono names a process after its runtime binary, and the host finds its running instance by the

@@ -28,6 +28,7 @@ namespace Tests
         public readonly StringBuilder Output = new StringBuilder();
         public Process Process;
         private Process Server;
+        private Process Explorer;
 
         /// <summary>A run folder with the device description; the update server stand-in unless WithServer is false.</summary>
         public Host(string Device = "device-desktop.ini", bool WithServer = true)
@@ -40,7 +41,7 @@ namespace Tests
             Environment.SetEnvironmentVariable("PELRAVEL_PORT", Port.ToString());
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Folder, "registry"));
             if (System.Diagnostics.Process.GetProcessesByName("explorer").Length == 0)
-                System.Diagnostics.Process.Start(Path.Combine(App, "explorer"));
+                Explorer = System.Diagnostics.Process.Start(new ProcessStartInfo(Path.Combine(Root, "out", "explorer")) { UseShellExecute = false, RedirectStandardOutput = true });
             if (WithServer) StartServer();
             Run("", "Install.exe").WaitForExit();
         }
@@ -135,6 +136,7 @@ namespace Tests
         {
             if (Process != null && !Process.HasExited) Process.Kill();
             StopServer();
+            if (Explorer != null) Explorer.Kill();
             try { Directory.Delete(Folder, true); } catch { }
         }
     }

@@ -56,8 +56,8 @@ namespace Tests
             using (Host host = new Host().Start())
             {
                 var helper = host.Run("Release");
-                Assert.True(helper.WaitForExit(30000), "helper " + host.Output + host.Log);
-                Assert.True(host.Process.WaitForExit(30000), "host " + host.Output + host.Log);
+                Assert.True(helper.WaitForExit(30000));
+                Assert.True(host.Process.WaitForExit(30000));
                 Assert.Empty(host.Send(9999, Host.AliveStatus));
             }
         }

@@ -18,6 +18,11 @@ namespace API_Dynamic
 
         public static string[] DisplayName = { "PELRAVELRecovery", "PELRAVELRecovery" };
 
+        // The component's key under Component in the registry, which also names its log, and the
+        // usage codes that MiscellaneousDataCenter counts.
+        public static string ComponentKey = "PELRAVEL Recovery";
+        public static string[] Codes = { "P025", "P140", "P141", "P142", "P143", "P144", "P145" };
+
         public static CS_CommonAPI.CommandHandler Transfer_ToAPI = null;
 
         public static CS_CommonAPI.Struct_PlatformInfo PlatformInfo;

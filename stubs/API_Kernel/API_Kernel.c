@@ -59,7 +59,7 @@ void Init_SMBIOSData(uint8_t major, uint8_t minor, void *data, uint32_t len) { (
 void GetPlatformInfo(PlatformInfo *info)
 {
     const char *chassis = device[4];
-    info->Platform_Type = strcmp(chassis, "Notebook") == 0 ? 2 : strcmp(chassis, "AIO") == 0 ? 3 : strcmp(chassis, "Desktop") == 0 ? 1 : 0;
+    info->Platform_Type = strcmp(chassis, "Notebook") == 0 ? 1 : strcmp(chassis, "Desktop") == 0 ? 2 : strcmp(chassis, "AIO") == 0 ? 3 : 0;
     put(info->Platform_Manufacturer, 128, device[0]);
     put(info->Model, 128, device[1]);
     put(info->MKT, 128, device[1]);

@@ -3,7 +3,10 @@
  * setting PELRAVEL_DEVICE, lines of Key=Value). Power and USB events, which this machine does not
  * give, are told to the stand-in as files in the folder that the setting PELRAVEL_WMI_EVENTS names:
  * lines of Key=Value, with Class= the event class (Win32_PowerManagementEvent with EventType=,
- * __InstanceCreationEvent or __InstanceDeletionEvent with PNPDeviceID=).
+ * __InstanceCreationEvent or __InstanceDeletionEvent with PNPDeviceID=). root\DEFAULT SystemRestore
+ * keeps its restore points in the store file that the setting PELRAVEL_RESTORE_STORE names, one a
+ * line: sequence number, creation time, event type, restore point type, description, separated by
+ * tabs; the Srclient stand-in removes points from the same file.
  */
 using System.Collections.Generic;
 using System.Globalization;
@@ -113,6 +116,9 @@ namespace System.Management
                     return UsbDevices().Select(x => Row("Dependent", string.Format("\\\\{0}\\root\\cimv2:Win32_PnPEntity.DeviceID=\"{1}\"", Environment.MachineName, ((string)x["DeviceID"]).Replace("\\", "\\\\")))).ToList();
                 case "win32_process":
                     return Processes().ToList();
+                case "systemrestore":
+                    return RestorePoints().Select(x => Row("SequenceNumber", uint.Parse(x[0]), "CreationTime", x[1], "EventType", uint.Parse(x[2]),
+                        "RestorePointType", uint.Parse(x[3]), "Description", x[4])).ToList();
                 case "mssmbios_rawsmbiostables":
                     byte[] table, entry;
                     try
@@ -141,9 +147,48 @@ namespace System.Management
             throw new ManagementException("Invalid method " + MethodName);
         }
 
+        private static string Store
+        {
+            get { return Environment.GetEnvironmentVariable("PELRAVEL_RESTORE_STORE") ?? Path.Combine(Path.GetTempPath(), "pelravel-restore-points.txt"); }
+        }
+
+        private static List<string[]> RestorePoints()
+        {
+            return File.Exists(Store) ? File.ReadAllLines(Store).Where(x => x.Length > 0).Select(x => x.Split('\t')).ToList() : new List<string[]>();
+        }
+
+        /// <summary>SystemRestore's methods; ReturnValue 0 is success, as WMI answers.</summary>
         internal static Dictionary<string, object> InvokeStatic(string Scope, string ClassName, string MethodName, Dictionary<string, object> Input)
         {
-            throw new ManagementException("Invalid method " + ClassName + "." + MethodName);
+            if (!ClassName.Equals("SystemRestore", StringComparison.OrdinalIgnoreCase)) throw new ManagementException("Invalid class " + ClassName);
+            string disabled = Store + ".disabled";
+            uint result = 0;
+            lock (typeof(Provider))
+            {
+                switch (MethodName)
+                {
+                    case "CreateRestorePoint":
+                        if (File.Exists(disabled)) { result = 1058; break; } // ERROR_SERVICE_DISABLED
+                        uint next = RestorePoints().Select(x => uint.Parse(x[0])).DefaultIfEmpty(0u).Max() + 1;
+                        File.AppendAllText(Store, string.Join("\t", next, ManagementDateTimeConverter.ToDmtfDateTime(DateTime.Now), Input["EventType"], Input["RestorePointType"],
+                            Convert.ToString(Input["Description"]).Replace('\t', ' ').Replace('\n', ' ')) + "\n");
+                        break;
+                    case "Restore":
+                        // The restore itself happens at the next start of Windows; here it is recorded.
+                        if (RestorePoints().Any(x => x[0] == Convert.ToString(Input["SequenceNumber"]))) File.WriteAllText(Store + ".restore", Convert.ToString(Input["SequenceNumber"]));
+                        else result = 13; // ERROR_INVALID_DATA
+                        break;
+                    case "Enable":
+                        File.Delete(disabled);
+                        break;
+                    case "Disable":
+                        File.WriteAllText(disabled, Convert.ToString(Input["Drive"]));
+                        break;
+                    default:
+                        throw new ManagementException("Invalid method " + ClassName + "." + MethodName);
+                }
+            }
+            return Row("ReturnValue", result);
         }
 
         /// <summary>A poll that answers the events of the query that came about since the last poll.</summary>

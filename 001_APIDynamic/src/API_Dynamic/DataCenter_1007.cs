@@ -20,7 +20,7 @@ namespace API_Dynamic
 {
     public class MiscellaneousDataCenter
     {
-        private string sComponentName = "System Restore";
+        private string sComponentName = DataCenter.ComponentKey;
         /// <summary>
         /// Dated per-code counts waiting to be sent, mirrored in the ListData registry value and
         /// emptied only after the kernel confirms a send.
@@ -30,7 +30,7 @@ namespace API_Dynamic
         /// Codes that are counted; DataCount ignores any code not listed here, so tracking a new
         /// code means adding it here.
         /// </summary>
-        private List<string> L_code = new List<string> { "P024" };
+        private List<string> L_code = new List<string>(DataCenter.Codes);
         /// <summary>
         /// In-memory copy of the current day's counter per code, kept equal to the DWORD registry
         /// values of the same names.

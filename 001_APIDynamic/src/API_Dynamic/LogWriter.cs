@@ -51,8 +51,8 @@ namespace API_Dynamic
             mFormatProvider = new CultureInfo("en-us");
 
             DateTime.Now.ToString("yyyy-MM-dd", mFormatProvider);
-            mFilename = "SystemRestore.log";
-            mPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\PELRAVEL\\NoteBook\\System Restore\\";
+            mFilename = DataCenter.ComponentKey.Replace(" ", "") + ".log";
+            mPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\PELRAVEL\\NoteBook\\" + DataCenter.ComponentKey + "\\";
 
             try
             {

@@ -25,6 +25,10 @@ namespace API_Dynamic
         internal static CS_CommonAPI.Struct_PlatformInfo PlatformInfo;
         internal static string ComponentName = "System Restore";
         internal static string[] DisplayName = { "System Restore" };
+        /// <summary>The component's key under Component in the registry, which also names its log.</summary>
+        internal static string ComponentKey = "System Restore";
+        /// <summary>The usage codes that MiscellaneousDataCenter counts.</summary>
+        internal static string[] Codes = { "P024" };
         internal static SystemRestore _systemRestore = null;
 
         internal static bool Running = true;
