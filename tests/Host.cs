@@ -10,6 +10,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Xml.Linq;
 using CS_CommonAPI;
 using Xunit;
 
@@ -29,6 +30,7 @@ namespace Tests
         public Process Process;
         private Process Server;
         private Process Explorer;
+        private Process Service;
 
         /// <summary>A run folder with the device description; the update server stand-in unless WithServer is false.</summary>
         public Host(string Device = "device-desktop.ini", bool WithServer = true)
@@ -43,6 +45,7 @@ namespace Tests
             if (System.Diagnostics.Process.GetProcessesByName("explorer").Length == 0)
                 Explorer = System.Diagnostics.Process.Start(new ProcessStartInfo(Path.Combine(Root, "out", "explorer")) { UseShellExecute = false, RedirectStandardOutput = true });
             if (WithServer) StartServer();
+            Service = Run("", "PipeService.exe");
             Run("", "Install.exe").WaitForExit();
         }
 
@@ -84,7 +87,8 @@ namespace Tests
         {
             string launcher = Path.Combine(App, "PELRAVEL.CentralServer");
             if (!File.Exists(launcher)) File.Copy("/usr/bin/mono-sgen", launcher);
-            ProcessStartInfo start = new ProcessStartInfo(launcher, "\"" + Path.Combine(App, Program) + "\" " + Arguments);
+            // Only the host runs under the launcher, which gives it its process name.
+            ProcessStartInfo start = new ProcessStartInfo(Program == "PELRAVEL.CentralServer.exe" ? launcher : "mono", "\"" + Path.Combine(App, Program) + "\" " + Arguments);
             start.UseShellExecute = false;
             start.RedirectStandardOutput = true;
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
@@ -94,6 +98,8 @@ namespace Tests
             start.EnvironmentVariables["PELRAVEL_TASK_SERVICE"] = "TaskSchedulerStandIn.TaskService, TaskSchedulerStandIn";
             start.EnvironmentVariables["PELRAVEL_WEBSITE"] = Website;
             start.EnvironmentVariables["PELRAVEL_WMI_EVENTS"] = Path.Combine(Folder, "events");
+            start.EnvironmentVariables["PELRAVEL_RESTORE_STORE"] = Path.Combine(Folder, "restore-points.txt");
+            start.EnvironmentVariables["PELRAVEL_SERVICE_PIPE"] = "PELRAVEL_Service_" + Port;
             Process process = System.Diagnostics.Process.Start(start);
             process.OutputDataReceived += (s, e) => { lock (Output) Output.AppendLine(e.Data); };
             process.BeginOutputReadLine();
@@ -127,6 +133,34 @@ namespace Tests
             get { return string.Concat(Directory.GetFiles(Path.Combine(App, "Log", "One Dragon Center")).Select(File.ReadAllText)); }
         }
 
+        private string ValuesFile(string Key)
+        {
+            return Path.Combine(Folder, "registry", "LocalMachine", Key.ToLowerInvariant().Replace('\\', '/'), "values.xml");
+        }
+
+        /// <summary>A value of HKEY_LOCAL_MACHINE\Key as mono keeps it on disk; null when it is missing.</summary>
+        public string Registry(string Key, string Name)
+        {
+            try
+            {
+                XElement value = XElement.Load(ValuesFile(Key)).Elements("value").FirstOrDefault(x => (string)x.Attribute("name") == Name);
+                return value == null ? null : value.Value;
+            }
+            catch (IOException) { return null; }
+            catch (System.Xml.XmlException) { return null; }
+        }
+
+        /// <summary>Writes a string or int value of HKEY_LOCAL_MACHINE\Key while the host is not running.</summary>
+        public void SetRegistry(string Key, string Name, object Value)
+        {
+            string file = ValuesFile(Key);
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            XElement values = File.Exists(file) ? XElement.Load(file) : new XElement("values");
+            values.Elements("value").Where(x => (string)x.Attribute("name") == Name).Remove();
+            values.Add(new XElement("value", new XAttribute("name", Name), new XAttribute("type", Value is int ? "int" : "string"), Value.ToString()));
+            values.Save(file);
+        }
+
         public static bool Wait(Func<bool> Condition, int Seconds)
         {
             return SpinWait.SpinUntil(Condition, Seconds * 1000);
@@ -136,6 +170,7 @@ namespace Tests
         {
             if (Process != null && !Process.HasExited) Process.Kill();
             StopServer();
+            if (!Service.HasExited) Service.Kill();
             if (Explorer != null) Explorer.Kill();
             try { Directory.Delete(Folder, true); } catch { }
         }
