@@ -30,6 +30,25 @@ namespace CS_CommonAPI
         void ProcessChange_Event_Arrived(string Type, string Process_Name, int Process_ID);
     }
 
+    /// <summary>
+    /// A WPF page plug-in of the product's UI program. Only that program touches this contract, so
+    /// the host and the API plug-ins never load WPF through it.
+    /// </summary>
+    public interface IPlugin_UI
+    {
+        void ComponentID(int ID);
+        string ComponentName();
+        string[] FeatureName();
+        string[] DisplayName();
+        int MainEntry();
+        void MapToContent(string DisplayName, System.Windows.Controls.Grid Grid_Content);
+        void Release();
+        void Transfer_StructData(Struct_PlatformInfo PlatformInfo);
+        byte[] Transfer_Command(byte[] SourceData);
+        void Transfer_ToUI(CommandHandler FeedBackHandler);
+        void Execute_Command(EventHandler FeedBackHandler);
+    }
+
     public struct Struct_RequestData
     {
         public int ID;

@@ -132,7 +132,7 @@ namespace UC_Dynamic
                         // absolute URI.
                         if (rd.Source.OriginalString.Contains("1033"))
                         {
-                            rd.Source = new Uri((rd.Source.OriginalString).Replace("1033", this.OS_LCID.ToString()));
+                            rd.Source = new Uri((rd.Source.OriginalString).Replace("1033", this.OS_LCID.ToString()), UriKind.Relative);
                         }
                     }
                 }

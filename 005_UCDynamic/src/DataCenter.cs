@@ -103,6 +103,14 @@ namespace UC_Dynamic
     /// </summary>
     internal static class DataCenter
     {
+        /// <summary>The UI platform types (PlatformInfo.UI_Platform) that the layouts tell apart.</summary>
+        internal enum Dic_Platform : byte
+        {
+            Desktop = 1,
+            NB = 2,
+            Tablet = 3
+        }
+
         /// <summary>
         /// 定義ComponentID儲存區，在UI main.dll的Load Component的時候，會透過index順序號入來至此處定義。
         /// </summary>

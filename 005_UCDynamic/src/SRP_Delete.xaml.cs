@@ -13,7 +13,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using System.Windows.Input;
-using CS_CommonAPI.ExtensionClass;
 
 namespace UC_Dynamic
 {
@@ -171,7 +170,7 @@ namespace UC_Dynamic
                     {
                         if (res.Source.OriginalString.Contains("1033"))
                         {
-                            res.Source = new Uri(res.Source.OriginalString.Replace("1033", OS_LCID.ToString()));
+                            res.Source = new Uri(res.Source.OriginalString.Replace("1033", OS_LCID.ToString()), UriKind.Relative);
                         }
                     }
                 }

@@ -11,7 +11,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using CS_CommonAPI.ExtensionClass;
 
 namespace UC_Dynamic
 {
@@ -153,7 +152,7 @@ namespace UC_Dynamic
                     {
                         if (res.Source.OriginalString.Contains("1033"))
                         {
-                            res.Source = new Uri(res.Source.OriginalString.Replace("1033", OS_LCID.ToString()));
+                            res.Source = new Uri(res.Source.OriginalString.Replace("1033", OS_LCID.ToString()), UriKind.Relative);
                         }
                     }
                 }

@@ -195,7 +195,7 @@ namespace UC_Dynamic
                     }
                     else if (dictionary.Source.OriginalString.Contains("1033"))
                     {
-                        dictionary.Source = new Uri(dictionary.Source.OriginalString.Replace("1033", OS_LCID.ToString()));
+                        dictionary.Source = new Uri(dictionary.Source.OriginalString.Replace("1033", OS_LCID.ToString()), UriKind.Relative);
                     }
                 }
                 catch
