@@ -115,7 +115,7 @@ namespace Tests
         [Fact]
         public void BurnRecovery_on_a_board_lays_out_its_tool_and_keeps_its_registry_settings()
         {
-            File.Delete("/RE_DRIVE/RECOVERY/BurnRecovery.exe");
+            if (File.Exists("/RE_DRIVE/RECOVERY/BurnRecovery.exe")) File.Delete("/RE_DRIVE/RECOVERY/BurnRecovery.exe");
             using (Host host = new Host().Start())
             {
                 Assert.True(File.Exists("/RE_DRIVE/RECOVERY/BurnRecovery.exe"));
