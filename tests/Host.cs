@@ -36,7 +36,7 @@ namespace Tests
         public Host(string Device = "device-desktop.ini", bool WithServer = true)
         {
             App = Path.Combine(Folder, "app");
-            Copy(Path.Combine(Root, "out"), App);
+            Copy(Path.Combine(Root, "out"), App, "Data", "Log", "Download", "Update", "PreInstall");
             Directory.CreateDirectory(Path.Combine(Folder, "registry"));
             Directory.CreateDirectory(Path.Combine(Folder, "events"));
             File.Copy(Path.Combine(Root, "stubs", Device), Path.Combine(Folder, "device.ini"));
@@ -49,12 +49,13 @@ namespace Tests
             Run("", "Install.exe").WaitForExit();
         }
 
-        private static void Copy(string From, string To)
+        /// <summary>Copies a folder, less the folders named in Skip at its top.</summary>
+        private static void Copy(string From, string To, params string[] Skip)
         {
             Directory.CreateDirectory(To);
             foreach (string file in Directory.GetFiles(From)) File.Copy(file, Path.Combine(To, Path.GetFileName(file)));
             foreach (string dir in Directory.GetDirectories(From))
-                if (!new[] { "Data", "Log", "Download" }.Contains(Path.GetFileName(dir))) Copy(dir, Path.Combine(To, Path.GetFileName(dir)));
+                if (!Skip.Contains(Path.GetFileName(dir))) Copy(dir, Path.Combine(To, Path.GetFileName(dir)));
         }
 
         private static int FreePort()
@@ -68,10 +69,17 @@ namespace Tests
 
         public string Website = "http://127.0.0.1:9/liveupdate.example";
 
+        /// <summary>The update server's folder of this run, a copy of stubs/update-server/www.</summary>
+        public string Www
+        {
+            get { return Path.Combine(Folder, "www"); }
+        }
+
         public void StartServer()
         {
             int port = FreePort();
-            Server = System.Diagnostics.Process.Start(new ProcessStartInfo("python3", string.Format("\"{0}\" {1} \"{2}\"", Path.Combine(Root, "stubs", "update-server", "server.py"), port, Path.Combine(Folder, "posts"))) { UseShellExecute = false });
+            if (!Directory.Exists(Www)) Copy(Path.Combine(Root, "stubs", "update-server", "www"), Www);
+            Server = System.Diagnostics.Process.Start(new ProcessStartInfo("python3", string.Format("\"{0}\" {1} \"{2}\" \"{3}\"", Path.Combine(Root, "stubs", "update-server", "server.py"), port, Path.Combine(Folder, "posts"), Www)) { UseShellExecute = false });
             Website = "http://127.0.0.1:" + port + "/liveupdate.example";
             Assert.True(Wait(() => { try { new TcpClient("127.0.0.1", port).Close(); return true; } catch { return false; } }, 10));
         }

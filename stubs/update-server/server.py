@@ -6,7 +6,7 @@ GET /<site>/<path> serves www/<path>, where <site> is liveupdate.example or live
 (*.dat under www/, not downloads) {{SERVER}} stands for this server's own address. Each POST body
 is kept as a numbered file in the posts folder, with its path in a .path file beside it.
 
-usage: server.py PORT POSTS_FOLDER
+usage: server.py PORT POSTS_FOLDER [WWW_FOLDER]   (default: www beside this file)
 """
 import http.server
 import os
@@ -21,8 +21,9 @@ class Handler(http.server.BaseHTTPRequestHandler):
         parts = self.path.split("?")[0].lstrip("/").split("/")
         if parts and parts[0] in SITES:
             parts = parts[1:]
-        path = os.path.normpath(os.path.join(WWW, *parts))
-        if not path.startswith(WWW) or not os.path.isfile(path):
+        www = self.server.www
+        path = os.path.normpath(os.path.join(www, *parts))
+        if not path.startswith(www) or not os.path.isfile(path):
             self.send_error(404)
             return
         with open(path, "rb") as f:
@@ -53,5 +54,6 @@ class Handler(http.server.BaseHTTPRequestHandler):
 if __name__ == "__main__":
     server = http.server.ThreadingHTTPServer(("127.0.0.1", int(sys.argv[1])), Handler)
     server.posts = sys.argv[2]
+    server.www = os.path.abspath(sys.argv[3]) if len(sys.argv) > 3 else WWW
     os.makedirs(server.posts, exist_ok=True)
     server.serve_forever()
