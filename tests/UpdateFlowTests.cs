@@ -86,5 +86,31 @@ namespace Tests
                 Assert.Null(host.Registry(Component + "SDK", "IsPreInstall"));
             }
         }
+
+        [Fact]
+        public void LU_InstallData_restarts_the_notebook_host_into_update_mode_which_installs_the_package()
+        {
+            // The install data go to the root of the host's drive, as on Windows: here /PELRAVEL/OneDC.
+            bool created = !Directory.Exists("/PELRAVEL");
+            try
+            {
+                using (Host host = new Host("device.ini").Start())
+                {
+                    string crc = Package(host);
+                    host.Send(9999, Command(5, 2), "[{\"Component\":\"Burn Recovery\",\"DisplayStr\":\"Burn Recovery\",\"FileName\":\"Install.exe\",\"WebPath\":\"/Setup/\"," +
+                        "\"Parameter\":\"\\\"Burn Recovery\\\" 4.0.0.0\",\"CRC\":\"" + crc + "\",\"Size\":1,\"iType\":81,\"InstallReboot\":0,\"IsProcessed\":0}]");
+                    Assert.True(host.Process.WaitForExit(30000));
+                    Assert.True(File.Exists("/PELRAVEL/OneDC/InstallData.dat"));
+                    host.Start();
+                    Assert.Equal("4.0.0.0", host.Registry(Component + "Burn Recovery", "Version"));
+                    Assert.Contains("LU Install Burn Recovery is done [0].", host.Log);
+                    Assert.False(File.Exists("/PELRAVEL/OneDC/InstallData.dat"));
+                }
+            }
+            finally
+            {
+                if (created && Directory.Exists("/PELRAVEL")) Directory.Delete("/PELRAVEL", true);
+            }
+        }
     }
 }
