@@ -2,7 +2,8 @@
 # Starts the host as this machine runs it: the stand-ins it needs, then the host itself in the
 # foreground. Settings may be given beforehand: PELRAVEL_DEVICE (device description),
 # PELRAVEL_PORT (command port), MONO_REGISTRY_PATH (registry folder), PELRAVEL_WEBSITE (update
-# site; unset, the update server stand-in is started on PELRAVEL_WEB_PORT, default 8765),
+# site; unset, the update server stand-in is started on PELRAVEL_WEB_PORT, default 8765, and its
+# HTTPS side on the next port),
 # PELRAVEL_RESTORE_STORE (restore point store), PELRAVEL_WMI_EVENTS (folder of told WMI events).
 here=$(cd "$(dirname "$0")/.." && pwd)
 export MONO_IOMAP=all
@@ -16,7 +17,13 @@ if [ $# -eq 0 ]; then
     # The update server stand-in, unless PELRAVEL_WEBSITE points elsewhere, and the installers'.
     if [ -z "$PELRAVEL_WEBSITE" ]; then
         port=${PELRAVEL_WEB_PORT:-8765}
-        python3 "$here/stubs/update-server/server.py" "$port" "$here/run/posts" &
+        # Its HTTPS side, for the cloud posts, has a certificate of its own that mono trusts
+        # through the user store of the HOME the host runs with.
+        export HOME="$here/run/home"
+        mkdir -p "$HOME"
+        [ -f "$HOME/cert.pem" ] || { openssl req -x509 -newkey rsa:2048 -nodes -keyout "$HOME/key.pem" -out "$HOME/cert.pem" \
+            -subj /CN=127.0.0.1 -addext subjectAltName=IP:127.0.0.1 -days 365 2>/dev/null && cert-sync --quiet --user "$HOME/cert.pem"; }
+        python3 "$here/stubs/update-server/server.py" "$port" "$here/run/posts" "" $((port + 1)) "$HOME/cert.pem" "$HOME/key.pem" &
         export PELRAVEL_WEBSITE="http://127.0.0.1:$port/liveupdate.example"
     fi
     mono "$here/out/Install.exe"

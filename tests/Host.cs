@@ -79,9 +79,27 @@ namespace Tests
         {
             int port = FreePort();
             if (!Directory.Exists(Www)) Copy(Path.Combine(Root, "stubs", "update-server", "www"), Www);
-            Server = System.Diagnostics.Process.Start(new ProcessStartInfo("python3", string.Format("\"{0}\" {1} \"{2}\" \"{3}\"", Path.Combine(Root, "stubs", "update-server", "server.py"), port, Path.Combine(Folder, "posts"), Www)) { UseShellExecute = false });
+            // The HTTPS side's certificate, trusted by mono through the user store of the HOME the host runs with.
+            if (!File.Exists(Path.Combine(Folder, "cert.pem")))
+            {
+                Shell("openssl", "req -x509 -newkey rsa:2048 -nodes -keyout key.pem -out cert.pem -subj /CN=127.0.0.1 -addext subjectAltName=IP:127.0.0.1 -days 2");
+                Shell("cert-sync", "--quiet --user cert.pem");
+            }
+            Server = System.Diagnostics.Process.Start(new ProcessStartInfo("python3", string.Format("\"{0}\" {1} \"{2}\" \"{3}\" {4} cert.pem key.pem",
+                Path.Combine(Root, "stubs", "update-server", "server.py"), port, Path.Combine(Folder, "posts"), Www, FreePort())) { UseShellExecute = false, WorkingDirectory = Folder });
             Website = "http://127.0.0.1:" + port + "/liveupdate.example";
             Assert.True(Wait(() => { try { new TcpClient("127.0.0.1", port).Close(); return true; } catch { return false; } }, 10));
+        }
+
+        private void Shell(string Program, string Arguments)
+        {
+            ProcessStartInfo start = new ProcessStartInfo(Program, Arguments) { UseShellExecute = false, WorkingDirectory = Folder, RedirectStandardError = true, RedirectStandardOutput = true };
+            start.EnvironmentVariables["HOME"] = Folder;
+            using (Process process = System.Diagnostics.Process.Start(start))
+            {
+                process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+            }
         }
 
         public void StopServer()
@@ -106,6 +124,7 @@ namespace Tests
             start.EnvironmentVariables["PELRAVEL_TASK_SERVICE"] = "TaskSchedulerStandIn.TaskService, TaskSchedulerStandIn";
             start.EnvironmentVariables["PELRAVEL_WEBSITE"] = Website;
             start.EnvironmentVariables["PELRAVEL_WMI_EVENTS"] = Path.Combine(Folder, "events");
+            start.EnvironmentVariables["HOME"] = Folder;
             start.EnvironmentVariables["PELRAVEL_RESTORE_STORE"] = Path.Combine(Folder, "restore-points.txt");
             start.EnvironmentVariables["PELRAVEL_SERVICE_PIPE"] = "PELRAVEL_Service_" + Port;
             Process process = System.Diagnostics.Process.Start(start);

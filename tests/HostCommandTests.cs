@@ -129,5 +129,28 @@ namespace Tests
                 Assert.True(Host.Wait(() => host.Output.ToString().Contains("USB_Event_Arrived : Arrive, USB\\VID_1234&PID_5678\\A1"), 10));
             }
         }
+
+        [Fact]
+        public void A_network_change_records_the_VPN_status()
+        {
+            using (Host host = new Host().Start())
+            {
+                string address = "127.0.0." + (2 + host.Port % 250) + "/32";
+                Process("ip", "addr add " + address + " dev lo");
+                try
+                {
+                    Assert.True(Host.Wait(() => host.Registry(Sdk, "VPN Status") == "0", 10));
+                }
+                finally
+                {
+                    Process("ip", "addr del " + address + " dev lo");
+                }
+            }
+        }
+
+        private static void Process(string Program, string Arguments)
+        {
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Program, Arguments) { UseShellExecute = false }).WaitForExit();
+        }
     }
 }

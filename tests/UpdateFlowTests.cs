@@ -78,10 +78,10 @@ namespace Tests
                 host.SetRegistry(Component + "SDK", "IsPreInstall", 1);
                 host.Start(Ready: false);
                 Assert.Equal(new byte[] { 1 }, host.Send(9999, Command(0, 5)));
-                Assert.True(Host.Wait(() => host.SendText(9999, Host.AliveStatus).Contains("\"ID_1\":301,\"ID_2\":102"), 30));
+                Assert.True(Host.Wait(() => host.SendText(9999, Host.AliveStatus).Contains("\"ID_1\":301,\"ID_2\":102"), 30), host.Log);
                 host.Send(9999, Command(0, 7));
                 host.Send(9999, Command(0, 6));
-                Assert.True(Host.Wait(() => host.SendText(9999, Host.AliveStatus).Contains("\"ID_1\":8888"), 60));
+                Assert.True(Host.Wait(() => host.SendText(9999, Host.AliveStatus).Contains("\"ID_1\":8888"), 60), host.Log);
                 Assert.Equal("3.0.0.0", host.Registry(Component + "Burn Recovery", "Version"));
                 Assert.Null(host.Registry(Component + "SDK", "IsPreInstall"));
             }

@@ -1,0 +1,43 @@
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>The host's data jobs: registrations and the cloud sync post to the update server stand-in.</summary>
+    public class DataJobTests
+    {
+        private static byte[] Command(byte b7)
+        {
+            return new byte[] { 5, 3, 1, 8, 0, 0, 7, b7 };
+        }
+
+        private static string Posts(Host host)
+        {
+            string folder = Path.Combine(host.Folder, "posts");
+            return Directory.Exists(folder) ? string.Concat(Directory.GetFiles(folder, "*.body").OrderBy(x => x).Select(File.ReadAllText)) : "";
+        }
+
+        [Fact]
+        public void RegisterReady_starts_the_cloud_sync_and_registrations_are_posted_after_it()
+        {
+            using (Host host = new Host())
+            {
+                string data = Path.Combine(host.Www, "DefineData", "Define_Base.dat");
+                File.WriteAllText(data, File.ReadAllText(data).Replace("\"SyncMode\": 0, \"SyncCycle\": 0", "\"SyncMode\": 4, \"SyncCycle\": 1"));
+                Directory.CreateDirectory(Path.Combine(host.App, "Data"));
+                File.WriteAllText(Path.Combine(host.App, "Data", "ActionData.dat"), "{\"DataType\":\"Action Data\",\"ActionDatas\":[{\"Date\":\"20261201\",\"Ticks\":0,\"Actions\":[\"Open\"],\"Datas\":[2]}]}");
+                host.Start();
+                host.Send(9999, Command(1), "[{\"email\":\"before@example.com\",\"SN\":\"A1\"}]");
+                Assert.Contains("Sync Cloud Data Fail.", host.Log);
+
+                host.Send(9999, Command(2), "user@example.com,00:11:22:33:44:55");
+                Assert.True(Host.Wait(() => Posts(host).Contains("user@example.com"), 30));
+                Assert.True(Host.Wait(() => Posts(host).Contains("\"Date\":\"20261201\""), 30));
+                host.Send(9999, Command(1), "[{\"email\":\"buyer@example.com\",\"SN\":\"K2311N0012345\"}]");
+                Assert.True(Host.Wait(() => Posts(host).Contains("\"DataType\":\"Registration\"") && Posts(host).Contains("buyer@example.com"), 10));
+                Assert.DoesNotContain("before@example.com", Posts(host));
+            }
+        }
+    }
+}
