@@ -112,5 +112,19 @@ namespace Tests
                 if (created && Directory.Exists("/PELRAVEL")) Directory.Delete("/PELRAVEL", true);
             }
         }
+
+        [Fact]
+        public void Update_mode_on_a_board_looks_for_the_Support_plugin_and_then_starts_as_usual()
+        {
+            using (Host host = new Host())
+            {
+                host.SetRegistry(Component + "SDK", "UpdateStatus", 2);
+                host.SetRegistry(Component + "Support", "UnComponent", "Burn Recovery");
+                host.Start();
+                Assert.Contains("Load component Support : File is not exist.", host.Log);
+                Assert.Equal("1", host.Registry(Component + "SDK", "IsUpdateMode"));
+                Assert.Equal("0", host.Registry(Component + "SDK", "UpdateStatus"));
+            }
+        }
     }
 }
