@@ -61,5 +61,32 @@ namespace Tests
                 Assert.Empty(host.Send(9999, Host.AliveStatus));
             }
         }
+
+        [Fact]
+        public void A_board_of_another_maker_is_reset_to_no_platform()
+        {
+            using (Host host = new Host())
+            {
+                string device = Path.Combine(host.Folder, "device.ini");
+                File.WriteAllText(device, File.ReadAllText(device).Replace("PELRAVEL Co., Ltd.", "Other Inc."));
+                host.Start();
+                string platform = host.SendText(9999, PlatformInfo);
+                Assert.Contains("\"Platform_Manufacturer\":\"\"", platform);
+                Assert.Contains("\"Platform_Type\":0", platform);
+                Assert.Contains("\"PCB_Ver\":\"0.0\"", platform);
+            }
+        }
+
+        [Fact]
+        public void The_registry_UI_platform_overrides_the_rules_and_decides_which_plugins_load()
+        {
+            using (Host host = new Host())
+            {
+                host.SetRegistry(@"SOFTWARE\WOW6432Node\PELRAVEL\One Dragon Center\Component\SDK", "Is_UI_Platform", 3);
+                host.Start();
+                Assert.Contains("\"UI_Platform\":3", host.SendText(9999, PlatformInfo));
+                Assert.DoesNotContain("System Restore", host.SendText(9999, ComponentInfo));
+            }
+        }
     }
 }
