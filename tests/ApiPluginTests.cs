@@ -95,7 +95,7 @@ namespace Tests
                 host.Start();
                 Assert.Equal("increase count of P024", host.SendText(1007, None, "UC_Loaded"));
                 Assert.True(Host.Wait(() => host.Registry(Key + @"System Restore\MiscellaneousData", "P024") == "1", 10));
-                Assert.Contains(">> 9999, 05 03 01 08 00 00 08 02", host.Output.ToString());
+                Assert.Contains(">> 9999, 05 03 01 08 00 00 08 02", host.OutputText);
                 Assert.Contains("\"Code\":\"P024\"", host.Registry(Key + @"System Restore\MiscellaneousData", "ListData"));
             }
         }

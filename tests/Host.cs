@@ -26,7 +26,13 @@ namespace Tests
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "pelravel-test-" + Guid.NewGuid().ToString("N"));
         public readonly string App;
         public readonly int Port = FreePort();
-        public readonly StringBuilder Output = new StringBuilder();
+        private readonly StringBuilder Output = new StringBuilder();
+
+        /// <summary>What the host has written to its console so far.</summary>
+        public string OutputText
+        {
+            get { lock (Output) return Output.ToString(); }
+        }
         public Process Process;
         private Process Server;
         private Process Explorer;
@@ -97,6 +103,7 @@ namespace Tests
             start.EnvironmentVariables["HOME"] = Folder;
             using (Process process = System.Diagnostics.Process.Start(start))
             {
+                process.StandardError.ReadToEnd();
                 process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
             }

@@ -104,7 +104,7 @@ namespace Tests
             using (Host host = new Host().Start())
             {
                 Assert.True(host.Run("SESSION_LOGON").WaitForExit(30000));
-                Assert.True(Host.Wait(() => host.Output.ToString().Contains("Power_Event_Arrived : ResumeAutomatic"), 10));
+                Assert.True(Host.Wait(() => host.OutputText.Contains("Power_Event_Arrived : ResumeAutomatic"), 10));
             }
         }
 
@@ -125,8 +125,8 @@ namespace Tests
             {
                 File.WriteAllText(Path.Combine(host.Folder, "events", "1"), "Class=Win32_PowerManagementEvent\nEventType=18\n");
                 File.WriteAllText(Path.Combine(host.Folder, "events", "2"), "Class=__InstanceCreationEvent\nPNPDeviceID=USB\\VID_1234&PID_5678\\A1\n");
-                Assert.True(Host.Wait(() => host.Output.ToString().Contains("Power_Event_Arrived : ResumeAutomatic"), 10));
-                Assert.True(Host.Wait(() => host.Output.ToString().Contains("USB_Event_Arrived : Arrive, USB\\VID_1234&PID_5678\\A1"), 10));
+                Assert.True(Host.Wait(() => host.OutputText.Contains("Power_Event_Arrived : ResumeAutomatic"), 10));
+                Assert.True(Host.Wait(() => host.OutputText.Contains("USB_Event_Arrived : Arrive, USB\\VID_1234&PID_5678\\A1"), 10));
             }
         }
 
