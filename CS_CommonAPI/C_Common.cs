@@ -149,6 +149,27 @@ namespace CS_CommonAPI
                 }
             }
         }
+
+        /// <summary>The text that EncryptBase64 gave Base64 for under the same Key; "" when Base64 is none of its output.</summary>
+        public static string DecryptBase64(string Base64, string Key)
+        {
+            try
+            {
+                using (Aes aes = Aes.Create())
+                using (SHA256 sha = SHA256.Create())
+                using (MD5 md5 = MD5.Create())
+                {
+                    aes.Key = sha.ComputeHash(Encoding.UTF8.GetBytes(Key));
+                    aes.IV = md5.ComputeHash(Encoding.UTF8.GetBytes(Key));
+                    byte[] data = Convert.FromBase64String(Base64);
+                    using (ICryptoTransform dec = aes.CreateDecryptor())
+                    {
+                        return Encoding.UTF8.GetString(dec.TransformFinalBlock(data, 0, data.Length));
+                    }
+                }
+            }
+            catch { return ""; }
+        }
     }
 
     public static class C_Web

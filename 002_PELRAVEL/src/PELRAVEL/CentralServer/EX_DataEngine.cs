@@ -830,7 +830,7 @@ namespace PELRAVEL.CentralServer
             {
                 Azure_ActionData ActionData = null;
 
-                string JSON = C_File.GetFileContent(DataCenter.PlatformInfo.Path_DC_Data + "ActionData.dat");
+                string JSON = C_Encrypt.DecryptBase64(C_File.GetFileContent(DataCenter.PlatformInfo.Path_DC_Data + "ActionData.dat"), DataCenter.CryptoKey);
                 if (!string.IsNullOrWhiteSpace(JSON))
                 {
                     ActionData = EX_JSON.JSONDeSerializer<Azure_ActionData>(JSON);
@@ -852,6 +852,8 @@ namespace PELRAVEL.CentralServer
                                 // CollectAction's writes to the same file.
                                 lock (balanceLock)
                                 {
+                                    // Today's entry was left out of the post: the kept record is CollectAction's copy, or the file again.
+                                    ActionData = ActionData_Now ?? EX_JSON.JSONDeSerializer<Azure_ActionData>(C_Encrypt.DecryptBase64(C_File.GetFileContent(DataCenter.PlatformInfo.Path_DC_Data + "ActionData.dat"), DataCenter.CryptoKey));
                                     ActionData.ActionDatas.RemoveAll(x => !x.Date.Equals(Date));
 
                                     JSON = EX_JSON.JSONSerializer<Azure_ActionData>(ActionData);
@@ -938,7 +940,7 @@ namespace PELRAVEL.CentralServer
                         //Init ActionData
                         if (ActionData_Now == null)
                         {
-                            JSON = C_File.GetFileContent(DataCenter.PlatformInfo.Path_DC_Data + "ActionData.dat");
+                            JSON = C_Encrypt.DecryptBase64(C_File.GetFileContent(DataCenter.PlatformInfo.Path_DC_Data + "ActionData.dat"), DataCenter.CryptoKey);
                             // EX_JSON returns null when the content cannot be deserialized. The
                             // next check then starts a new record.
                             ActionData_Now = EX_JSON.JSONDeSerializer<Azure_ActionData>(JSON);
