@@ -62,15 +62,20 @@ namespace Tests
             }
         }
 
+        private const string ProtectionRead = @"SystemRestoreRwRegistry;HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion\SystemRestore;RPSessionInterval; ;R";
+
         [Fact]
         public void SystemRestore_creates_no_point_while_protection_is_off()
         {
             using (Host host = new Host().Start())
             {
+                // The page reads the protection state through the service, another process.
                 Assert.Equal("true", host.SendText(1007, None, "SystemRestore;restoreDriveoOpen;0; "));
+                Assert.Equal("0", host.SendText(1007, None, ProtectionRead));
                 host.SendText(1007, None, "SystemRestore;create;0;Off");
                 Assert.True(Host.Wait(() => host.SendText(1007, None, "SystemRestoreResult; ; ; ") == "false", 10));
                 Assert.Equal("true", host.SendText(1007, None, "SystemRestore;restoreDriveoOpen;1; "));
+                Assert.Equal("1", host.SendText(1007, None, ProtectionRead));
                 host.SendText(1007, None, "SystemRestore;create;0;On");
                 Assert.True(Host.Wait(() => host.SendText(1007, None, "SystemRestoreResult; ; ; ") == "true", 10));
             }

@@ -81,6 +81,12 @@ namespace Tests
             get { return Path.Combine(Folder, "www"); }
         }
 
+        /// <summary>The record of the programs that jobs started, as their stand-ins keep it.</summary>
+        public string Programs
+        {
+            get { return Path.Combine(Folder, "programs.txt"); }
+        }
+
         public void StartServer()
         {
             int port = FreePort();
@@ -134,6 +140,9 @@ namespace Tests
             start.EnvironmentVariables["HOME"] = Folder;
             start.EnvironmentVariables["PELRAVEL_RESTORE_STORE"] = Path.Combine(Folder, "restore-points.txt");
             start.EnvironmentVariables["PELRAVEL_SERVICE_PIPE"] = "PELRAVEL_Service_" + Port;
+            start.EnvironmentVariables["PELRAVEL_PROGRAM_RECORD"] = Programs;
+            start.EnvironmentVariables["windir"] = Path.Combine(App, "Windows");
+            start.EnvironmentVariables["PATH"] = Path.Combine(App, "Windows", "System32") + ":" + Environment.GetEnvironmentVariable("PATH");
             Process process = System.Diagnostics.Process.Start(start);
             process.OutputDataReceived += (s, e) => { lock (Output) Output.AppendLine(e.Data); };
             process.BeginOutputReadLine();

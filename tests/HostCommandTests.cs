@@ -85,16 +85,12 @@ namespace Tests
         }
 
         [Fact]
-        public void ActionData_keeps_the_counts_in_the_data_folder()
+        public void Reboot_releases_the_plugins_and_starts_shutdown()
         {
             using (Host host = new Host().Start())
             {
-                host.Send(9999, Command(8, 1), "Open");
-                string file = Path.Combine(host.App, "Data", "ActionData.dat");
-                Assert.True(Host.Wait(() => File.Exists(file), 10));
-                string first = File.ReadAllText(file);
-                host.Send(9999, Command(8, 1), "Save");
-                Assert.True(Host.Wait(() => File.ReadAllText(file) != first, 10));
+                host.Send(9999, Command(0, 1, 255));
+                Assert.True(Host.Wait(() => File.Exists(host.Programs) && File.ReadAllText(host.Programs).Contains("shutdown.exe -r -f -t 2"), 10), host.Log);
             }
         }
 

@@ -33,6 +33,9 @@ namespace Tests
                 Assert.Contains("\"UI_Platform\":2", platform);
                 Assert.Contains("\"Name\":\"Burn Recovery\"", host.SendText(9999, OnlineData));
                 Assert.StartsWith("[", host.SendText(9999, ComponentInfo));
+                // The notification program's task at startup ran and ended with 0.
+                Assert.Contains("PELRAVEL.NotifyServer.exe Detect_DisplayID", File.ReadAllText(host.Programs));
+                Assert.Contains("Execute [READY] : 0.", host.Log);
             }
         }
 

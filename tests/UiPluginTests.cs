@@ -1,3 +1,4 @@
+using System.IO;
 using Xunit;
 
 namespace Tests
@@ -34,7 +35,8 @@ namespace Tests
                 host.SendText(1007, None, @"SystemRestoreRwRegistry;HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion\SystemRestore;RPSessionInterval;1;W");
                 Assert.True(Host.Wait(() => host.SendText(1007, None, @"SystemRestoreRwRegistry;HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion\SystemRestore;RPSessionInterval; ;R") == "1", 20));
                 Assert.Equal("true", host.SendText(1007, None, "SystemRestore;restoreDriveoOpen;1; "));
-                Assert.Equal("false", host.SendText(1007, None, "SystemRestore;openWindowsDefaultRestore;1; "));
+                Assert.Equal("true", host.SendText(1007, None, "SystemRestore;openWindowsDefaultRestore;1; "));
+                Assert.True(Host.Wait(() => File.ReadAllText(host.Programs).Contains("SystemPropertiesProtection.exe"), 10));
                 // UC_SystemRestore.xaml.cs: the create dialog keeps the package path, creates, polls and clears the path.
                 Assert.Equal("True", host.SendText(1007, None, @"SystemRestoreRwRegistry;HKEY_LOCAL_MACHINE\SOFTWARE\WOW6432Node\PELRAVEL\One Dragon Center\Component\System Restore;UserNamePkgPath;C:\Users\u\Packages;W"));
                 Assert.Equal("failed", host.SendText(1007, None, "SystemRestoreResult;reset; ; "));

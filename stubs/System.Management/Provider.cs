@@ -6,12 +6,14 @@
  * __InstanceCreationEvent or __InstanceDeletionEvent with PNPDeviceID=). root\DEFAULT SystemRestore
  * keeps its restore points in the store file that the setting PELRAVEL_RESTORE_STORE names, one a
  * line: sequence number, creation time, event type, restore point type, description, separated by
- * tabs; the Srclient stand-in removes points from the same file.
+ * tabs; the Srclient stand-in removes points from the same file. System protection is on or off
+ * as Windows records it, in the registry value RPSessionInterval (1 or 0) under ProtectionKey.
  */
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using Microsoft.Win32;
 
 namespace System.Management
 {
@@ -161,14 +163,13 @@ namespace System.Management
         internal static Dictionary<string, object> InvokeStatic(string Scope, string ClassName, string MethodName, Dictionary<string, object> Input)
         {
             if (!ClassName.Equals("SystemRestore", StringComparison.OrdinalIgnoreCase)) throw new ManagementException("Invalid class " + ClassName);
-            string disabled = Store + ".disabled";
             uint result = 0;
             lock (typeof(Provider))
             {
                 switch (MethodName)
                 {
                     case "CreateRestorePoint":
-                        if (File.Exists(disabled)) { result = 1058; break; } // ERROR_SERVICE_DISABLED
+                        if (Protection(null) == 0) { result = 1058; break; } // ERROR_SERVICE_DISABLED
                         uint next = RestorePoints().Select(x => uint.Parse(x[0])).DefaultIfEmpty(0u).Max() + 1;
                         File.AppendAllText(Store, string.Join("\t", next, ManagementDateTimeConverter.ToDmtfDateTime(DateTime.Now), Input["EventType"], Input["RestorePointType"],
                             Convert.ToString(Input["Description"]).Replace('\t', ' ').Replace('\n', ' ')) + "\n");
@@ -179,16 +180,31 @@ namespace System.Management
                         else result = 13; // ERROR_INVALID_DATA
                         break;
                     case "Enable":
-                        File.Delete(disabled);
+                        Protection(1);
                         break;
                     case "Disable":
-                        File.WriteAllText(disabled, Convert.ToString(Input["Drive"]));
+                        Protection(0);
                         break;
                     default:
                         throw new ManagementException("Invalid method " + ClassName + "." + MethodName);
                 }
             }
             return Row("ReturnValue", result);
+        }
+
+        private const string ProtectionKey = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\SystemRestore";
+
+        /// <summary>Records protection on (1) or off (0) when Value is given; answers the recorded value, -1 when none is.</summary>
+        private static int Protection(int? Value)
+        {
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(ProtectionKey))
+            {
+                if (Value == null) return Convert.ToInt32(key.GetValue("RPSessionInterval", -1));
+                key.SetValue("RPSessionInterval", Value.Value, RegistryValueKind.DWord);
+                // Written at once, for the service's reads from another process.
+                key.Flush();
+                return Value.Value;
+            }
         }
 
         /// <summary>A poll that answers the events of the query that came about since the last poll.</summary>
