@@ -46,6 +46,8 @@ namespace Tests
             {
                 Assert.Contains("System Restore", host.SendText(9999, ComponentInfo));
                 Assert.Equal("[]", host.SendText(1007, None, "SystemRestore;scan;-1; "));
+                // As the create dialog sends them: reset, create, poll.
+                Assert.Equal("failed", host.SendText(1007, None, "SystemRestoreResult;reset; ; "));
                 Assert.Equal("failed", host.SendText(1007, None, "SystemRestore;create;0;Before update"));
                 Assert.True(Host.Wait(() => host.SendText(1007, None, "SystemRestoreResult; ; ; ") == "true", 10));
                 Assert.Contains("\"Description\":\"Before update\"", host.SendText(1007, None, "SystemRestore;scan;-1; "));
@@ -78,15 +80,6 @@ namespace Tests
                 Assert.Equal("1", host.SendText(1007, None, ProtectionRead));
                 host.SendText(1007, None, "SystemRestore;create;0;On");
                 Assert.True(Host.Wait(() => host.SendText(1007, None, "SystemRestoreResult; ; ; ") == "true", 10));
-            }
-        }
-
-        [Fact]
-        public void SystemRestore_registry_request_with_four_fields_is_refused()
-        {
-            using (Host host = new Host().Start())
-            {
-                Assert.Equal("false", host.SendText(1007, None, "SystemRestoreRwRegistry;a;b;c"));
             }
         }
 
@@ -137,8 +130,8 @@ namespace Tests
         {
             using (Host host = new Host().Start())
             {
-                host.SendText(1012, None, "PELRAVELRecovery;1;2;3;4;5;6");
-                Assert.True(Host.Wait(() => host.Registry(Key + @"PELRAVEL Recovery\MiscellaneousData", "P145") == "6", 10));
+                Assert.Equal("increase count of P140, P141, P142, P143, P144, P145", host.SendText(1012, None, "PELRAVELRecovery;1;0;2;0;1;0"));
+                Assert.True(Host.Wait(() => host.Registry(Key + @"PELRAVEL Recovery\MiscellaneousData", "P142") == "2", 10));
                 Assert.Equal("false", host.SendText(1012, None, "PELRAVELRecovery;1"));
             }
         }

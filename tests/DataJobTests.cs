@@ -53,9 +53,9 @@ namespace Tests
                 host.Send(9999, Command(2), "user@example.com,00:11:22:33:44:55");
                 Assert.True(Host.Wait(() => Posts(host).Contains("user@example.com"), 30));
                 Assert.True(Host.Wait(() => Posts(host).Contains("\"Date\":\"20261201\""), 30), host.Log);
-                Assert.True(Host.Wait(() => !ActionData(host).Contains("20261201"), 10));
-                Assert.Contains(today, ActionData(host));
-                host.Send(9999, Command(1), "[{\"email\":\"buyer@example.com\",\"SN\":\"K2311N0012345\"}]");
+                // The file keeps only today's entry: one read, as the rewrite may be under way.
+                Assert.True(Host.Wait(() => { string kept = ActionData(host); return kept.Contains(today) && !kept.Contains("20261201"); }, 10));
+                host.Send(9999, Command(1), "[{\"email\":\"buyer@example.com\",\"SN\":\"PN2026A000001\"}]");
                 Assert.True(Host.Wait(() => Posts(host).Contains("\"DataType\":\"Registration\"") && Posts(host).Contains("buyer@example.com"), 10));
                 Assert.DoesNotContain("before@example.com", Posts(host));
             }

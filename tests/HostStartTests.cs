@@ -29,7 +29,7 @@ namespace Tests
             {
                 string platform = host.SendText(9999, PlatformInfo);
                 Assert.Contains("\"Platform_Manufacturer\":\"PELRAVEL Co., Ltd.\"", platform);
-                Assert.Contains("\"Model\":\"Stealth 16 A13V\"", platform);
+                Assert.Contains("\"Model\":\"Vantor 15 N1\"", platform);
                 Assert.Contains("\"UI_Platform\":2", platform);
                 Assert.Contains("\"Name\":\"Burn Recovery\"", host.SendText(9999, OnlineData));
                 Assert.StartsWith("[", host.SendText(9999, ComponentInfo));

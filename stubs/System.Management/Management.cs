@@ -107,10 +107,10 @@ namespace System.Management
 
         internal ManagementObject(string Scope, string ClassName, IDictionary<string, object> Values) : base(ClassName, Values) { this.Scope = Scope; }
 
-        /// <summary>Calls a method of this object; out parameters come back in args.</summary>
+        /// <summary>No instance method of the queried classes is reached; each call is refused.</summary>
         public object InvokeMethod(string methodName, object[] args)
         {
-            return Provider.Invoke(this, methodName, args);
+            throw new ManagementException("Invalid method " + methodName);
         }
     }
 
@@ -155,7 +155,7 @@ namespace System.Management
             Query = queryString;
         }
 
-        /// <summary>Answers "SELECT a, b | * FROM Class [WHERE Name = 'value']".</summary>
+        /// <summary>Answers "SELECT a, b | * FROM Class".</summary>
         public ManagementObjectCollection Get()
         {
             string[] parts = Query.Trim().Split(new[] { ' ' }, 2);
@@ -163,26 +163,15 @@ namespace System.Management
             int from = parts[1].IndexOf(" FROM ", StringComparison.OrdinalIgnoreCase);
             if (from < 0) throw new ManagementException("Invalid query");
             string[] select = parts[1].Substring(0, from).Split(',').Select(x => x.Trim()).ToArray();
-            string rest = parts[1].Substring(from + 6).Trim();
-            int where = rest.IndexOf(" WHERE ", StringComparison.OrdinalIgnoreCase);
-            string className = where < 0 ? rest : rest.Substring(0, where).Trim();
+            string className = parts[1].Substring(from + 6).Trim();
             List<ManagementObject> result = new List<ManagementObject>();
             foreach (Dictionary<string, object> instance in Provider.Instances(Scope, className))
             {
-                if (where >= 0 && !Matches(instance, rest.Substring(where + 7))) continue;
                 Dictionary<string, object> values = select.Length == 1 && select[0] == "*" ? instance
                     : instance.Where(x => select.Contains(x.Key, StringComparer.OrdinalIgnoreCase)).ToDictionary(x => x.Key, x => x.Value);
                 result.Add(new ManagementObject(Scope, className, values));
             }
             return new ManagementObjectCollection(result);
-        }
-
-        private static bool Matches(Dictionary<string, object> instance, string condition)
-        {
-            string[] pair = condition.Split(new[] { '=' }, 2);
-            if (pair.Length != 2) throw new ManagementException("Invalid query");
-            KeyValuePair<string, object> value = instance.FirstOrDefault(x => x.Key.Equals(pair[0].Trim(), StringComparison.OrdinalIgnoreCase));
-            return value.Key != null && string.Equals(Convert.ToString(value.Value, CultureInfo.InvariantCulture), pair[1].Trim().Trim('\'', '"'), StringComparison.OrdinalIgnoreCase);
         }
 
         public void Dispose() { }

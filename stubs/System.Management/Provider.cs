@@ -69,7 +69,7 @@ namespace System.Management
                 int pid;
                 if (!int.TryParse(Path.GetFileName(dir), out pid)) continue;
                 string name = Read(dir + "/comm");
-                if (name.Length > 0) yield return Row("ProcessId", (uint)pid, "Name", name, "ProcessName", name);
+                if (name.Length > 0) yield return Row("ProcessId", (uint)pid, "Name", name);
             }
         }
 
@@ -112,12 +112,8 @@ namespace System.Management
                 case "msft_physicaldisk":
                     return Folders("/sys/block").Where(x => Directory.Exists(x + "/device"))
                         .Select(x => Row("Model", Read(x + "/device/model"), "MediaType", (ushort)(Read(x + "/queue/rotational") == "1" ? 3 : 4))).ToList();
-                case "win32_pnpentity":
-                    return UsbDevices().ToList();
                 case "win32_usbcontrollerdevice":
                     return UsbDevices().Select(x => Row("Dependent", string.Format("\\\\{0}\\root\\cimv2:Win32_PnPEntity.DeviceID=\"{1}\"", Environment.MachineName, ((string)x["DeviceID"]).Replace("\\", "\\\\")))).ToList();
-                case "win32_process":
-                    return Processes().ToList();
                 case "systemrestore":
                     return RestorePoints().Select(x => Row("SequenceNumber", uint.Parse(x[0]), "CreationTime", x[1], "EventType", uint.Parse(x[2]),
                         "RestorePointType", uint.Parse(x[3]), "Description", x[4])).ToList();
@@ -133,20 +129,6 @@ namespace System.Management
                     return new[] { Row("SmbiosMajorVersion", v3 ? entry[7] : entry[6], "SmbiosMinorVersion", v3 ? entry[8] : entry[7], "SMBiosData", table, "Size", (uint)table.Length) };
             }
             throw new ManagementException("Invalid class " + ClassName);
-        }
-
-        /// <summary>Win32_Process.GetOwner: the user and domain of the process into args.</summary>
-        internal static object Invoke(ManagementObject Target, string MethodName, object[] args)
-        {
-            if (Target.ClassPath.ClassName.Equals("Win32_Process", StringComparison.OrdinalIgnoreCase) && MethodName == "GetOwner")
-            {
-                string uid = File.ReadAllLines("/proc/" + Target["ProcessId"] + "/status").First(x => x.StartsWith("Uid:")).Split('\t')[1];
-                string user = File.ReadAllLines("/etc/passwd").Select(x => x.Split(':')).Where(x => x.Length > 2 && x[2] == uid).Select(x => x[0]).FirstOrDefault() ?? uid;
-                args[0] = user;
-                args[1] = Environment.MachineName;
-                return 0u;
-            }
-            throw new ManagementException("Invalid method " + MethodName);
         }
 
         private static string Store

@@ -28,7 +28,7 @@ namespace API_Dynamic
         List<CodeData> L_CodeData = new List<CodeData>();
         /// <summary>
         /// Codes that are counted; DataCount ignores any code not listed here, so tracking a new
-        /// code means adding it here.
+        /// code means adding it to the plug-in's DataCenter.Codes.
         /// </summary>
         private List<string> L_code = new List<string>(DataCenter.Codes);
         /// <summary>

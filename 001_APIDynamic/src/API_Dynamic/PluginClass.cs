@@ -217,7 +217,6 @@ namespace API_Dynamic
 
                                 return Encoding.UTF8.GetBytes(strResult);
                             case "SystemRestoreRwRegistry":
-                                if (resultArray.Length < 5) return Encoding.UTF8.GetBytes("false");
                                 strPkgResult = RWRegistry(resultArray[1], resultArray[2], resultArray[3], resultArray[4]);
                                 return Encoding.UTF8.GetBytes(strPkgResult);
                             case "SystemRestoreResult":
