@@ -133,20 +133,27 @@ namespace CS_CommonAPI
 
     public static class C_Encrypt
     {
-        /// <summary>AES of the UTF-8 text under a key derived from Key, as Base64.</summary>
-        public static string EncryptBase64(string Text, string Key)
+        /// <summary>AES under a key and IV derived from Key.</summary>
+        private static Aes Cipher(string Key)
         {
-            using (Aes aes = Aes.Create())
+            Aes aes = Aes.Create();
             using (SHA256 sha = SHA256.Create())
             using (MD5 md5 = MD5.Create())
             {
                 aes.Key = sha.ComputeHash(Encoding.UTF8.GetBytes(Key));
                 aes.IV = md5.ComputeHash(Encoding.UTF8.GetBytes(Key));
+            }
+            return aes;
+        }
+
+        /// <summary>AES of the UTF-8 text under a key derived from Key, as Base64.</summary>
+        public static string EncryptBase64(string Text, string Key)
+        {
+            using (Aes aes = Cipher(Key))
+            using (ICryptoTransform enc = aes.CreateEncryptor())
+            {
                 byte[] data = Encoding.UTF8.GetBytes(Text);
-                using (ICryptoTransform enc = aes.CreateEncryptor())
-                {
-                    return Convert.ToBase64String(enc.TransformFinalBlock(data, 0, data.Length));
-                }
+                return Convert.ToBase64String(enc.TransformFinalBlock(data, 0, data.Length));
             }
         }
 
@@ -155,17 +162,11 @@ namespace CS_CommonAPI
         {
             try
             {
-                using (Aes aes = Aes.Create())
-                using (SHA256 sha = SHA256.Create())
-                using (MD5 md5 = MD5.Create())
+                using (Aes aes = Cipher(Key))
+                using (ICryptoTransform dec = aes.CreateDecryptor())
                 {
-                    aes.Key = sha.ComputeHash(Encoding.UTF8.GetBytes(Key));
-                    aes.IV = md5.ComputeHash(Encoding.UTF8.GetBytes(Key));
                     byte[] data = Convert.FromBase64String(Base64);
-                    using (ICryptoTransform dec = aes.CreateDecryptor())
-                    {
-                        return Encoding.UTF8.GetString(dec.TransformFinalBlock(data, 0, data.Length));
-                    }
+                    return Encoding.UTF8.GetString(dec.TransformFinalBlock(data, 0, data.Length));
                 }
             }
             catch { return ""; }
