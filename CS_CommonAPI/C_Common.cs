@@ -74,12 +74,17 @@ namespace CS_CommonAPI
             }
         }
 
+        /// <summary>The object in JSONText, or the type's default (null) when the text does not parse, as the callers check.</summary>
         public static T JSONDeSerializer<T>(string JSONText)
         {
-            using (MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(JSONText)))
+            try
             {
-                return (T)new DataContractJsonSerializer(typeof(T)).ReadObject(ms);
+                using (MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(JSONText)))
+                {
+                    return (T)new DataContractJsonSerializer(typeof(T)).ReadObject(ms);
+                }
             }
+            catch { return default(T); }
         }
     }
 

@@ -50,6 +50,15 @@ namespace Tests
                 host.Start();
                 Assert.Contains("No network available.", host.Log);
                 Assert.Contains("\"Name\":\"System Restore\"", host.SendText(9999, OnlineData));
+                // A base file from the server that does not parse leaves the cached one in place.
+                string cached = File.ReadAllText(Path.Combine(host.App, "Data", "Define_Base.dat"));
+                host.Send(9999, new byte[] { 5, 3, 1, 8, 255, 255, 255, 255 });
+                Assert.True(host.Process.WaitForExit(30000));
+                File.WriteAllText(Path.Combine(host.Www, "DefineData", "Define_Base.dat"), "{\"Define_API\": [");
+                host.StartServer();
+                host.Start();
+                Assert.Contains("Failed to parse online base data.", host.Log);
+                Assert.Equal(cached, File.ReadAllText(Path.Combine(host.App, "Data", "Define_Base.dat")));
             }
         }
 

@@ -33,7 +33,7 @@ namespace Tests
             {
                 string crc = Package(host);
                 File.WriteAllText(Path.Combine(host.Www, "ODC", "Define_Data_v4.dat"), "{\"Define_Common\": [" +
-                    "{\"Component\": \"Burn Recovery\", \"DisplayStr\": \"Burn Recovery\", \"File\": \"Install.exe\", \"CRC\": \"" + crc + "\", \"Parameter\": \"\\\"Burn Recovery\\\" 2.0.0.0\", \"OnlineVer\": \"2.0.0.0\", \"WebPath\": \"/Setup/\"}," +
+                    "{\"Component\": \"Burn Recovery\", \"DisplayStr\": \"Burn Recovery\", \"File\": \"Install.exe\", \"CRC\": \"" + crc + "\", \"Parameter\": \"\\\"Burn Recovery\\\" 2.0.0.0\", \"OnlineVer\": \"2.0.0.0\", \"UpdateMminVer\": \"1.0.0.0.1\", \"WebPath\": \"/Setup/\"}," +
                     "{\"Component\": \"PELRAVEL Recovery\", \"DisplayStr\": \"PELRAVEL Recovery\", \"File\": \"Install.exe\", \"CRC\": \"00\", \"Parameter\": \"\\\"PELRAVEL Recovery\\\" 2.0.0.0\", \"OnlineVer\": \"2.0.0.0\", \"WebPath\": \"/Setup/\"}]}");
                 host.Start();
                 Assert.Equal("2.0.0.0", host.Registry(Component + "Burn Recovery", "Version"));
@@ -72,16 +72,24 @@ namespace Tests
             using (Host host = new Host())
             {
                 string crc = Package(host);
+                // System Restore's file appears on the server only before the retry; Burn Recovery goes to a local subfolder
+                // and denies an HID device that is not attached; PELRAVEL Recovery's file is missing and passed.
                 File.WriteAllText(Path.Combine(host.Www, "ODC", "Define_PreInstall_v2.dat"), "{\"Define_PreInstall\": [" +
-                    "{\"Name\": \"Install.exe\", \"DisplayStr\": \"Burn Recovery\", \"Description\": \"Recovery media\", \"Parameter\": \"\\\"Burn Recovery\\\" 3.0.0.0\", \"WebPath\": \"/Setup/\", \"FileType\": 0, \"CRC\": \"" + crc + "\"}," +
+                    "{\"Name\": \"Late.exe\", \"DisplayStr\": \"System Restore\", \"Description\": \"Restore\", \"Parameter\": \"\\\"System Restore\\\" 3.0.0.0\", \"WebPath\": \"/Setup/\", \"FileType\": 0}," +
+                    "{\"Name\": \"Install.exe\", \"DisplayStr\": \"Burn Recovery\", \"Description\": \"Recovery media\", \"Parameter\": \"\\\"Burn Recovery\\\" 3.0.0.0\", \"WebPath\": \"/Setup/\", \"LocalPath\": \"BR\\\\\", \"FileType\": 0, \"CRC\": \"" + crc + "\"," +
+                    " \"Support\": {\"Allow\": [\"Forge\"], \"DenyDeviceType\": [\"HID\"], \"DenyDeviceID\": [[\"VID_0000&PID_0000\"]]}}," +
                     "{\"Name\": \"Missing.exe\", \"DisplayStr\": \"PELRAVEL Recovery\", \"Description\": \"Recovery\", \"WebPath\": \"/Setup/\", \"FileType\": 0}]}");
                 host.SetRegistry(Component + "SDK", "IsPreInstall", 1);
                 host.Start(Ready: false);
                 Assert.Equal(new byte[] { 1 }, host.Send(9999, Command(0, 5)));
                 Assert.True(Host.Wait(() => host.SendText(9999, Host.AliveStatus).Contains("\"ID_1\":301,\"ID_2\":102"), 30), host.Log);
+                File.Copy(Path.Combine(host.App, "Install.exe"), Path.Combine(host.Www, "ODC", "Setup", "Late.exe"));
+                host.Send(9999, Command(0, 6));
+                Assert.True(Host.Wait(() => { string status = host.SendText(9999, Host.AliveStatus); return status.Contains("\"ID_1\":301,\"ID_2\":102") && status.Contains("PELRAVEL Recovery"); }, 60), host.Log);
                 host.Send(9999, Command(0, 7));
                 host.Send(9999, Command(0, 6));
                 Assert.True(Host.Wait(() => host.SendText(9999, Host.AliveStatus).Contains("\"ID_1\":8888"), 60), host.Log);
+                Assert.Equal("3.0.0.0", host.Registry(Component + "System Restore", "Version"));
                 Assert.Equal("3.0.0.0", host.Registry(Component + "Burn Recovery", "Version"));
                 Assert.Null(host.Registry(Component + "SDK", "IsPreInstall"));
             }

@@ -69,7 +69,10 @@ void GetPlatformInfo(PlatformInfo *info)
 }
 
 /* Number of the given device IDs that the description's HID list holds (upper-case match of the prefix). */
-int IsDeviceExist(const void *guid, uint16_t **ids, int count)
+/* The interface GUID comes by value, as the 16-byte struct that the caller declares. */
+typedef struct { uint8_t bytes[16]; } guid_t;
+
+int IsDeviceExist(guid_t guid, uint16_t **ids, int count)
 {
     int found = 0;
     (void)guid;

@@ -49,14 +49,14 @@ namespace PELRAVEL.CentralServer
         System.Collections.Generic.List<string> List_ExMonitor_HWData = new System.Collections.Generic.List<string>();
         internal C_Common()
         {
-            // If any step throws, such as Substring on an empty PCB_Ver, the remaining steps are
-            // skipped and the fields keep the defaults set above.
+            // If any step throws, the remaining steps are skipped and the fields keep the defaults
+            // set above.
             try
             {
                 IsPELRAVELBase = !string.IsNullOrWhiteSpace(PlatformInfo.Platform_Manufacturer);
                 Compare_MKT = PlatformInfo.MKT;
                 Compare_Model = PlatformInfo.Model;
-                Compare_ModelPCB = PlatformInfo.Model + "_" + PlatformInfo.PCB_Ver.Substring(0, 1);
+                Compare_ModelPCB = PlatformInfo.Model + "_" + (string.IsNullOrEmpty(PlatformInfo.PCB_Ver) ? "" : PlatformInfo.PCB_Ver.Substring(0, 1));
 
                 UpdateData();
                 PELRAVELCard = HasPELRAVELCard();
@@ -356,7 +356,7 @@ namespace PELRAVEL.CentralServer
                             break;
                         case "HID":
                             HID_maxError = Define_Dll.IsDeviceExist(Define_Dll.GUID_DEVINTERFACE_HID, Content.DenyDeviceID[i], Content.DenyDeviceID[i].Length);
-                            if (HID_maxError <= 0)
+                            if (HID_maxError > 0)
                             {
                                 return false;
                             }

@@ -521,7 +521,7 @@ namespace PELRAVEL.CentralServer
                                     byte[] package = new byte[RequestData.Data.Length - 8];
                                     Array.Copy(RequestData.Data, 8, package, 0, package.Length);
 
-                                    DataCenter._OnlineData.InstallData(C_JSON.JSONDeSerializer<List<InstallData>>(Encoding.ASCII.GetString(package)));
+                                    DataCenter._OnlineData.InstallData(C_JSON.JSONDeSerializer<List<InstallData>>(Encoding.UTF8.GetString(package)));
                                 }
                                 else if (C_API.CompareBytes(RequestData.Data, CMD_LU_RegisterData, 0, 8) == 0)
                                 {

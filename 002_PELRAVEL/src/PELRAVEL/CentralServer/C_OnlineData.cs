@@ -131,6 +131,7 @@ namespace PELRAVEL.CentralServer
 
                 if (OnlineBase == null)
                 {
+                    IsOnlineBaseAvailable = false;
                     strContent = C_File.GetFileContent(DataCenter.PlatformInfo.Path_DC_Data + "Define_Base.dat");
                     if (!String.IsNullOrWhiteSpace(strContent))
                     {
@@ -322,7 +323,7 @@ namespace PELRAVEL.CentralServer
                             parse.ID = tmp.ID[0];
                         }
 
-                        if ((DataCenter.PlatformInfo.UI_Platform > 0) && (DataCenter.PlatformInfo.UI_Platform <= tmp.ID.Count))
+                        if ((DataCenter.PlatformInfo.UI_Platform > 0) && (DataCenter.PlatformInfo.UI_Platform <= tmp.Level.Count))
                         {
                             parse.Level = tmp.Level[Convert.ToInt32(DataCenter.PlatformInfo.UI_Platform - 1)];
                         }

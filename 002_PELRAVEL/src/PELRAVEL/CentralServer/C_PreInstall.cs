@@ -193,7 +193,6 @@ namespace PELRAVEL.CentralServer
                                     DataCenter.NewEventStatus.Content[2][i] = "7002"; /*Download failed*/
                                     C_Log.Print("Preinstall download " + PreInstallData.List_Data[i].Name + " file failed (" + retry + ").");
                                     Console.WriteLine("Preinstall download  file failed ({0}).", PreInstallData.List_Data[i].Name, retry);
-                                    PreInstallData.List_Data[i].FileType = -99;
                                     SpinWait.SpinUntil(() => false, 1000);
                                 }
                             }
@@ -218,6 +217,11 @@ namespace PELRAVEL.CentralServer
                                     DataCenter.PassRetry = false;
                                     DataCenter.RetryPreInstall = false;
                                 }
+                            }
+
+                            if (!rDownloadStatus && rCurPreInstallIndex != i)
+                            {
+                                PreInstallData.List_Data[i].FileType = -99;
                             }
 
                             SpinWait.SpinUntil(() => false, 100);
@@ -259,7 +263,7 @@ namespace PELRAVEL.CentralServer
                             DataCenter.NewEventStatus.Content[1][i] = "0001";/*Install*/
                             SpinWait.SpinUntil(() => false, 500);
 
-                            rLocalFileLocation = Path_PreInstall + PreInstallData.List_Data[i].Name;
+                            rLocalFileLocation = Path_PreInstall + PreInstallData.List_Data[i].LocalPath + PreInstallData.List_Data[i].Name;
                             if (File.Exists(rLocalFileLocation))
                             {
                                 DataCenter.NewEventStatus.Content[1][i] = "0002";/*Install*/

@@ -647,7 +647,7 @@ namespace PELRAVEL.CentralServer
             {
                 HttpWebRequest APIRequest = (HttpWebRequest)WebRequest.Create(Cloud_URL);
                 APIRequest.Method = "POST";
-                APIRequest.Headers.Set("ContentType", "application/json");
+                APIRequest.ContentType = "application/json";
                 APIRequest.Headers.Set("x-functions-key", Cloud_ID);
 
                 byte[] Byte_PostData = UTF8Encoding.UTF8.GetBytes(PostData);
@@ -697,7 +697,7 @@ namespace PELRAVEL.CentralServer
                     {
                         HttpWebRequest APIRequest = (HttpWebRequest)WebRequest.Create(Cloud_URL);
                         APIRequest.Method = "POST";
-                        APIRequest.Headers.Set("ContentType", "application/json");
+                        APIRequest.ContentType = "application/json";
                         APIRequest.Headers.Set("x-functions-key", Cloud_ID);
 
                         string JSON = C_JSON.JSONSerializer<registration_product>(Data);

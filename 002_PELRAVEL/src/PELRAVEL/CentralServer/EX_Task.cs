@@ -389,7 +389,7 @@ namespace PELRAVEL.CentralServer
                         // Flag 6 is TASK_CREATE_OR_UPDATE, so an existing task with the same name
                         // is overwritten instead of causing a failure. No user name or password is
                         // passed.
-                        _TaskFolder.RegisterTaskDefinition(TaskName, _TaskDefinition, 6, null, null, _TASK_LOGON_TYPE.TASK_LOGON_S4U, null);
+                        _TaskFolder.RegisterTaskDefinition(TaskName, _TaskDefinition, 6, null, null, _TASK_LOGON_TYPE.TASK_LOGON_GROUP, null);
                         _RegisteredTask2 = _TaskFolder.GetTask(TaskName);
                         TaskState = _RegisteredTask2.State;
 

@@ -262,10 +262,10 @@ namespace PELRAVEL.CentralServer
 
             try
             {
-                ManagementObjectSearcher wmiData = new ManagementObjectSearcher(@"root\CIMV2", @"SELECT * FROM " + ClassName + " WHERE " + Filter);
-                if (wmiData != null)
+                using (ManagementObjectSearcher wmiData = new ManagementObjectSearcher(@"root\CIMV2", @"SELECT * FROM " + ClassName + " WHERE " + Filter))
+                using (ManagementObjectCollection wmiResults = wmiData.Get())
                 {
-                    ManagementObject mcConvert = wmiData.Get().OfType<ManagementObject>().FirstOrDefault();
+                    ManagementObject mcConvert = wmiResults.OfType<ManagementObject>().FirstOrDefault();
                     if (mcConvert != null)
                     {
                         object[] A_data = new string[2];

@@ -611,11 +611,18 @@ namespace PELRAVEL.CentralServer
                 if (string.IsNullOrEmpty(value))
                     return;
 
-                var t = value.Split('.');
-
-                for (int i = 0; i < t.Length; i++)
+                try
                 {
-                    Array_UpdateMinVer[i] = Convert.ToInt32(t[i]);
+                    var t = value.Split('.');
+
+                    for (int i = 0; i < t.Length; i++)
+                    {
+                        Array_UpdateMinVer[i] = Convert.ToInt32(t[i]);
+                    }
+                }
+                catch
+                {
+                    Array_UpdateMinVer = new int[4];
                 }
             }
 
