@@ -128,8 +128,12 @@ namespace Tests
         [Fact]
         public void PELRAVELRecovery_keeps_its_usage_counts_and_refuses_a_short_count_list()
         {
-            using (Host host = new Host().Start())
+            using (Host host = new Host())
             {
+                // A count kept from more than 30 days back is dropped, not added to today's.
+                host.SetRegistry(Key + @"PELRAVEL Recovery\MiscellaneousData", "P142", 5);
+                host.SetRegistry(Key + @"PELRAVEL Recovery\MiscellaneousData", "LastDate", DateTime.Now.AddDays(-40).ToString("yyyyMMdd"));
+                host.Start();
                 Assert.Equal("increase count of P140, P141, P142, P143, P144, P145", host.SendText(1012, None, "PELRAVELRecovery;1;0;2;0;1;0"));
                 Assert.True(Host.Wait(() => host.Registry(Key + @"PELRAVEL Recovery\MiscellaneousData", "P142") == "2", 10));
                 Assert.Equal("false", host.SendText(1012, None, "PELRAVELRecovery;1"));

@@ -61,7 +61,7 @@ namespace API_Dynamic
                 {
                     // A missing value means the code has never been counted, so it is created as 0
                     // both in the registry and in memory.
-                    object result = RegistryReadValue(RegistryHive.LocalMachine, (DataCenter.PlatformInfo.Path_Reg_Root + "\\Component\\" + sComponentName + "\\MiscellaneousData"), L_code[i], RegistryView.Default);
+                    object result = RegistryReadValue(RegistryHive.LocalMachine, (DataCenter.PlatformInfo.Path_Reg_Root + "\\Component\\" + sComponentName + "\\MiscellaneousData"), L_code[i], RegistryView.Registry32);
                     if (result != null)
                     {
                         DailyCollection.Add(L_code[i], Convert.ToInt32(result));
@@ -73,7 +73,7 @@ namespace API_Dynamic
                     }
                 }
 
-                object outS = RegistryReadValue(RegistryHive.LocalMachine, (DataCenter.PlatformInfo.Path_Reg_Root + "\\Component\\" + sComponentName + "\\MiscellaneousData"), "ListData", RegistryView.Default);
+                object outS = RegistryReadValue(RegistryHive.LocalMachine, (DataCenter.PlatformInfo.Path_Reg_Root + "\\Component\\" + sComponentName + "\\MiscellaneousData"), "ListData", RegistryView.Registry32);
                 if (outS != null)
                 {
                     // Deserialization failure returns null, which the else branch replaces with an
@@ -81,7 +81,7 @@ namespace API_Dynamic
                     L_CodeData = JSONDeSerializer<List<CodeData>>(Convert.ToString(outS));
                     if ((L_CodeData != null) && (L_CodeData.Count > 0))
                     {
-                        for (int i = 0; i < DailyCollection.Count; i++)
+                        for (int i = 0; i < L_CodeData.Count; i++)
                         {
                             if (L_CodeData.Count > i)
                             {
@@ -101,7 +101,7 @@ namespace API_Dynamic
                     }
                 }
 
-                object outTime = RegistryReadValue(RegistryHive.LocalMachine, (DataCenter.PlatformInfo.Path_Reg_Root + "\\Component\\" + sComponentName + "\\MiscellaneousData"), "LastDate", RegistryView.Default);
+                object outTime = RegistryReadValue(RegistryHive.LocalMachine, (DataCenter.PlatformInfo.Path_Reg_Root + "\\Component\\" + sComponentName + "\\MiscellaneousData"), "LastDate", RegistryView.Registry32);
                 if (outTime != null)
                 {
                     // Restores the day the stored counters belong to, so a day change that
@@ -145,15 +145,18 @@ namespace API_Dynamic
         {
             // Runs first so that after midnight the previous day's counts are stored and reset
             // before this increment lands on the new day's counter.
-            StoreDailyCollectionData();
-            if (DailyCollection.ContainsKey(sCode))
+            lock (_storeDailyData)
             {
-                DailyCollection[sCode] += increase;
-                RegistryWriteValue(RegistryHive.LocalMachine, (DataCenter.PlatformInfo.Path_Reg_Root + "\\Component\\" + sComponentName + "\\MiscellaneousData"), sCode, DailyCollection[sCode], RegistryValueKind.DWord, RegistryView.Registry32);
-                // LastDate is stamped with today on every count, so the registry counters stay
-                // tagged with the day they were collected on.
-                RegistryWriteValue(RegistryHive.LocalMachine, (DataCenter.PlatformInfo.Path_Reg_Root + "\\Component\\" + sComponentName + "\\MiscellaneousData"), "LastDate", DateTime.Now.ToString("yyyyMMdd"), RegistryValueKind.String, RegistryView.Registry32);
-                sLastDate = DateTime.Now.ToString("yyyyMMdd");
+                StoreDailyCollectionData();
+                if (DailyCollection.ContainsKey(sCode))
+                {
+                    DailyCollection[sCode] += increase;
+                    RegistryWriteValue(RegistryHive.LocalMachine, (DataCenter.PlatformInfo.Path_Reg_Root + "\\Component\\" + sComponentName + "\\MiscellaneousData"), sCode, DailyCollection[sCode], RegistryValueKind.DWord, RegistryView.Registry32);
+                    // LastDate is stamped with today on every count, so the registry counters stay
+                    // tagged with the day they were collected on.
+                    RegistryWriteValue(RegistryHive.LocalMachine, (DataCenter.PlatformInfo.Path_Reg_Root + "\\Component\\" + sComponentName + "\\MiscellaneousData"), "LastDate", DateTime.Now.ToString("yyyyMMdd"), RegistryValueKind.String, RegistryView.Registry32);
+                    sLastDate = DateTime.Now.ToString("yyyyMMdd");
+                }
             }
         }
 
@@ -171,7 +174,7 @@ namespace API_Dynamic
 
                     // Read from the registry rather than taken from the field, so the value last
                     // written by DataCount or CleanDailyStore decides.
-                    object outTime = RegistryReadValue(RegistryHive.LocalMachine, (DataCenter.PlatformInfo.Path_Reg_Root + "\\Component\\" + sComponentName + "\\MiscellaneousData"), "LastDate", RegistryView.Default);
+                    object outTime = RegistryReadValue(RegistryHive.LocalMachine, (DataCenter.PlatformInfo.Path_Reg_Root + "\\Component\\" + sComponentName + "\\MiscellaneousData"), "LastDate", RegistryView.Registry32);
                     if (outTime != null)
                     {
                         sLastDate = Convert.ToString(outTime);
@@ -248,10 +251,11 @@ namespace API_Dynamic
                         else
                         {
                             // Reached when pruning removed every entry; the history is then
-                            // emptied in both places.
+                            // emptied in both places and the counters start the new day.
                             Console.WriteLine("PELRAVEL Recovery: Collection Data Empty.");
                             RegistryWriteValue(RegistryHive.LocalMachine, (DataCenter.PlatformInfo.Path_Reg_Root + "\\Component\\" + sComponentName + "\\MiscellaneousData"), "ListData", "[]", RegistryValueKind.String, RegistryView.Registry32);
                             L_CodeData.Clear();
+                            CleanDailyStore();
                         }
                     }
                 }
@@ -291,10 +295,10 @@ namespace API_Dynamic
             // null as nothing stored yet.
             try
             {
-                RegistryKey key = RegistryKey.OpenBaseKey(hKey, hKeyView);
+                using (RegistryKey baseKey = RegistryKey.OpenBaseKey(hKey, hKeyView))
                 // OpenSubKey gives null for a missing path, which falls through to the null
                 // return.
-                key = key.OpenSubKey(sRegPath);
+                using (RegistryKey key = baseKey.OpenSubKey(sRegPath))
                 if (key != null)
                 {
                     return key.GetValue(sValueName, null);
@@ -311,10 +315,10 @@ namespace API_Dynamic
             // differ from the registry.
             try
             {
-                RegistryKey key = RegistryKey.OpenBaseKey(hKey, hKeyView);
+                using (RegistryKey baseKey = RegistryKey.OpenBaseKey(hKey, hKeyView))
                 // CreateSubKey opens the path for writing and creates any missing part of it, so
                 // the first write builds the whole key.
-                key = key.CreateSubKey(sRegPath);
+                using (RegistryKey key = baseKey.CreateSubKey(sRegPath))
                 if (key != null)
                 {
                     key.SetValue(sValueName, sResult, valueKind);

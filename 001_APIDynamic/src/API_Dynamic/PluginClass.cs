@@ -93,7 +93,7 @@ namespace API_Dynamic
                     {
                         LogToFile.WriteLine("Package folder exist, do call MCP protocol and delete registry, avoid the system restore failed.");
                         C_Task.ExecuteTask(@"C:\Program Files (x86)\PELRAVEL\One Dragon Center\PELRAVEL.NotifyServer.exe", "ShowUI pelravel-bc:startup_restore_enable", false);
-                        RWRegistry(@" SOFTWARE\WOW6432Node\PELRAVEL\One Dragon Center\Component\System Restore", "UserNamePkgPath", "", "Delete");
+                        RWRegistry(@"SOFTWARE\WOW6432Node\PELRAVEL\One Dragon Center\Component\System Restore", "UserNamePkgPath", "", "Delete");
                     }
                 }
                 else
@@ -159,8 +159,9 @@ namespace API_Dynamic
                     C_Task.ExecuteTask(@"C:\Program Files (x86)\PELRAVEL\One Dragon Center\PELRAVEL.NotifyServer.exe", "ShowUI pelravel-bc:startup_restore_enable", false);
                     LogToFile.WriteLine("Call PELRAVEL Center Pro  pelravel-bc:startup_restore_enable and remove watcher.");
                     _FileSystemWatcher.Created -= Watcher_Created;
+                    _FileSystemWatcher.Dispose();
                     LogToFile.WriteLine("Delete the UserNamePkgPath of registry.");
-                    RWRegistry(@" SOFTWARE\WOW6432Node\PELRAVEL\One Dragon Center\Component\System Restore", "UserNamePkgPath", "", "Delete");
+                    RWRegistry(@"SOFTWARE\WOW6432Node\PELRAVEL\One Dragon Center\Component\System Restore", "UserNamePkgPath", "", "Delete");
                 }
 
 
