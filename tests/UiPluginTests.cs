@@ -21,6 +21,8 @@ namespace Tests
                 Assert.Equal("True", host.SendText(1012, None, @"PELRAVELRecoveryRwRegistry;HKEY_LOCAL_MACHINE\SOFTWARE\WOW6432Node\PELRAVEL\One Dragon Center\Component\PELRAVEL Recovery;UserNamePkgPath;C:\Users\u\Packages;W"));
                 Assert.True(Host.Wait(() => host.Registry(Key + "PELRAVEL Recovery", "UserNamePkgPath") == @"C:\Users\u\Packages", 10));
                 Assert.Equal("False", host.SendText(1012, None, "RunPELRAVELRecovery"));
+                // The boot script that the privileged service runs is written to the product's folder, not the system drive's root.
+                Assert.True(File.Exists(Path.Combine(host.App, "boot-to-pelravel-winpe.cmd")));
                 // Its usage counts, "PELRAVELRecovery;...", are sent in ApiPluginTests.
             }
         }

@@ -116,7 +116,7 @@ namespace API_Dynamic
         {
             try
             {
-                userNamePackagePath = (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\WOW6432Node\\PELRAVEL\\One Dragon Center\\Component\\PELRAVEL Recovery", "UserNamePkgPath", "Failed");
+                userNamePackagePath = (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\WOW6432Node\\PELRAVEL\\One Dragon Center\\Component\\PELRAVEL Recovery", "UserNamePkgPath", "Failed") ?? "Failed";
                 if (userNamePackagePath != "Failed")
                 {
                     string currentpackagePath = Path.Combine(userNamePackagePath, packageName);
@@ -131,7 +131,7 @@ namespace API_Dynamic
                         LogToFile.WriteLine(@"Package folder exist, do call MCP protocol and delete registry, avoid the PELRAVEL Recovery failed.");
                         CS_CommonAPI.C_Task.ExecuteTask(@"C:\Program Files (x86)\PELRAVEL\One Dragon Center\PELRAVEL.NotifyServer.exe", @"ShowUI pelravel-bc:startup_restore_enable", false, 0);
 
-                        RWRegistry(" SOFTWARE\\WOW6432Node\\PELRAVEL\\One Dragon Center\\Component\\PELRAVEL Recovery", "UserNamePkgPath", "", "Delete");
+                        RWRegistry("SOFTWARE\\WOW6432Node\\PELRAVEL\\One Dragon Center\\Component\\PELRAVEL Recovery", "UserNamePkgPath", "", "Delete");
                     }
                 }
                 else
@@ -287,13 +287,13 @@ namespace API_Dynamic
             string BootRecoveryPath = "";
             try
             {
-                BootRecoveryPath = Path.GetPathRoot(Environment.SystemDirectory) + @"boot-to-pelravel-winpe.cmd";
+                BootRecoveryPath = AppDomain.CurrentDomain.BaseDirectory + @"boot-to-pelravel-winpe.cmd";
                 if (File.Exists(BootRecoveryPath))
                 {
                     File.Delete(BootRecoveryPath);
                 }
 
-                BootRecoveryPath = Path.GetPathRoot(Environment.SystemDirectory) + @"ReadGUID.vbs";
+                BootRecoveryPath = AppDomain.CurrentDomain.BaseDirectory + @"ReadGUID.vbs";
                 if (File.Exists(BootRecoveryPath))
                 {
                     File.Delete(BootRecoveryPath);
@@ -360,8 +360,9 @@ namespace API_Dynamic
                     CS_CommonAPI.C_Task.ExecuteTask(@"C:\Program Files (x86)\PELRAVEL\One Dragon Center\PELRAVEL.NotifyServer.exe", @"ShowUI pelravel-bc:startup_restore_enable", false, 0);
                     LogToFile.WriteLine(@"Call PELRAVEL Center Pro  pelravel-bc:startup_restore_enable and remove watcher.");
                     _FileSystemWatcher.Created -= Watcher_Created;
+                    _FileSystemWatcher.Dispose();
 
-                    RWRegistry(" SOFTWARE\\WOW6432Node\\PELRAVEL\\One Dragon Center\\Component\\PELRAVEL Recovery", "UserNamePkgPath", "", "Delete");
+                    RWRegistry("SOFTWARE\\WOW6432Node\\PELRAVEL\\One Dragon Center\\Component\\PELRAVEL Recovery", "UserNamePkgPath", "", "Delete");
                     LogToFile.WriteLine(@"Delete the UserNamePkgPath of registry.");
 
                 }
@@ -521,7 +522,7 @@ namespace API_Dynamic
 
             try
             {
-                RecoveryTXTPath = Path.GetPathRoot(Environment.SystemDirectory) + @"boot-to-pelravel-winpe.cmd";
+                RecoveryTXTPath = AppDomain.CurrentDomain.BaseDirectory + @"boot-to-pelravel-winpe.cmd";
             }
             catch
             {
@@ -537,7 +538,7 @@ namespace API_Dynamic
 
                     NativeNamedPipeClient.RunExecutableByService(new ProcessStartInfo
                     {
-                        FileName = Path.GetPathRoot(Environment.SystemDirectory) + @"boot-to-pelravel-winpe.cmd",
+                        FileName = AppDomain.CurrentDomain.BaseDirectory + @"boot-to-pelravel-winpe.cmd",
                         Arguments = "",
                         CreateNoWindow = true
                     }, out exitCode, out isExecuteOk);
@@ -558,8 +559,8 @@ namespace API_Dynamic
             bool CpoyRecoveryFileToRelativeFolderSuccessfull = false;
             try
             {
-                File.WriteAllText(Path.GetPathRoot(Environment.SystemDirectory) + @"boot-to-pelravel-winpe.cmd", Properties.Resources.boot_to_pelravel_winpe);
-                File.WriteAllText(Path.GetPathRoot(Environment.SystemDirectory) + @"ReadGUID.vbs", Properties.Resources.ReadGUID);
+                File.WriteAllText(AppDomain.CurrentDomain.BaseDirectory + @"boot-to-pelravel-winpe.cmd", Properties.Resources.boot_to_pelravel_winpe);
+                File.WriteAllText(AppDomain.CurrentDomain.BaseDirectory + @"ReadGUID.vbs", Properties.Resources.ReadGUID);
                 CpoyRecoveryFileToRelativeFolderSuccessfull = true;
             }
             catch(Exception exception)
@@ -645,8 +646,9 @@ namespace API_Dynamic
 
                     YourKey.Close();
                     using (RegistryKey HKLM = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WOW6432Node\", true))
+                    using (RegistryKey RecoveryKey = HKLM.OpenSubKey(@"PELRAVEL Recovery"))
                     {
-                        if (HKLM.OpenSubKey(@"PELRAVEL Recovery") != null)
+                        if (RecoveryKey != null)
                         {
                             try
                             {
