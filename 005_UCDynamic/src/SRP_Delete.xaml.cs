@@ -45,11 +45,15 @@ namespace UC_Dynamic
             ucSystemRestore_grid_delete_delete.Click += new RoutedEventHandler(UcSystemRestore_grid_delete_delete_Click);
             ucSystemRestore_grid_delete_close.Click += new RoutedEventHandler(UcSystemRestore_grid_delete_close_Click);
 
-            // The window that is active during construction is the one whose later moves and
-            // resizes realign this dialog.
+            // The window that is active during construction, if one is, is the one whose later
+            // moves and resizes realign this dialog until it closes.
             Window win = Application.Current.Windows.OfType<Window>().SingleOrDefault(x => x.IsActive == true);
-            win.SizeChanged += ScenarioIntelligentDetal_SizeChanged;
-            win.LocationChanged += ScenarioIntelligentDetal_LocationChanged;
+            if (win != null)
+            {
+                win.SizeChanged += ScenarioIntelligentDetal_SizeChanged;
+                win.LocationChanged += ScenarioIntelligentDetal_LocationChanged;
+                this.Closed += (s, e) => { win.SizeChanged -= ScenarioIntelligentDetal_SizeChanged; win.LocationChanged -= ScenarioIntelligentDetal_LocationChanged; };
+            }
 
             this.MouseLeftButtonDown += UxOC_Grid_MouseLeftButtonDown;
             this.LocationChanged += OC_Option_Window_LocationChanged;
@@ -234,9 +238,16 @@ namespace UC_Dynamic
             }
             catch (Exception)
             {
-
+                try
+                {
+                    System.Windows.MessageBox.Show((string)FindResource("ucSystemRestore_rs_selected_delete_failed"));
+                }
+                catch
+                {
+                    System.Windows.MessageBox.Show("Failed to delete the selected System Restore point.");
+                }
             }
-            // This line runs after success, a reported failure or a swallowed exception alike.
+            // This line runs after success or a reported failure alike.
             this.Close();
         }
         private void UcSystemRestore_grid_delete_cancel_Click(object sender, RoutedEventArgs e)

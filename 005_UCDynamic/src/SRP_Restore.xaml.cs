@@ -56,8 +56,12 @@ namespace UC_Dynamic
             // The handlers attach to whichever window is active at construction. They realign this
             // window with the main window when that window moves or resizes.
             Window win = Application.Current.Windows.OfType<Window>().SingleOrDefault(x => x.IsActive == true);
-            win.SizeChanged += ScenarioIntelligentDetal_SizeChanged;
-            win.LocationChanged += ScenarioIntelligentDetal_LocationChanged;
+            if (win != null)
+            {
+                win.SizeChanged += ScenarioIntelligentDetal_SizeChanged;
+                win.LocationChanged += ScenarioIntelligentDetal_LocationChanged;
+                this.Closed += (s, e) => { win.SizeChanged -= ScenarioIntelligentDetal_SizeChanged; win.LocationChanged -= ScenarioIntelligentDetal_LocationChanged; };
+            }
 
             this.MouseLeftButtonDown += UxOC_Grid_MouseLeftButtonDown;
             this.LocationChanged += OC_Option_Window_LocationChanged;
@@ -251,8 +255,8 @@ namespace UC_Dynamic
             string scanResult = "false";//Scaning
             double_Percent = 0;
             // The loop leaves only through a break: a "true" or "false" reply, or the 2100th
-            // unrecognized reply. Exceptions are written to the console, and the loop tries again
-            // on the next pass.
+            // reply that is neither, counting empty replies and exceptions. Exceptions are written
+            // to the console, and the loop tries again on the next pass.
             while (true)
             {
                 try
@@ -269,8 +273,7 @@ namespace UC_Dynamic
                     ByteBuffer_SystemRestore = null;
                     ByteBuffer_SystemRestore = CS_CommonAPI.C_Client.SendData(DataCenter.ComponentID,
                             System.Text.Encoding.UTF8.GetBytes("SystemRestoreResult; ; ; "));
-                    // An empty reply is neither final nor counted as an error, so polling simply
-                    // continues.
+                    // An empty reply is not final; it counts as an error, and polling continues.
                     if (ByteBuffer_SystemRestore.Length > 0)
                     {
                         scanResult = System.Text.Encoding.UTF8.GetString(ByteBuffer_SystemRestore);
@@ -302,10 +305,18 @@ namespace UC_Dynamic
                             }
                         }
                     }
+                    else if (++counterror == 2100)
+                    {
+                        break;
+                    }
                 }
                 catch (Exception)
                 {
                     Console.WriteLine("NB System Restore : SR: Failed to restore the System Restore point.");
+                    if (++counterror == 2100)
+                    {
+                        break;
+                    }
                 }
 
             }

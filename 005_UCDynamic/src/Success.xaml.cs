@@ -43,6 +43,7 @@ namespace UC_Dynamic
                 Window win = Application.Current.Windows.OfType<Window>().SingleOrDefault(x => x.IsActive == true);
                 win.SizeChanged += ScenarioIntelligentDetal_SizeChanged;
                 win.LocationChanged += ScenarioIntelligentDetal_LocationChanged;
+                this.Closed += (s, e) => { win.SizeChanged -= ScenarioIntelligentDetal_SizeChanged; win.LocationChanged -= ScenarioIntelligentDetal_LocationChanged; };
             }
             catch(Exception ex)
             {
@@ -51,6 +52,7 @@ namespace UC_Dynamic
 
             this.LocationChanged += OC_Option_Window_LocationChanged;
             this.IsVisibleChanged += ScenarioIntelligentDetal_IsVisibleChanged;
+            this.Closed += (s, e) => { if (worker_countdown != null) worker_countdown.Dispose(); };
 
             showText = strShow;
             LogToFile.WriteLine("Success window end to initialize. show text: " + showText);

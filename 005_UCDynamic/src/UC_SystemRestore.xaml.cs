@@ -54,9 +54,14 @@ namespace UC_Dynamic
             this.txt_csr.TextChanged            += Txt_csr_TextChanged;
 
             // The dialog follows the size and move events of whichever window is active at
-            // construction time. The lookup expects exactly one active window.
-            Application.Current.Windows.OfType<Window>().SingleOrDefault(x => x.IsActive).SizeChanged += ScenarioIntelligentDetal_SizeChanged;
-            Application.Current.Windows.OfType<Window>().SingleOrDefault(x => x.IsActive).LocationChanged += ScenarioIntelligentDetal_LocationChanged;
+            // construction time, if one is, until the dialog closes.
+            Window win = Application.Current.Windows.OfType<Window>().SingleOrDefault(x => x.IsActive);
+            if (win != null)
+            {
+                win.SizeChanged += ScenarioIntelligentDetal_SizeChanged;
+                win.LocationChanged += ScenarioIntelligentDetal_LocationChanged;
+                this.Closed += (s, e) => { win.SizeChanged -= ScenarioIntelligentDetal_SizeChanged; win.LocationChanged -= ScenarioIntelligentDetal_LocationChanged; };
+            }
             this.MouseLeftButtonDown += UxOC_Grid_MouseLeftButtonDown;
             this.LocationChanged += OC_Option_Window_LocationChanged;
             this.IsVisibleChanged += ScenarioIntelligentDetal_IsVisibleChanged;
@@ -284,8 +289,8 @@ namespace UC_Dynamic
                     {
                         this.ByteBuffer_SystemRestore = null;
                         // After that, one query each second. "true" or "false" ends the loop. Any
-                        // other non-empty reply counts toward 180, about three more minutes. An
-                        // empty reply is not counted, and polling goes on.
+                        // other reply, empty or not, and any exception count toward 180, about
+                        // three more minutes.
                         this.ByteBuffer_SystemRestore = CS_CommonAPI.C_Client.SendData(DataCenter.ComponentID, System.Text.Encoding.UTF8.GetBytes("SystemRestoreResult; ; ; "));
                         if (this.ByteBuffer_SystemRestore.Length != 0)
                         {
@@ -310,12 +315,21 @@ namespace UC_Dynamic
                                 }
                             }
                         }
+                        else if (++timeout == 180)
+                        {
+                            LogToFile.WriteLine("SR point create failed more than 180 times.");
+                            break;
+                        }
                     }
                 }
                 catch (Exception ex)
                 {
-                    // An exception is logged and the loop simply moves to its next pass.
+                    // An exception is logged and counted, and the loop moves to its next pass.
                     LogToFile.WriteLine("CSR: Failed to create the System Restore point: " + ex.Message);
+                    if (++timeout == 180)
+                    {
+                        break;
+                    }
                 }
             }
             LogToFile.WriteLine("System Restore send cmd CMD_BuildRecovery_End to MainUI.");

@@ -67,8 +67,9 @@ namespace UC_Dynamic
         private double double_Percent;
 
         /// <summary>
-        /// Sends the disable command with argument 0 and hides the create button; WPF raises this
-        /// whenever IsChecked becomes false, including when code sets it.
+        /// Asks for confirmation, then sends the disable command with argument 0 and hides the
+        /// create button; Cancel re-checks the box. WPF raises this whenever IsChecked becomes
+        /// false, including when code sets it.
         /// </summary>
         private void Ckb_SwitchSystemProtection_Unchecked(object sender, RoutedEventArgs e)
         {
@@ -78,6 +79,12 @@ namespace UC_Dynamic
                 sMsg = (string)FindResource("ucSystemRestore_rs_close_sp_warning");
             }
             catch { }
+
+            if (System.Windows.Forms.MessageBox.Show(sMsg, "Confirm Message", System.Windows.Forms.MessageBoxButtons.OKCancel, System.Windows.Forms.MessageBoxIcon.Question) != System.Windows.Forms.DialogResult.OK)
+            {
+                ckb_SwitchSystemProtection.IsChecked = true;
+                return;
+            }
 
             ByteBuffer_SystemRestore = C_Client.SendData(DataCenter.ComponentID, Encoding.UTF8.GetBytes("SystemRestore;restoreDriveoOpen;0; "));
             btn_createRestorePoint.Visibility = Visibility.Collapsed;
@@ -473,7 +480,14 @@ namespace UC_Dynamic
             }
             catch
             {
-
+                try
+                {
+                    System.Windows.MessageBox.Show((string)FindResource("ucSystemRestore_rs_system_restore_failed"));
+                }
+                catch
+                {
+                    System.Windows.MessageBox.Show("Failed to restore the System Restore point.");
+                }
             }
         }
 
