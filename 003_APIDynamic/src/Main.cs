@@ -232,8 +232,9 @@ namespace API_Dynamic
                     }
                     KeyNameEx.Close();
                     using (RegistryKey rootKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WOW6432Node\", true))
+                    using (RegistryKey BurnKey = rootKey.OpenSubKey("BurnRecovery"))
                     {
-                        if (rootKey.OpenSubKey("BurnRecovery") != null)
+                        if (BurnKey != null)
                         {
                             try
                             {
@@ -254,19 +255,21 @@ namespace API_Dynamic
         {
             string BurnRecoveryPath = Environment.GetFolderPath(Environment.SpecialFolder.Windows) + @"\RE_DRIVE\RECOVERY\BurnRecovery.exe";
             if (!File.Exists(BurnRecoveryPath))
-                BurnRecoveryPath = Environment.GetFolderPath(Environment.SpecialFolder.Windows) + @"\RE_DRIVE\RECOVERY\BurnRecovery.exe";
+                BurnRecoveryPath = DataCenter.PlatformInfo.Path_DC_Root + @"Burn Recovery\BurnRecovery.exe";
 
             bool ExecuteRecovery = false;
             if (System.IO.File.Exists(BurnRecoveryPath))
             {
                 try
                 {
-                    Process p = new Process();
-                    p.StartInfo.FileName = BurnRecoveryPath;
-                    p.StartInfo.UseShellExecute = false; //是否使用操作系统shell启动
-                    p.Start();
-                    p.WaitForExit(0);
-                    ExecuteRecovery = true;
+                    using (Process p = new Process())
+                    {
+                        p.StartInfo.FileName = BurnRecoveryPath;
+                        p.StartInfo.UseShellExecute = false; //是否使用操作系统shell启动
+                        p.Start();
+                        p.WaitForExit(0);
+                        ExecuteRecovery = true;
+                    }
                 }
                 catch
                 {
