@@ -89,11 +89,14 @@ namespace UC_Dynamic
                 if (In_Left == 0 && In_Top == 0)
                 {
                     // ActualWidth and ActualHeight come from the last layout pass, so centering
-                    // uses the window's rendered size and not the requested one.
-                    if (!double.IsNaN(In_Window.ActualWidth) && !double.IsNaN(In_Window.ActualHeight))
+                    // uses the window's rendered size; before the first pass they are 0, and the
+                    // requested size is used instead.
+                    double width = In_Window.ActualWidth > 0 ? In_Window.ActualWidth : In_Window.Width;
+                    double height = In_Window.ActualHeight > 0 ? In_Window.ActualHeight : In_Window.Height;
+                    if (!double.IsNaN(width) && !double.IsNaN(height))
                     {
-                        In_Window.Left = (SystemParameters.WorkArea.Width - In_Window.ActualWidth) / 2;
-                        In_Window.Top = (SystemParameters.WorkArea.Height - In_Window.ActualHeight) / 2;
+                        In_Window.Left = (SystemParameters.WorkArea.Width - width) / 2;
+                        In_Window.Top = (SystemParameters.WorkArea.Height - height) / 2;
                     }
                 }
                 else

@@ -48,11 +48,15 @@ namespace UC_Dynamic
             ucPELRAVELRecovery_Warn_recovery_no.Click += UcPELRAVELRecovery_Warn_recovery_no_Click;
             ucPELRAVELRecovery_Warn_recovery_yes.Click += UcPELRAVELRecovery_Warn_recovery_yes_Click;
             ucPELRAVELRecovery_Warn_recovery_close.Click += UcPELRAVELRecovery_Warn_recovery_close_Click;
-            // These handlers attach to the window that is active at construction. Exactly one
-            // window must be active here, because SingleOrDefault throws when several match and a
-            // null result cannot be subscribed to.
-            Application.Current.Windows.OfType<Window>().SingleOrDefault(x => x.IsActive).SizeChanged += ScenarioIntelligentDetal_SizeChanged;
-            Application.Current.Windows.OfType<Window>().SingleOrDefault(x => x.IsActive).LocationChanged += ScenarioIntelligentDetal_LocationChanged;
+            // These handlers attach to the window that is active at construction, if one is, until
+            // this window closes. SingleOrDefault throws when several windows are active.
+            Window win = Application.Current.Windows.OfType<Window>().SingleOrDefault(x => x.IsActive);
+            if (win != null)
+            {
+                win.SizeChanged += ScenarioIntelligentDetal_SizeChanged;
+                win.LocationChanged += ScenarioIntelligentDetal_LocationChanged;
+                this.Closed += (s, e) => { win.SizeChanged -= ScenarioIntelligentDetal_SizeChanged; win.LocationChanged -= ScenarioIntelligentDetal_LocationChanged; };
+            }
             this.MouseLeftButtonDown += UxOC_Grid_MouseLeftButtonDown;
             LocationChanged += OC_Option_Window_LocationChanged;
             this.IsVisibleChanged += ScenarioIntelligentDetal_IsVisibleChanged;
