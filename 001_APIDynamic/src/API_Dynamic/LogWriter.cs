@@ -50,7 +50,6 @@ namespace API_Dynamic
             AssemblyName assemblyInfo = System.Reflection.Assembly.GetExecutingAssembly().GetName();
             mFormatProvider = new CultureInfo("en-us");
 
-            DateTime.Now.ToString("yyyy-MM-dd", mFormatProvider);
             mFilename = DataCenter.ComponentKey.Replace(" ", "") + ".log";
             mPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\PELRAVEL\\NoteBook\\" + DataCenter.ComponentKey + "\\";
 

@@ -153,7 +153,7 @@ namespace API_Dynamic
         {
             Task.Factory.StartNew(() =>
             {
-                if (e.FullPath.Contains(@"9426TELLAREL.BusinessCenter_kzh8wxbdkxb8p"))
+                if (e.FullPath.Contains(packageName))
                 {
                     LogToFile.WriteLine("Watcher_Created contains 9426 package folder");
                     C_Task.ExecuteTask(@"C:\Program Files (x86)\PELRAVEL\One Dragon Center\PELRAVEL.NotifyServer.exe", "ShowUI pelravel-bc:startup_restore_enable", false);
@@ -195,7 +195,7 @@ namespace API_Dynamic
                     }
                     catch (Exception ex)
                     {
-                        Console.WriteLine(ex.Message.ToString());
+                        Console.WriteLine(ex.Message);
                     }
                 }
 
@@ -273,7 +273,7 @@ namespace API_Dynamic
                 case "create":
                     strResult = "failed";
                     strSystemRestoreDescription = description;
-                    Thread t1 = new Thread(Process_Timer);
+                    Thread t1 = new Thread(Process_Create);
                     t1.Start();
                     break;
                 // delete restore point by index
@@ -284,7 +284,7 @@ namespace API_Dynamic
                 case "restore":
                     strResult = "failed";
                     inSystemRestoreIndex = index;
-                    Thread t = new Thread(Process_Timer_Restore);
+                    Thread t = new Thread(Process_Restore);
                     t.Start();
                     break;
                 case "scan":
@@ -300,12 +300,12 @@ namespace API_Dynamic
             return strResult;
         }
 
-        private void Process_Timer_Restore()
+        private void Process_Restore()
         {
             RestoreSystemRestorePoint(inSystemRestoreIndex);
         }
 
-        private void Process_Timer()
+        private void Process_Create()
         {
             CreateSystemRestorePoint(strSystemRestoreDescription);
         }
@@ -460,8 +460,8 @@ namespace API_Dynamic
             string SRs = string.Empty;
             using (MemoryStream ms = new MemoryStream())
             {
-                var deserializer = new DataContractJsonSerializer(restorePoints.GetType());
-                deserializer.WriteObject(ms, restorePoints);
+                var serializer = new DataContractJsonSerializer(restorePoints.GetType());
+                serializer.WriteObject(ms, restorePoints);
                 byte[] jsonDataBytes = ms.ToArray();
                 SRs = Encoding.UTF8.GetString(jsonDataBytes, 0, jsonDataBytes.Length);
             }

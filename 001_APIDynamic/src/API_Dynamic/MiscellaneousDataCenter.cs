@@ -51,7 +51,7 @@ namespace API_Dynamic
         /// 86400000 ms is 24 hours; System.Timers.Timer raises Elapsed on a thread-pool thread,
         /// which is why StoreDailyCollectionData takes a lock.
         /// </summary>
-        Timer t = new Timer(86400000);
+        Timer timer = new Timer(86400000);
 
         public MiscellaneousDataCenter()
         {
@@ -113,9 +113,9 @@ namespace API_Dynamic
                 // startup rather than up to a day later.
                 StoreDailyCollectionData();
 
-                t.Elapsed += T_Elapsed;
-                t.Enabled = true;
-                t.Start();
+                timer.Elapsed += T_Elapsed;
+                timer.Enabled = true;
+                timer.Start();
             }
             catch (Exception err)
             {
@@ -135,10 +135,10 @@ namespace API_Dynamic
         /// </summary>
         public void Release()
         {
-            t.Enabled = false;
-            t.Stop();
-            t.Close();
-            t.Dispose();
+            timer.Enabled = false;
+            timer.Stop();
+            timer.Close();
+            timer.Dispose();
         }
 
         public void DataCount(string sCode, int increase = 1)
@@ -309,7 +309,7 @@ namespace API_Dynamic
             return null;
         }
 
-        private void RegistryWriteValue(RegistryHive hKey, string sRegPath, string sValueName, object sResult, RegistryValueKind valueKind, RegistryView hKeyView = RegistryView.Registry32)
+        private void RegistryWriteValue(RegistryHive hKey, string sRegPath, string sValueName, object value, RegistryValueKind valueKind, RegistryView hKeyView = RegistryView.Registry32)
         {
             // Errors are swallowed, so a failed write is silent and the in-memory state can then
             // differ from the registry.
@@ -321,7 +321,7 @@ namespace API_Dynamic
                 using (RegistryKey key = baseKey.CreateSubKey(sRegPath))
                 if (key != null)
                 {
-                    key.SetValue(sValueName, sResult, valueKind);
+                    key.SetValue(sValueName, value, valueKind);
                 }
             }
             catch (Exception) { }
