@@ -64,11 +64,11 @@ namespace API_Dynamic
                     //Check Define file version or path. 
                     if (File.Exists(DataCenter.PlatformInfo.Path_DC_Root + @"Burn Recovery\BurnRecovery.exe") && File.Exists(_ReWMRoot + @"\BurnRecovery.exe"))
                     {
-                        FileVersionInfo dcVerfionInfo = FileVersionInfo.GetVersionInfo(DataCenter.PlatformInfo.Path_DC_Root + @"Burn Recovery\BurnRecovery.exe");
-                        FileVersionInfo reVerfionInfo = FileVersionInfo.GetVersionInfo(_ReWMRoot + @"\BurnRecovery.exe");
+                        FileVersionInfo dcVersionInfo = FileVersionInfo.GetVersionInfo(DataCenter.PlatformInfo.Path_DC_Root + @"Burn Recovery\BurnRecovery.exe");
+                        FileVersionInfo reVersionInfo = FileVersionInfo.GetVersionInfo(_ReWMRoot + @"\BurnRecovery.exe");
 
-                        System.Version dcVer = new System.Version(dcVerfionInfo.FileVersion);
-                        System.Version reVer = new System.Version(reVerfionInfo.FileVersion);
+                        System.Version dcVer = new System.Version(dcVersionInfo.FileVersion);
+                        System.Version reVer = new System.Version(reVersionInfo.FileVersion);
                         if (dcVer>reVer)
                         {
                             System.IO.File.Copy(DataCenter.PlatformInfo.Path_DC_Root + @"Burn Recovery\BurnRecovery.exe", _ReWMRoot + @"\BurnRecovery.exe", true);
@@ -81,7 +81,7 @@ namespace API_Dynamic
                 }
                 catch (Exception ex)
                 {
-                    Console.WriteLine(ex.Message.ToString());
+                    Console.WriteLine(ex.Message);
                 }
                 return 1;
             }
