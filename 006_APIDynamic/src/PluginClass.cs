@@ -40,7 +40,6 @@ namespace API_Dynamic
             DataCenter._pelravelRecovery = new PELRAVELRecovery();
             DataCenter._pelravelRecovery.Process_Main();
             int UI_ID = 0;
-            string sRecoveryISOFolder = "";
             int IsMIA = CS_CommonAPI.C_Registry.GetKeyIntValue("Component\\SDK", "IsMIA");
             
             if ((DataCenter.PlatformInfo.Platform_Type == 2)
@@ -50,7 +49,6 @@ namespace API_Dynamic
                 UI_ID = 4008;
 
                 string RecoveryISOFolder = $@"{Environment.GetFolderPath(Environment.SpecialFolder.Windows)}\RE_DRIVE\RECOVERYCD_ISO";
-                string PELRAVELRecoveryPath = $@"{Environment.GetFolderPath(Environment.SpecialFolder.Windows)}\RE_DRIVE\RECOVERYCD_ISO\pelravelRecovery.exe";
                 try
                 {
                     if (!Directory.Exists(RecoveryISOFolder))
@@ -102,11 +100,11 @@ namespace API_Dynamic
                 LogToFile.WriteLine(@"RECOVERYCD_ISO exists, return non-Zero, support PELRAVEL Recovery.");
                 DeleteAllRecoveryFiles();
 
-                Thread TimerThread = new(new ThreadStart(Process_Timer));
-                TimerThread.Start();
+                Thread ReAgentCmdThread = new(new ThreadStart(Process_ReAgentCmd));
+                ReAgentCmdThread.Start();
 
-                Thread TimerStartupEnable = new(new ThreadStart(Process_StartupEnable));
-                TimerStartupEnable.Start();
+                Thread StartupEnableThread = new(new ThreadStart(Process_StartupEnable));
+                StartupEnableThread.Start();
 
             }
             return UI_ID;  //回傳多語系的index
@@ -146,9 +144,8 @@ namespace API_Dynamic
 
         }
 
-        private void Process_Timer()
+        private void Process_ReAgentCmd()
         {
-            string PELRAVELRecoveryPath = $@"{Environment.GetFolderPath(Environment.SpecialFolder.Windows)}\RE_DRIVE\RECOVERYCD_ISO\pelravelRecovery.exe";
             RunReAgentCmd();
         }
 
@@ -354,7 +351,7 @@ namespace API_Dynamic
         {
             Task.Factory.StartNew(() =>
             {
-                if (e.FullPath.Contains("9426SYVANOINTERNATION.BusinessCenter_kzh8wxbdkxb8p"))
+                if (e.FullPath.Contains(packageName))
                 {
                     LogToFile.WriteLine(@"Watcher_Created contains 9426 package folder");
                     CS_CommonAPI.C_Task.ExecuteTask(@"C:\Program Files (x86)\PELRAVEL\One Dragon Center\PELRAVEL.NotifyServer.exe", @"ShowUI pelravel-bc:startup_restore_enable", false, 0);
@@ -394,17 +391,17 @@ namespace API_Dynamic
                     {
                         byte[] VersionBytes = new byte[SourceData.Length - 8];
                         Array.Copy(SourceData, 8, VersionBytes, 0, VersionBytes.Length);
-                        Version test = Version.Parse(Encoding.UTF8.GetString(VersionBytes));
+                        Version version = Version.Parse(Encoding.UTF8.GetString(VersionBytes));
                     }
                     catch (Exception exception)
                     {
-                        Console.WriteLine(exception.Message.ToString());
+                        Console.WriteLine(exception.Message);
                     }
                 }
-                string GetString = System.Text.Encoding.UTF8.GetString(SourceData);
-                if (GetString.Contains(";"))
+                string command = System.Text.Encoding.UTF8.GetString(SourceData);
+                if (command.Contains(";"))
                 {
-                    string[] dataSource = GetString.Split(';');
+                    string[] dataSource = command.Split(';');
                     string PelravelRecoveryFirstString;
                     if (dataSource.Length >= 7)
                     {
@@ -466,9 +463,9 @@ namespace API_Dynamic
                         }
                     case "UpdateAll":
                         {
-                            string perfmandata = DataCenter._pelravelRecovery._perfMonData;
+                            string perfMonData = DataCenter._pelravelRecovery._perfMonData;
                             Console.WriteLine("Assign monitor data to return value");
-                            return Encoding.UTF8.GetBytes(perfmandata);
+                            return Encoding.UTF8.GetBytes(perfMonData);
                         }
                     case "RunPELRAVELRecovery":
                         {
@@ -514,10 +511,10 @@ namespace API_Dynamic
 
         private bool ExecutePELRAVELRecovery()
         {
-            bool PELRAVELRecoverySuccessfull = false;
+            bool PELRAVELRecoverySuccessful = false;
             string RecoveryTXTPath = "c:\\boot-to-pelravel-winpe.cmd";
 
-            if (!CpoyRecoveryFileToRelativeFolder())
+            if (!CopyRecoveryFileToRelativeFolder())
                 return false;
 
             try
@@ -543,33 +540,33 @@ namespace API_Dynamic
                         CreateNoWindow = true
                     }, out exitCode, out isExecuteOk);
 
-                    PELRAVELRecoverySuccessfull = isExecuteOk;
+                    PELRAVELRecoverySuccessful = isExecuteOk;
 
                 }
                 catch
                 {
-                    PELRAVELRecoverySuccessfull = false;
+                    PELRAVELRecoverySuccessful = false;
                 }
             }
-            return PELRAVELRecoverySuccessfull;
+            return PELRAVELRecoverySuccessful;
         }
 
-        private bool CpoyRecoveryFileToRelativeFolder()
+        private bool CopyRecoveryFileToRelativeFolder()
         {
-            bool CpoyRecoveryFileToRelativeFolderSuccessfull = false;
+            bool CopyRecoveryFileToRelativeFolderSuccessful = false;
             try
             {
                 File.WriteAllText(AppDomain.CurrentDomain.BaseDirectory + @"boot-to-pelravel-winpe.cmd", Properties.Resources.boot_to_pelravel_winpe);
                 File.WriteAllText(AppDomain.CurrentDomain.BaseDirectory + @"ReadGUID.vbs", Properties.Resources.ReadGUID);
-                CpoyRecoveryFileToRelativeFolderSuccessfull = true;
+                CopyRecoveryFileToRelativeFolderSuccessful = true;
             }
             catch(Exception exception)
             {
                 Console.WriteLine(@"PELRAVEL Recovery : " + exception.ToString());
                 LogToFile.WriteLine(@"Failed to cpoy boot-to-pelravel-winpe.cmd and ReadGUID.vbs.");
-                CpoyRecoveryFileToRelativeFolderSuccessfull = false;
+                CopyRecoveryFileToRelativeFolderSuccessful = false;
             }
-            return CpoyRecoveryFileToRelativeFolderSuccessfull;
+            return CopyRecoveryFileToRelativeFolderSuccessful;
         }
 
 
@@ -613,8 +610,8 @@ namespace API_Dynamic
                             if (subKey == null)
                             {
                                 LogToFile.WriteLine(@"PELRAVEL Recovery key doesn't exist, does't delete.");
-                                bool WriteSuccessful = NativeNamedPipeClient.DeleteRegistry(NativeNamedPipeClient.RegistryRoot.HKEY_LOCAL_MACHINE, sRegistryPath, sRegistryName); //Call NamedPipeService delete registry value.
-                                LogToFile.WriteLine($@"Call namepipe delete registry result: {WriteSuccessful}.");
+                                bool DeleteSuccessful = NativeNamedPipeClient.DeleteRegistry(NativeNamedPipeClient.RegistryRoot.HKEY_LOCAL_MACHINE, sRegistryPath, sRegistryName); //Call NamedPipeService delete registry value.
+                                LogToFile.WriteLine($@"Call namepipe delete registry result: {DeleteSuccessful}.");
                                 bool IsSuccessfull = CS_CommonAPI.C_Registry.DeleteKey(@"Component\PELRAVEL Recovery", sRegistryName);
                                 LogToFile.WriteLine($@"Call CS_CommonAPI.C_Registry.DeleteKey: {IsSuccessfull}.");
 
@@ -639,12 +636,12 @@ namespace API_Dynamic
             else
             {
                 string RIDRegistryPath64 = @"SOFTWARE\WOW6432Node\PELRAVEL Recovery";
-                using (RegistryKey YourKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(RIDRegistryPath64, true))
+                using (RegistryKey RIDKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(RIDRegistryPath64, true))
                 {
-                    if (YourKey == null)
+                    if (RIDKey == null)
                         return "True";
 
-                    YourKey.Close();
+                    RIDKey.Close();
                     using (RegistryKey HKLM = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WOW6432Node\", true))
                     using (RegistryKey RecoveryKey = HKLM.OpenSubKey(@"PELRAVEL Recovery"))
                     {
