@@ -28,7 +28,7 @@ namespace UC_Dynamic
             // M11 of the device transform is the horizontal scale from device-independent units to
             // pixels, for example 1.5 at 144 DPI. FromVisual finds a presentation source only once
             // the window is connected to one, which in practice means it has been shown.
-            ScreenDPI = (double)(PresentationSource.FromVisual(In_Window).CompositionTarget.TransformToDevice.M11);
+            ScreenDPI = PresentationSource.FromVisual(In_Window).CompositionTarget.TransformToDevice.M11;
         }
 
 

@@ -51,7 +51,7 @@ namespace UC_Dynamic
         //CMD
         internal static byte[] CMD_SetExtremeMode = { 0x01, 0x01 };
         internal static byte[] CMD_SetBalancedMode = { 0x01, 0x02 };
-        internal static byte[] CMD_SetSlientMode = { 0x01, 0x03 };
+        internal static byte[] CMD_SetSilentMode = { 0x01, 0x03 };
         internal static byte[] CMD_SetUserMode = { 0x01, 0x04 };
         internal static byte[] CMD_SetBatteryMode = { 0x01, 0x05 };
         //SDK判斷UWP版本需大於以下版本

@@ -46,7 +46,6 @@ namespace UC_Dynamic
         {
             AssemblyName appAssemblyName = Assembly.GetExecutingAssembly().GetName();
             mFormatProvider = new CultureInfo("en-us");
-            string now = DateTime.Now.ToString("yyyy-MM-dd", mFormatProvider);
            
             mFilename = "PELRAVELRecovery.log";
             

@@ -53,20 +53,20 @@ namespace UC_Dynamic
             Window win = Application.Current.Windows.OfType<Window>().SingleOrDefault(x => x.IsActive);
             if (win != null)
             {
-                win.SizeChanged += ScenarioIntelligentDetal_SizeChanged;
-                win.LocationChanged += ScenarioIntelligentDetal_LocationChanged;
-                this.Closed += (s, e) => { win.SizeChanged -= ScenarioIntelligentDetal_SizeChanged; win.LocationChanged -= ScenarioIntelligentDetal_LocationChanged; };
+                win.SizeChanged += MainWindow_SizeChanged;
+                win.LocationChanged += MainWindow_LocationChanged;
+                this.Closed += (s, e) => { win.SizeChanged -= MainWindow_SizeChanged; win.LocationChanged -= MainWindow_LocationChanged; };
             }
-            this.MouseLeftButtonDown += UxOC_Grid_MouseLeftButtonDown;
-            LocationChanged += OC_Option_Window_LocationChanged;
-            this.IsVisibleChanged += ScenarioIntelligentDetal_IsVisibleChanged;
+            this.MouseLeftButtonDown += Window_MouseLeftButtonDown;
+            LocationChanged += Window_LocationChanged;
+            this.IsVisibleChanged += Window_IsVisibleChanged;
         }
 
         /// <summary>
         /// Pressing the left button anywhere drags the window. DragMove throws unless the left
         /// button is still down, so that exception is ignored.
         /// </summary>
-        private void UxOC_Grid_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        private void Window_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             base.OnMouseLeftButtonDown(e);
 
@@ -84,7 +84,7 @@ namespace UC_Dynamic
         /// When the watched window moves and this dialog is not active, the dialog snaps to the
         /// main window's top-left corner so the overlay follows it.
         /// </summary>
-        private void ScenarioIntelligentDetal_LocationChanged(object sender, EventArgs e)
+        private void MainWindow_LocationChanged(object sender, EventArgs e)
         {
             if (!IsActive)
             {
@@ -98,14 +98,14 @@ namespace UC_Dynamic
         /// Keeps the dialog exactly as large as the main window whenever the watched window is
         /// resized.
         /// </summary>
-        private void ScenarioIntelligentDetal_SizeChanged(object sender, SizeChangedEventArgs e)
+        private void MainWindow_SizeChanged(object sender, SizeChangedEventArgs e)
         {
             this.Width = Application.Current.MainWindow.Width;
             this.Height = Application.Current.MainWindow.Height;
             this.UpdateLayout();
         }
 
-        void ScenarioIntelligentDetal_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
+        void Window_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
             if (this.IsVisible)
             {
@@ -134,7 +134,7 @@ namespace UC_Dynamic
         }
 
 
-        private void OC_Option_Window_LocationChanged(object sender, EventArgs e)
+        private void Window_LocationChanged(object sender, EventArgs e)
         {
             // The loop body runs only for the first entry in the application's window list, and
             // the return ends the loop after that single pass.
@@ -156,11 +156,11 @@ namespace UC_Dynamic
         {
             // A value of -1 or below falls back to the current UI culture; any value from 0 up is
             // used as it is.
-            int iExeValue = C_Registry.GetKeyIntValue(@"Component\SDK", "Run_LCID");
+            int iLCID = C_Registry.GetKeyIntValue(@"Component\SDK", "Run_LCID");
 
-            if (iExeValue > -1)
+            if (iLCID > -1)
             {
-                OS_LCID = iExeValue;
+                OS_LCID = iLCID;
             }
             else
             {
@@ -263,9 +263,9 @@ namespace UC_Dynamic
             {
                 try
                 {
-                    string mystring = Encoding.UTF8.GetString(result);
-                    LogToFile.WriteLine("Write User name package path: " + mystring + " to Registry.");
-                    C_Client.SendData(DataCenter.ComponentID, Encoding.UTF8.GetBytes("PELRAVELRecoveryRwRegistry;HKEY_LOCAL_MACHINE\\SOFTWARE\\WOW6432Node\\PELRAVEL\\One Dragon Center\\Component\\PELRAVEL Recovery;UserNamePkgPath;" + mystring + ";W"));
+                    string packagePath = Encoding.UTF8.GetString(result);
+                    LogToFile.WriteLine("Write User name package path: " + packagePath + " to Registry.");
+                    C_Client.SendData(DataCenter.ComponentID, Encoding.UTF8.GetBytes("PELRAVELRecoveryRwRegistry;HKEY_LOCAL_MACHINE\\SOFTWARE\\WOW6432Node\\PELRAVEL\\One Dragon Center\\Component\\PELRAVEL Recovery;UserNamePkgPath;" + packagePath + ";W"));
                 }
                 catch(Exception ex)
                 {

@@ -82,7 +82,7 @@ namespace UC_Dynamic
                     }
                     catch(Exception ex)
                     {
-                        Console.WriteLine(ex.Message.ToString());
+                        Console.WriteLine(ex.Message);
                     }
                 }else if (C_API.CompareBytes(SourceData, DataCenter.CMD_Receive_My_Device_Login_Chrome, 0, 8) == 0)
                 {
@@ -100,7 +100,7 @@ namespace UC_Dynamic
                     }
                     catch (Exception ex)
                     {
-                        Console.WriteLine(ex.Message.ToString());
+                        Console.WriteLine(ex.Message);
                     }
                 }
 
@@ -108,7 +108,7 @@ namespace UC_Dynamic
             #endregion
 
             // The host never receives a reply payload from this plug-in.
-            return (byte[])null;
+            return null;
         }
         public void Transfer_ToUI(CommandHandler FeedBackHandler)
         {

@@ -138,18 +138,18 @@ namespace UC_Dynamic
 
         private void ChangeToSystemLanguage()
         {
-            int iExeValue = C_Registry.GetKeyIntValue(@"Component\SDK", "Run_LCID");
+            int iLCID = C_Registry.GetKeyIntValue(@"Component\SDK", "Run_LCID");
 
             try
             {
                 // The ID actually used comes from PlatformInfo, and a negative value falls back to
                 // the current UI culture. An ID of 0 makes Languages/0.xaml be tried, and if that
                 // fails to load, the catch below returns to 1033.
-                iExeValue = (int)DataCenter.PlatformInfo.OS_LCID;
+                iLCID = (int)DataCenter.PlatformInfo.OS_LCID;
 
-                if (iExeValue > -1)
+                if (iLCID > -1)
                 {
-                    OS_LCID = iExeValue;
+                    OS_LCID = iLCID;
                 }
                 else
                 {
