@@ -35,7 +35,7 @@ namespace Tests
                 // UC_System_Restore.xaml.cs: the Windows tool. Its page load, scan and protection requests are sent in ApiPluginTests.
                 Assert.Equal("true", host.SendText(1007, None, "SystemRestore;openWindowsDefaultRestore;1; "));
                 Assert.True(Host.Wait(() => File.ReadAllText(host.Programs).Contains("SystemPropertiesProtection.exe"), 10));
-                // UC_SystemRestore.xaml.cs: the create dialog keeps the package path and clears it after
+                // CreateSystemRestore.xaml.cs: the create dialog keeps the package path and clears it after
                 // the create and its poll, which ApiPluginTests sends with SRP_Restore's and SRP_Delete's requests.
                 Assert.Equal("True", host.SendText(1007, None, @"SystemRestoreRwRegistry;HKEY_LOCAL_MACHINE\SOFTWARE\WOW6432Node\PELRAVEL\One Dragon Center\Component\System Restore;UserNamePkgPath;C:\Users\u\Packages;W"));
                 Assert.True(Host.Wait(() => host.Registry(Key + "System Restore", "UserNamePkgPath") == @"C:\Users\u\Packages", 10));
