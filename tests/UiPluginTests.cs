@@ -32,7 +32,7 @@ namespace Tests
         {
             using (Host host = new Host().Start())
             {
-                // UC_System_Restore.xaml.cs: the Windows tool. Its page load, scan and protection requests are sent in ApiPluginTests.
+                // UC_SystemRestore.xaml.cs: the Windows tool. Its page load, scan and protection requests are sent in ApiPluginTests.
                 Assert.Equal("true", host.SendText(1007, None, "SystemRestore;openWindowsDefaultRestore;1; "));
                 Assert.True(Host.Wait(() => File.ReadAllText(host.Programs).Contains("SystemPropertiesProtection.exe"), 10));
                 // CreateSystemRestore.xaml.cs: the create dialog keeps the package path and clears it after
