@@ -58,20 +58,20 @@ namespace UC_Dynamic
             Window win = Application.Current.Windows.OfType<Window>().SingleOrDefault(x => x.IsActive);
             if (win != null)
             {
-                win.SizeChanged += ScenarioIntelligentDetal_SizeChanged;
-                win.LocationChanged += ScenarioIntelligentDetal_LocationChanged;
-                this.Closed += (s, e) => { win.SizeChanged -= ScenarioIntelligentDetal_SizeChanged; win.LocationChanged -= ScenarioIntelligentDetal_LocationChanged; };
+                win.SizeChanged += MainWindow_SizeChanged;
+                win.LocationChanged += MainWindow_LocationChanged;
+                this.Closed += (s, e) => { win.SizeChanged -= MainWindow_SizeChanged; win.LocationChanged -= MainWindow_LocationChanged; };
             }
-            this.MouseLeftButtonDown += UxOC_Grid_MouseLeftButtonDown;
-            this.LocationChanged += OC_Option_Window_LocationChanged;
-            this.IsVisibleChanged += ScenarioIntelligentDetal_IsVisibleChanged;
+            this.MouseLeftButtonDown += Window_MouseLeftButtonDown;
+            this.LocationChanged += Window_LocationChanged;
+            this.IsVisibleChanged += Window_IsVisibleChanged;
 
             LogToFile.WriteLine("CSR end to initialize.");
         }
         /// <summary>
         ///  視窗訊息傳遞
         /// </summary>
-        private void UxOC_Grid_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        private void Window_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             // Lets the dialog be dragged by any left-button press. Exceptions from DragMove are
             // ignored.
@@ -79,7 +79,7 @@ namespace UC_Dynamic
             try { DragMove(); } catch { }
         }
 
-        private void ScenarioIntelligentDetal_LocationChanged(object sender, EventArgs e)
+        private void MainWindow_LocationChanged(object sender, EventArgs e)
         {
             // When the followed window moves and this dialog is not focused, the dialog snaps to
             // the main window's top-left corner.
@@ -92,7 +92,7 @@ namespace UC_Dynamic
             this.UpdateLayout();
         }
 
-        private void ScenarioIntelligentDetal_SizeChanged(object sender, SizeChangedEventArgs e)
+        private void MainWindow_SizeChanged(object sender, SizeChangedEventArgs e)
         {
             // Keeps the dialog the same size as the main window whenever the followed window
             // resizes.
@@ -102,7 +102,7 @@ namespace UC_Dynamic
             this.UpdateLayout();
         }
 
-        private void ScenarioIntelligentDetal_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
+        private void Window_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
             if (this.IsVisible)
             {
@@ -133,7 +133,7 @@ namespace UC_Dynamic
 
         }
 
-        private void OC_Option_Window_LocationChanged(object sender, EventArgs e)
+        private void Window_LocationChanged(object sender, EventArgs e)
         {
             // The loop body runs only for the first window in the application's list, moves it to
             // this dialog's position, and then breaks.
@@ -198,7 +198,7 @@ namespace UC_Dynamic
             {
                 try
                 {
-                    string tips = (string)this.FindResource((string)"ucSystemRestore_rs_description_enter");
+                    string tips = (string)this.FindResource("ucSystemRestore_rs_description_enter");
                     MessageBox.Show(this, tips);
                 }
                 catch 
@@ -210,16 +210,16 @@ namespace UC_Dynamic
             }
 
             {
-                byte[] tmp = null;
+                byte[] reply = null;
                 LogToFile.WriteLine("System Restore send cmd CMD_Disable_Startup to MainUI.");
                 // If the main UI returns a non-empty reply, it is decoded as a UTF-8 path and
                 // passed to the service.
-                tmp = DataCenter.Transfer_ToUI("MainUI", DataCenter.CMD_Disable_Startup);
-                if (tmp.Length != 0)
+                reply = DataCenter.Transfer_ToUI("MainUI", DataCenter.CMD_Disable_Startup);
+                if (reply.Length != 0)
                 {
                     try
                     {
-                        string str = System.Text.Encoding.UTF8.GetString(tmp);
+                        string str = System.Text.Encoding.UTF8.GetString(reply);
                         LogToFile.WriteLine("Write User name package path: "+str+" to Registry.");
                         // Fields in order: operation, registry key, value name, data, mode "W".
                         // The reply is not checked.
@@ -337,13 +337,13 @@ namespace UC_Dynamic
             // signal.
             DataCenter.Transfer_ToUI("MainUI", DataCenter.CMD_BuildRecovery_End);
             {
-                byte[] tmp1;
+                byte[] deleteReply;
                 // Asks the service to delete the path value written at create time, sending an
                 // empty data field and mode "Delete".
-                tmp1 = CS_CommonAPI.C_Client.SendData(DataCenter.ComponentID, System.Text.Encoding.UTF8.GetBytes("SystemRestoreRwRegistry;" + "SOFTWARE\\WOW6432Node\\PELRAVEL\\One Dragon Center\\Component\\System Restore" + ";UserNamePkgPath; " + ";" + "Delete"));
-                if (tmp1.Length != 0)
+                deleteReply = CS_CommonAPI.C_Client.SendData(DataCenter.ComponentID, System.Text.Encoding.UTF8.GetBytes("SystemRestoreRwRegistry;" + "SOFTWARE\\WOW6432Node\\PELRAVEL\\One Dragon Center\\Component\\System Restore" + ";UserNamePkgPath; " + ";" + "Delete"));
+                if (deleteReply.Length != 0)
                 {
-                    string str = System.Text.Encoding.UTF8.GetString(tmp1);
+                    string str = System.Text.Encoding.UTF8.GetString(deleteReply);
                     LogToFile.WriteLine("SendData to api to delete UserNamePkgPath, result = " + str);
                 }
             }
@@ -371,7 +371,7 @@ namespace UC_Dynamic
                 {
                     try
                     {
-                        string tips = (string)this.FindResource((string)"ucSystemRestore_rs_create_failed");
+                        string tips = (string)this.FindResource("ucSystemRestore_rs_create_failed");
                         MessageBox.Show(this, tips);
                     }
 

@@ -13,7 +13,7 @@ using System.Windows.Media.Animation;
 using System.Security.Policy;
 
 using System.Windows.Forms;
-using static UC_Dynamic.ListViewHeler;
+using static UC_Dynamic.ListViewHelper;
 using System.Runtime.Versioning;
 
 namespace UC_Dynamic
@@ -50,8 +50,8 @@ namespace UC_Dynamic
                 // Width then equals the work area width and the aspect ratio is kept.
                 if (CalculateWidth > System.Windows.SystemParameters.WorkArea.Width)
                 {
-                    double Q = System.Windows.SystemParameters.WorkArea.Width / CalculateWidth;
-                    CalculateWidth = CalculateWidth * Q;
+                    double widthRatio = System.Windows.SystemParameters.WorkArea.Width / CalculateWidth;
+                    CalculateWidth = CalculateWidth * widthRatio;
                     CalculateHeight = CalculateWidth / (Width / Height);
                 }
 
@@ -168,7 +168,7 @@ namespace UC_Dynamic
         /// </summary>
         internal static byte[] CMD_SetExtremeMode = { 1, 0x01 };
         internal static byte[] CMD_SetBalancedMode = { 1, 0x02 };
-        internal static byte[] CMD_SetSlientMode = { 1, 0x03 };
+        internal static byte[] CMD_SetSilentMode = { 1, 0x03 };
         internal static byte[] CMD_SetUserMode = { 1, 0x04 };
         internal static byte[] CMD_SetBatteryMode = { 1, 0x05 };
         /// <summary>        

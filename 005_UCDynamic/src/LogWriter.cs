@@ -56,7 +56,6 @@ namespace UC_Dynamic
             // The en-us culture keeps the timestamp digits and separators the same whatever the
             // user's locale is.
             mFormatProvider = new System.Globalization.CultureInfo("en-us");
-            string myDate = System.DateTime.Now.ToString("yyyy-MM-dd", mFormatProvider);
 
             this.mFilename = "SystemRestore" + ".log"; //generate file name
             this.mPath = System.Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\" + "PELRAVEL" + @"\" + "NoteBook" + @"\" + "System Restore" + @"\"; //指定路徑存放  

@@ -119,7 +119,7 @@ namespace UC_Dynamic
 
                     catch (Exception ex)
                     {
-                        System.Console.WriteLine(ex.Message.ToString());
+                        System.Console.WriteLine(ex.Message);
                     }
                 }
 
@@ -138,7 +138,7 @@ namespace UC_Dynamic
 
                     catch (Exception ex)
                     {
-                        System.Console.WriteLine(ex.Message.ToString());
+                        System.Console.WriteLine(ex.Message);
                     }
                 }
 

@@ -50,20 +50,20 @@ namespace UC_Dynamic
             Window win = Application.Current.Windows.OfType<Window>().SingleOrDefault(x => x.IsActive == true);
             if (win != null)
             {
-                win.SizeChanged += ScenarioIntelligentDetal_SizeChanged;
-                win.LocationChanged += ScenarioIntelligentDetal_LocationChanged;
-                this.Closed += (s, e) => { win.SizeChanged -= ScenarioIntelligentDetal_SizeChanged; win.LocationChanged -= ScenarioIntelligentDetal_LocationChanged; };
+                win.SizeChanged += MainWindow_SizeChanged;
+                win.LocationChanged += MainWindow_LocationChanged;
+                this.Closed += (s, e) => { win.SizeChanged -= MainWindow_SizeChanged; win.LocationChanged -= MainWindow_LocationChanged; };
             }
 
-            this.MouseLeftButtonDown += UxOC_Grid_MouseLeftButtonDown;
-            this.LocationChanged += OC_Option_Window_LocationChanged;
-            this.IsVisibleChanged += ScenarioIntelligentDetal_IsVisibleChanged;
+            this.MouseLeftButtonDown += Window_MouseLeftButtonDown;
+            this.LocationChanged += Window_LocationChanged;
+            this.IsVisibleChanged += Window_IsVisibleChanged;
         }
         /// <summary>
         /// Lets the user drag the dialog from anywhere. DragMove throws when the left button is no
         /// longer down, and the empty catch stops that exception here.
         /// </summary>
-        private void UxOC_Grid_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        private void Window_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             base.OnMouseLeftButtonDown(e);
             try
@@ -80,7 +80,7 @@ namespace UC_Dynamic
         /// When the hooked window moves and this dialog is not active, the dialog snaps to the main
         /// window's top-left corner.
         /// </summary>
-        private void ScenarioIntelligentDetal_LocationChanged(object sender, EventArgs e)
+        private void MainWindow_LocationChanged(object sender, EventArgs e)
         {
             if (!this.IsActive)
             {
@@ -92,7 +92,7 @@ namespace UC_Dynamic
         /// <summary>
         /// The resize comes from the hooked window, but the size copied is the main window's.
         /// </summary>
-        private void ScenarioIntelligentDetal_SizeChanged(object sender, SizeChangedEventArgs e)
+        private void MainWindow_SizeChanged(object sender, SizeChangedEventArgs e)
         {
             this.Width = Application.Current.MainWindow.Width;
             this.Height = Application.Current.MainWindow.Height;
@@ -101,9 +101,9 @@ namespace UC_Dynamic
         /// <summary>
         /// Once visible, the dialog takes the main window's size. It then moves each coordinate by
         /// one pixel and back, which leaves the position unchanged. Each assignment can raise
-        /// LocationChanged and so run OC_Option_Window_LocationChanged.
+        /// LocationChanged and so run Window_LocationChanged.
         /// </summary>
-        private void ScenarioIntelligentDetal_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
+        private void Window_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
             if (this.IsVisible)
             {
@@ -132,7 +132,7 @@ namespace UC_Dynamic
         /// Because of the break, only the first window in Application.Current.Windows is moved to
         /// this dialog's corner. An empty collection changes nothing.
         /// </summary>
-        private void OC_Option_Window_LocationChanged(object sender, EventArgs e)
+        private void Window_LocationChanged(object sender, EventArgs e)
         {
             foreach (Window win in Application.Current.Windows)
             {

@@ -58,20 +58,20 @@ namespace UC_Dynamic
             Window win = Application.Current.Windows.OfType<Window>().SingleOrDefault(x => x.IsActive == true);
             if (win != null)
             {
-                win.SizeChanged += ScenarioIntelligentDetal_SizeChanged;
-                win.LocationChanged += ScenarioIntelligentDetal_LocationChanged;
-                this.Closed += (s, e) => { win.SizeChanged -= ScenarioIntelligentDetal_SizeChanged; win.LocationChanged -= ScenarioIntelligentDetal_LocationChanged; };
+                win.SizeChanged += MainWindow_SizeChanged;
+                win.LocationChanged += MainWindow_LocationChanged;
+                this.Closed += (s, e) => { win.SizeChanged -= MainWindow_SizeChanged; win.LocationChanged -= MainWindow_LocationChanged; };
             }
 
-            this.MouseLeftButtonDown += UxOC_Grid_MouseLeftButtonDown;
-            this.LocationChanged += OC_Option_Window_LocationChanged;
-            this.IsVisibleChanged += ScenarioIntelligentDetal_IsVisibleChanged;
+            this.MouseLeftButtonDown += Window_MouseLeftButtonDown;
+            this.LocationChanged += Window_LocationChanged;
+            this.IsVisibleChanged += Window_IsVisibleChanged;
         }
         /// <summary>
         /// Dragging anywhere moves the window. The empty catch absorbs the exception DragMove
         /// throws when the button has already been released.
         /// </summary>
-        private void UxOC_Grid_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        private void Window_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             base.OnMouseLeftButtonDown(e);
             try
@@ -84,7 +84,7 @@ namespace UC_Dynamic
             }
         }
         #region -- Page Action --
-        private void ScenarioIntelligentDetal_LocationChanged(object sender, EventArgs e)
+        private void MainWindow_LocationChanged(object sender, EventArgs e)
         {
             if (!this.IsActive)
             {
@@ -93,7 +93,7 @@ namespace UC_Dynamic
             }
             this.UpdateLayout();
         }
-        private void ScenarioIntelligentDetal_SizeChanged(object sender, SizeChangedEventArgs e)
+        private void MainWindow_SizeChanged(object sender, SizeChangedEventArgs e)
         {
             this.Width = Application.Current.MainWindow.Width;
             this.Height = Application.Current.MainWindow.Height;
@@ -101,10 +101,10 @@ namespace UC_Dynamic
         }
         /// <summary>
         /// The one-pixel moves out and back leave the position unchanged. They can still raise
-        /// LocationChanged several times, which runs OC_Option_Window_LocationChanged to line the
+        /// LocationChanged several times, which runs Window_LocationChanged to line the
         /// windows up.
         /// </summary>
-        private void ScenarioIntelligentDetal_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
+        private void Window_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
             if (this.IsVisible)
             {
@@ -133,7 +133,7 @@ namespace UC_Dynamic
         /// Because of the break, only the first window in Application.Current.Windows is moved to
         /// this window's corner.
         /// </summary>
-        private void OC_Option_Window_LocationChanged(object sender, EventArgs e)
+        private void Window_LocationChanged(object sender, EventArgs e)
         {
             foreach (Window win in Application.Current.Windows)
             {
@@ -252,7 +252,7 @@ namespace UC_Dynamic
 
             double count = 0;
             int counterror = 0;
-            string scanResult = "false";//Scaning
+            string restoreResult = "false";
             double_Percent = 0;
             // The loop leaves only through a break: a "true" or "false" reply, or the 2100th
             // reply that is neither, counting empty replies and exceptions. Exceptions are written
@@ -276,12 +276,12 @@ namespace UC_Dynamic
                     // An empty reply is not final; it counts as an error, and polling continues.
                     if (ByteBuffer_SystemRestore.Length > 0)
                     {
-                        scanResult = System.Text.Encoding.UTF8.GetString(ByteBuffer_SystemRestore);
-                        if (scanResult == "true")
+                        restoreResult = System.Text.Encoding.UTF8.GetString(ByteBuffer_SystemRestore);
+                        if (restoreResult == "true")
                         {
                             break;
                         }
-                        if (scanResult == "false")
+                        if (restoreResult == "false")
                         {
                             break;
                         }
@@ -321,13 +321,13 @@ namespace UC_Dynamic
 
             }
             // The worker thread cannot touch the controls, so Invoke runs the result handling on
-            // the UI thread, where scanResult picks the branch.
+            // the UI thread, where restoreResult picks the branch.
             Application.Current.Dispatcher.Invoke(new Action(() =>
             {
 
                 // "true" hides every other panel and button and shows the success panel. Its
                 // IsVisibleChanged handler then starts the close timer.
-                if (scanResult == "true")
+                if (restoreResult == "true")
                 {
                     try
                     {

@@ -41,17 +41,17 @@ namespace UC_Dynamic
             try
             {
                 Window win = Application.Current.Windows.OfType<Window>().SingleOrDefault(x => x.IsActive == true);
-                win.SizeChanged += ScenarioIntelligentDetal_SizeChanged;
-                win.LocationChanged += ScenarioIntelligentDetal_LocationChanged;
-                this.Closed += (s, e) => { win.SizeChanged -= ScenarioIntelligentDetal_SizeChanged; win.LocationChanged -= ScenarioIntelligentDetal_LocationChanged; };
+                win.SizeChanged += MainWindow_SizeChanged;
+                win.LocationChanged += MainWindow_LocationChanged;
+                this.Closed += (s, e) => { win.SizeChanged -= MainWindow_SizeChanged; win.LocationChanged -= MainWindow_LocationChanged; };
             }
             catch(Exception ex)
             {
                 LogToFile.WriteLine(ex.Message ?? "");
             }
 
-            this.LocationChanged += OC_Option_Window_LocationChanged;
-            this.IsVisibleChanged += ScenarioIntelligentDetal_IsVisibleChanged;
+            this.LocationChanged += Window_LocationChanged;
+            this.IsVisibleChanged += Window_IsVisibleChanged;
             this.Closed += (s, e) => { if (worker_countdown != null) worker_countdown.Dispose(); };
 
             showText = strShow;
@@ -62,7 +62,7 @@ namespace UC_Dynamic
         /// When the hooked window moves and this window is not active, this window snaps to the
         /// main window's top-left corner.
         /// </summary>
-        private void ScenarioIntelligentDetal_LocationChanged(object sender, EventArgs e)
+        private void MainWindow_LocationChanged(object sender, EventArgs e)
         {
             if (!this.IsActive)
             {
@@ -71,7 +71,7 @@ namespace UC_Dynamic
             }
             this.UpdateLayout();
         }
-        private void ScenarioIntelligentDetal_SizeChanged(object sender, SizeChangedEventArgs e)
+        private void MainWindow_SizeChanged(object sender, SizeChangedEventArgs e)
         {
             this.Width = Application.Current.MainWindow.Width;
             this.Height = Application.Current.MainWindow.Height;
@@ -79,9 +79,9 @@ namespace UC_Dynamic
         }
         /// <summary>
         /// The plus-and-minus-one nudges return each coordinate to where it started. Each
-        /// assignment can still raise LocationChanged and run OC_Option_Window_LocationChanged.
+        /// assignment can still raise LocationChanged and run Window_LocationChanged.
         /// </summary>
-        private void ScenarioIntelligentDetal_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
+        private void Window_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
             if (this.IsVisible)
             {
@@ -110,7 +110,7 @@ namespace UC_Dynamic
         /// Because of the break, only the first window in Application.Current.Windows is
         /// repositioned.
         /// </summary>
-        private void OC_Option_Window_LocationChanged(object sender, EventArgs e)
+        private void Window_LocationChanged(object sender, EventArgs e)
         {
             foreach (Window win in Application.Current.Windows)
             {

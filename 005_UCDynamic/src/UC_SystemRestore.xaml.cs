@@ -349,10 +349,10 @@ namespace UC_Dynamic
             ByteBuffer_SystemRestore = null; 
             
             ByteBuffer_SystemRestore = C_Client.SendData(DataCenter.ComponentID, Encoding.UTF8.GetBytes("SystemRestore;scan;-1; "));
-            string SSscanJson = Encoding.UTF8.GetString(ByteBuffer_SystemRestore);
+            string scanJson = Encoding.UTF8.GetString(ByteBuffer_SystemRestore);
             try
             {
-                using (var stream = new MemoryStream(Encoding.UTF8.GetBytes(SSscanJson)))
+                using (var stream = new MemoryStream(Encoding.UTF8.GetBytes(scanJson)))
                 {
                     ListCRestorePoint = (List<CRestorePoint>)new DataContractJsonSerializer(typeof(List<CRestorePoint>)).ReadObject(stream);
                 }
@@ -387,7 +387,7 @@ namespace UC_Dynamic
                 // Invoke runs the delegate at once.
                 Application.Current.Dispatcher.Invoke(() =>
                 {
-                    ListViewHeler.SetListViewItemAutomationProperties(ucSystemRestore_listview, AutomationProperties.IsOffscreenBehaviorProperty, IsOffscreenBehavior.Onscreen);
+                    ListViewHelper.SetListViewItemAutomationProperties(ucSystemRestore_listview, AutomationProperties.IsOffscreenBehaviorProperty, IsOffscreenBehavior.Onscreen);
                 });
             }
             catch (Exception ex)
@@ -622,11 +622,11 @@ namespace UC_Dynamic
             {
                 try
                 {
-                    string tt = Encoding.UTF8.GetString(ByteBuffer_SystemRestore);
+                    string rpSessionInterval = Encoding.UTF8.GetString(ByteBuffer_SystemRestore);
                     // Only "1" checks the box, and setting IsChecked raises Checked, which sends
                     // the enable command and shows the create button. Any other value leaves the
                     // box as it was.
-                    if (tt == "1")
+                    if (rpSessionInterval == "1")
                     {
                         ckb_SwitchSystemProtection.IsChecked = true;
                         btn_createRestorePoint.IsEnabled = true;
@@ -756,8 +756,8 @@ namespace UC_Dynamic
                 // ListCRestorePoint ends in the catch message.
                 System.Windows.Application.Current.Dispatcher.Invoke(() =>
                 {
-                    int t = ucSystemRestore_listview.SelectedIndex;
-                    strSN = ListCRestorePoint[t].SequenceNumber.ToString();
+                    int index = ucSystemRestore_listview.SelectedIndex;
+                    strSN = ListCRestorePoint[index].SequenceNumber.ToString();
                 });
             }
             catch

@@ -15,7 +15,7 @@ namespace UC_Dynamic
     /// <summary>
     /// ListView的元素捲軸控制與設置
     /// </summary>
-    internal static class ListViewHeler
+    internal static class ListViewHelper
     {
         internal static void SetListViewItemAutomationProperties(ListView listView, DependencyProperty dp, object value)
         {
