@@ -154,7 +154,7 @@ namespace UC_Dynamic
         {
             try
             {
-                string tips = (string)this.FindResource((string)"ucSystemRestore_rs_description");
+                string tips = (string)this.FindResource("ucSystemRestore_rs_description");
 
                 // Create stays disabled while the text is empty or equal to the placeholder text.
                 // If the placeholder resource is missing, the check is skipped and any text
