@@ -123,10 +123,10 @@ namespace PELRAVEL.CentralServer
         private void Parse_RegData()
         {
             List_Audio_HWData.Clear();
-            int Audio_Hardware_Counts = CS_CommonAPI.C_Registry.GetKeyIntValue("Device", "Audio_Hardware_Counts");
-            if (Audio_Hardware_Counts > 0)
+            int Hardware_Counts = CS_CommonAPI.C_Registry.GetKeyIntValue("Device", "Audio_Hardware_Counts");
+            if (Hardware_Counts > 0)
             {
-                for (int i = 0; i < Audio_Hardware_Counts; i++)
+                for (int i = 0; i < Hardware_Counts; i++)
                 {
                     string RegValue = CS_CommonAPI.C_Registry.GetKeyValue("Device", "Audio_HardwareID_" + i.ToString());
                     Regex rg = new Regex(AudioRegexStr, RegexOptions.IgnoreCase | RegexOptions.Compiled);
@@ -142,10 +142,10 @@ namespace PELRAVEL.CentralServer
             }
 
             List_Monitor_HWData.Clear();
-            Audio_Hardware_Counts = CS_CommonAPI.C_Registry.GetKeyIntValue("Device", "Monitor_Counts");
-            if (Audio_Hardware_Counts > 0)
+            Hardware_Counts = CS_CommonAPI.C_Registry.GetKeyIntValue("Device", "Monitor_Counts");
+            if (Hardware_Counts > 0)
             {
-                for (int i = 0; i < Audio_Hardware_Counts; i++)
+                for (int i = 0; i < Hardware_Counts; i++)
                 {
                     string RegValue = CS_CommonAPI.C_Registry.GetKeyValue("Device", "Monitor_DeviceID_" + i.ToString());
                     // Blank entries are skipped, so a list can hold fewer items than its count.
@@ -156,10 +156,10 @@ namespace PELRAVEL.CentralServer
                 }
             }
             List_ExMonitor_HWData.Clear();
-            Audio_Hardware_Counts = CS_CommonAPI.C_Registry.GetKeyIntValue("Device", "ExMonitor_Counts");
-            if (Audio_Hardware_Counts > 0)
+            Hardware_Counts = CS_CommonAPI.C_Registry.GetKeyIntValue("Device", "ExMonitor_Counts");
+            if (Hardware_Counts > 0)
             {
-                for (int i = 0; i < Audio_Hardware_Counts; i++)
+                for (int i = 0; i < Hardware_Counts; i++)
                 {
                     string RegValue = CS_CommonAPI.C_Registry.GetKeyValue("Device", "ExMonitor_Model_" + i.ToString());
                     if (!string.IsNullOrWhiteSpace(RegValue))

@@ -24,7 +24,7 @@ namespace PELRAVEL.CentralServer
         String Compare_Model = "";
         String Compare_ModelPCB = "";
         Thread Thread_LU_Update = null;
-        String CurDonwloadName = "";
+        String CurDownloadName = "";
         long CurPercentage = 0;
 
         internal C_OnlineData()
@@ -117,7 +117,7 @@ namespace PELRAVEL.CentralServer
                     strContent = C_File.GetFileContent(DataCenter.PlatformInfo.Path_DC_Data + "Define_Base_Online.dat");
                     if (!String.IsNullOrWhiteSpace(strContent))
                     {
-                        OnlineBase = (Define_BaseData)C_JSON.JSONDeSerializer<Define_BaseData>(strContent);
+                        OnlineBase = C_JSON.JSONDeSerializer<Define_BaseData>(strContent);
                         if (OnlineBase == null)
                         {
                             C_Log.Print("Failed to parse online base data.");
@@ -135,7 +135,7 @@ namespace PELRAVEL.CentralServer
                     strContent = C_File.GetFileContent(DataCenter.PlatformInfo.Path_DC_Data + "Define_Base.dat");
                     if (!String.IsNullOrWhiteSpace(strContent))
                     {
-                        OnlineBase = (Define_BaseData)C_JSON.JSONDeSerializer<Define_BaseData>(strContent);
+                        OnlineBase = C_JSON.JSONDeSerializer<Define_BaseData>(strContent);
                         if (OnlineBase == null)
                         {
                             C_Log.Print("Failed to parse online base data.");
@@ -148,7 +148,7 @@ namespace PELRAVEL.CentralServer
                     strContent = C_File.GetFileContent(DataCenter.PlatformInfo.Path_DC_Data + "Define_Data_Online.dat");
                     if (!String.IsNullOrWhiteSpace(strContent))
                     {
-                        OnlineData = (Define_OnlineData)C_JSON.JSONDeSerializer<Define_OnlineData>(strContent);
+                        OnlineData = C_JSON.JSONDeSerializer<Define_OnlineData>(strContent);
                         if (OnlineData == null)
                         {
                             C_Log.Print("Failed to parse online data.");
@@ -221,7 +221,7 @@ namespace PELRAVEL.CentralServer
                             strContent = C_File.GetFileContent(DataCenter.PlatformInfo.Path_DC_Data + "Define_Base.dat");
                             if (!String.IsNullOrWhiteSpace(strContent))
                             {
-                                OnlineBase = (Define_BaseData)C_JSON.JSONDeSerializer<Define_BaseData>(strContent);
+                                OnlineBase = C_JSON.JSONDeSerializer<Define_BaseData>(strContent);
                                 if (OnlineBase == null)
                                 {
                                     C_Log.Print("Failed to parse online base data (backup).");
@@ -752,7 +752,7 @@ namespace PELRAVEL.CentralServer
                         {
                             if (!String.IsNullOrWhiteSpace(iData.WebPath))
                             {
-                                CurDonwloadName = iData.DisplayStr;
+                                CurDownloadName = iData.DisplayStr;
                                 DataCenter.NewEventStatus.Content[0][0] = iData.DisplayStr;
                                 DataCenter.NewEventStatus.Content[0][1] = "0001";
 
@@ -903,10 +903,9 @@ namespace PELRAVEL.CentralServer
                 try
                 {
                     if (Directory.Exists(strFilePath))
-                        if (Directory.Exists(strFilePath))
-                        {
-                            Directory.Delete(strFilePath, true);
-                        }
+                    {
+                        Directory.Delete(strFilePath, true);
+                    }
                 }
                 catch { }
                 

@@ -32,12 +32,12 @@ namespace PELRAVEL.CentralServer
         /// </summary>
         static internal void USBEventWatcher_EventArrived(object sender, EventArrivedEventArgs e)
         {
-            string DriveLetter = C_Watcher.GetUSBPNPDeviceID(e);
+            string DeviceID = C_Watcher.GetUSBPNPDeviceID(e);
 
-            Console.WriteLine("CentralServer USBEventWatcher_EventArrived : " + e.NewEvent.ClassPath.ClassName + ", GetDeviceID : " + DriveLetter);
+            Console.WriteLine("CentralServer USBEventWatcher_EventArrived : " + e.NewEvent.ClassPath.ClassName + ", GetDeviceID : " + DeviceID);
 
             // A null or blank ID means nothing is forwarded, even for a known event class.
-            if (!string.IsNullOrWhiteSpace(DriveLetter))
+            if (!string.IsNullOrWhiteSpace(DeviceID))
             {
                 if (e.NewEvent.ClassPath.ClassName.Contains("CreationEvent") == true)
                 {
@@ -46,7 +46,7 @@ namespace PELRAVEL.CentralServer
                         // Permission is a bit mask, so a plug-in with Permission 6 (2 | 4) gets
                         // USB and process events but not power events.
                         if ((DataCenter.DynamicLoading.List_IPlugin_SDK[iLoop].Permission & 2) > 0)
-                            DataCenter.DynamicLoading.List_IPlugin_SDK[iLoop]._IPlugin.USB_Event_Arrived(USBEventType.Arrive, DriveLetter);
+                            DataCenter.DynamicLoading.List_IPlugin_SDK[iLoop]._IPlugin.USB_Event_Arrived(USBEventType.Arrive, DeviceID);
                     }
                 }
                 else if (e.NewEvent.ClassPath.ClassName.Contains("DeletionEvent") == true)
@@ -54,7 +54,7 @@ namespace PELRAVEL.CentralServer
                     for (int iLoop = 0; iLoop < DataCenter.DynamicLoading.List_IPlugin_SDK.Count; iLoop++)
                     {
                         if ((DataCenter.DynamicLoading.List_IPlugin_SDK[iLoop].Permission & 2) > 0)
-                            DataCenter.DynamicLoading.List_IPlugin_SDK[iLoop]._IPlugin.USB_Event_Arrived(USBEventType.Removal, DriveLetter);
+                            DataCenter.DynamicLoading.List_IPlugin_SDK[iLoop]._IPlugin.USB_Event_Arrived(USBEventType.Removal, DeviceID);
                     }
                 }
 

@@ -41,8 +41,7 @@ namespace PELRAVEL.CentralServer
         {
             get
             {
-                string temp = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-                return temp + @"\PELRAVEL\";
+                return Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\PELRAVEL\";
             }
         }
 

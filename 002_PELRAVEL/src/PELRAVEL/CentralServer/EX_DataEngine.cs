@@ -241,8 +241,8 @@ namespace PELRAVEL.CentralServer
                 {
                     foreach (string Str_GUID in C_Registry.GetExternKeyNames(Str_RegUninstall))
                     {
-                        //Reset IsFilterd.
-                        bool IsFilterd = false;
+                        //Reset IsFiltered.
+                        bool IsFiltered = false;
 
                         //Get Display Name.
                         string RegPath = Str_RegUninstall + @"\" + Str_GUID;
@@ -260,11 +260,11 @@ namespace PELRAVEL.CentralServer
                             Regex RegexPattern = new Regex(Filter, RegexOptions.IgnoreCase | RegexOptions.Compiled);
                             Match MatchResult = RegexPattern.Match(DisplayName);
 
-                            if (MatchResult.Success) { IsFilterd = true; break; }
+                            if (MatchResult.Success) { IsFiltered = true; break; }
                         }
 
                         //Filter Publisher.
-                        if (IsFilterd) { continue; }
+                        if (IsFiltered) { continue; }
                         if (!string.IsNullOrWhiteSpace(Publisher))
                         {
                             foreach (string Filter in FilterPublisher)
@@ -272,12 +272,12 @@ namespace PELRAVEL.CentralServer
                                 Regex RegexPattern = new Regex(Filter, RegexOptions.IgnoreCase | RegexOptions.Compiled);
                                 Match MatchResult = RegexPattern.Match(Publisher);
 
-                                if (MatchResult.Success) { IsFilterd = true; break; }
+                                if (MatchResult.Success) { IsFiltered = true; break; }
                             }
                         }
 
                         //Skip Filtered Data.
-                        if (IsFilterd) { continue; }
+                        if (IsFiltered) { continue; }
 
                         //Clear Special Characters;
                         DisplayName = DisplayName.Replace("\\", " ");

@@ -139,13 +139,13 @@ namespace PELRAVEL.CentralServer
                     // so without this flag they would not be enumerated.
                     IRegisteredTaskCollection TaskCollection = _TaskFolder.GetTasks(1);
 
-                    foreach (IRegisteredTask IRT in TaskCollection)
+                    foreach (IRegisteredTask RegisteredTask in TaskCollection)
                     {
                         // An IndexOf result of 0 is a starts-with test; names that contain the
                         // prefix only later are skipped.
-                        if (IRT.Name.IndexOf("PELRAVEL Task Host -") == 0)
+                        if (RegisteredTask.Name.IndexOf("PELRAVEL Task Host -") == 0)
                         {
-                            Names.Add(IRT.Name);
+                            Names.Add(RegisteredTask.Name);
                         }
                     }
                 }

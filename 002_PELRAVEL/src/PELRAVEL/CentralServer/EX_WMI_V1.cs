@@ -111,10 +111,10 @@ namespace PELRAVEL.CentralServer
         }
 
         /// <summary>
-        /// Appends ExterlPath below root\CIMV2\, so "Sub" searches root\CIMV2\Sub. Only the query
+        /// Appends ExternalPath below root\CIMV2\, so "Sub" searches root\CIMV2\Sub. Only the query
         /// is checked for emptiness, not the path.
         /// </summary>
-        public static List<Struct_WMIData> QueryCIMV2(string ExterlPath, string QuerySyntax)
+        public static List<Struct_WMIData> QueryCIMV2(string ExternalPath, string QuerySyntax)
         {
             List<Struct_WMIData> RtnData = new List<Struct_WMIData>();
             if (!string.IsNullOrWhiteSpace(QuerySyntax))
@@ -122,7 +122,7 @@ namespace PELRAVEL.CentralServer
                 Struct_WMIData TempData;
                 int TempGroup = 0;
 
-                using (ManagementObjectSearcher searcher_temp = new ManagementObjectSearcher(@"root\CIMV2\" + ExterlPath, QuerySyntax))
+                using (ManagementObjectSearcher searcher_temp = new ManagementObjectSearcher(@"root\CIMV2\" + ExternalPath, QuerySyntax))
                 {
                     foreach (ManagementObject data in searcher_temp.Get())
                     {
@@ -265,16 +265,16 @@ namespace PELRAVEL.CentralServer
                 using (ManagementObjectSearcher wmiData = new ManagementObjectSearcher(@"root\CIMV2", @"SELECT * FROM " + ClassName + " WHERE " + Filter))
                 using (ManagementObjectCollection wmiResults = wmiData.Get())
                 {
-                    ManagementObject mcConvert = wmiResults.OfType<ManagementObject>().FirstOrDefault();
-                    if (mcConvert != null)
+                    ManagementObject wmiObject = wmiResults.OfType<ManagementObject>().FirstOrDefault();
+                    if (wmiObject != null)
                     {
-                        object[] A_data = new string[2];
+                        object[] ownerInfo = new string[2];
                         // The method fills the two-element argument array with the user name and
                         // then the domain. A return value of 0 means success.
-                        int ack = Convert.ToInt32(mcConvert.InvokeMethod("GetOwner", A_data));
+                        int ack = Convert.ToInt32(wmiObject.InvokeMethod("GetOwner", ownerInfo));
                         if (ack == 0)
                         {
-                            return string.Join(@"\", A_data.Reverse().ToArray());
+                            return string.Join(@"\", ownerInfo.Reverse().ToArray());
                         }
                     }
                 }

@@ -341,10 +341,10 @@ namespace PELRAVEL.CentralServer
 
             // Only the first row returned by WMI is used. If the query returns no rows, Processor,
             // IsIntel and CoreAndThread stay as they were.
-            List<Struct_WMIData> list_0 = EX_WMI_V1.QueryCIMV2("Select Name, NumberOfLogicalProcessors FROM Win32_Processor");
-            if (list_0.Count > 0)
+            List<Struct_WMIData> processors = EX_WMI_V1.QueryCIMV2("Select Name, NumberOfLogicalProcessors FROM Win32_Processor");
+            if (processors.Count > 0)
             {
-                if (((Dictionary<string, object>)list_0[0].DictData).TryGetValue("Name", out object Name) == true)
+                if (processors[0].DictData.TryGetValue("Name", out object Name) == true)
                 {
                     DataCenter.PlatformInfo.CPU_Information.Processor = Convert.ToString(Name);
                     // IsIntel is set when the upper-cased processor name contains "INTEL", and is
@@ -358,7 +358,7 @@ namespace PELRAVEL.CentralServer
                 }
                 C_Log.Print("CPU Processor : " + DataCenter.PlatformInfo.CPU_Information.Processor);
 
-                if (((Dictionary<string, object>)list_0[0].DictData).TryGetValue("NumberOfLogicalProcessors", out object logical) == true)
+                if (processors[0].DictData.TryGetValue("NumberOfLogicalProcessors", out object logical) == true)
                 {
                     DataCenter.PlatformInfo.CPU_Information.CoreAndThread = Convert.ToInt32(logical);
                 }
@@ -381,14 +381,14 @@ namespace PELRAVEL.CentralServer
 
                     intelgen = C_NB_Features.GetIntelProcessorGeneration("", "", "");
                     C_Log.Print("CPU Generation : " + intelgen.ToString() + ".");
-                    List<Struct_WMIData> list_1 = EX_WMI_V1.QueryCIMV2("SELECT * FROM Win32_ComputerSystemProduct");
-                    if (list_1.Count > 0)
+                    List<Struct_WMIData> products = EX_WMI_V1.QueryCIMV2("SELECT * FROM Win32_ComputerSystemProduct");
+                    if (products.Count > 0)
                     {
-                        if (((Dictionary<string, object>)list_1[0].DictData).TryGetValue("Name", out object mobile) == true)
+                        if (products[0].DictData.TryGetValue("Name", out object mobile) == true)
                         {
                             DataCenter.PlatformInfo.MKT = mobile.ToString();
                         }
-                        if (((Dictionary<string, object>)list_1[0].DictData).TryGetValue("IdentifyingNumber", out object serialnumber) == true)
+                        if (products[0].DictData.TryGetValue("IdentifyingNumber", out object serialnumber) == true)
                         {
                             DataCenter.PlatformInfo.SN = serialnumber.ToString();
                         }
@@ -440,7 +440,7 @@ namespace PELRAVEL.CentralServer
                 DataCenter.NewEventStatus.ID_2 = 1;
                 DataCenter.NewEventStatus.Content = new string[1][];
                 DataCenter.NewEventStatus.Content[0] = new string[] { "Parse online data fails." };
-                C_Registry.SetKeyValue("Component\\SDK", "SDK Status", (int)9001, RegistryValueKind.DWord);
+                C_Registry.SetKeyValue("Component\\SDK", "SDK Status", 9001, RegistryValueKind.DWord);
             }
             else
             {
@@ -627,7 +627,7 @@ namespace PELRAVEL.CentralServer
                 else
                 {
                     // Reset Update Mode
-                    C_Registry.SetKeyValue("Component\\SDK", "UpdateStatus", (int)0, RegistryValueKind.DWord);
+                    C_Registry.SetKeyValue("Component\\SDK", "UpdateStatus", 0, RegistryValueKind.DWord);
 
 
 
